@@ -326,10 +326,10 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Configuration
         /// </summary>
         private static Func<int, TimeSpan> GetDelayProvider(IRetryConfiguration retryConfig)
         {
-            // The delegate reads ComputeTimeSpanMethod at each retry, not when the policy is
+            // The delegate reads ComputeTimespan at each retry, not when the policy is
             // built, so a change to the configuration after building is picked up by the next
             // pause.
-            return (retryAttempt) => ComputeTimeSpan(retryConfig.ComputeTimeSpanMethod, retryAttempt);
+            return (retryAttempt) => ComputeTimeSpan(retryConfig.ComputeTimespan, retryAttempt);
         }
 
         /// <summary>
