@@ -105,6 +105,12 @@ namespace DradeZa.Calvilia.Base.Utility
             }
         }
 
+        public static void ArgumentNotFileNotFound([ValidatedNotNull] string argumentValue, string argumentName)
+        {
+            ArgumentNotNullOrWhiteSpace(argumentValue, argumentName);
+            ArgumentNotFileNotFound(new FileInfo(argumentValue), argumentName);
+        }
+
         public static void ArgumentNotDirectoryNotFound([ValidatedNotNull] string argumentValue, string argumentName)
         {
             ArgumentNotNullOrWhiteSpace(argumentValue, argumentName);

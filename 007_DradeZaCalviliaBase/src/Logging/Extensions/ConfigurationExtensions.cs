@@ -29,35 +29,35 @@ namespace DradeZa.Calvilia.Base.Logging.Extensions
         }
 
         /// <summary>
-        /// Returns all loaded Default-(<see cref="StdkLoggingConfiguration.CloudDefault"/>, <see cref="StdkLoggingConfiguration.DesktopDefault"/>, <see cref="StdkLoggingConfiguration.EmptyDefault"/>) changed by the specified configuration. 
+        /// Returns all loaded Default-(<see cref="CalviliaLoggingConfiguration.CloudDefault"/>, <see cref="CalviliaLoggingConfiguration.DesktopDefault"/>, <see cref="CalviliaLoggingConfiguration.EmptyDefault"/>) changed by the specified configuration. 
         /// </summary>
         /// <param name="configuration">The configuration to load from.</param>
         /// <param name="configurationKey">The configuration key root for all subkeys.</param>
         /// <returns>The loaded configuration.</returns>
-        public static StdkLoggingConfiguration LoadStdkLoggingConfiguration(this IConfiguration configuration, [NotNull] string configurationKey)
+        public static CalviliaLoggingConfiguration LoadStdkLoggingConfiguration(this IConfiguration configuration, [NotNull] string configurationKey)
         {
             Guard.ArgumentNotNull(configuration, nameof(configuration));
             Guard.ArgumentNotNullOrEmpty(configurationKey, nameof(configurationKey));
 
             // A missing BaseConfiguration key yields null and falls back to EmptyDefault.
-            var defaultsFromAppSettingsConfigured = configuration.GetValue<BaseConfigurationType?>($"{configurationKey}:{nameof(StdkLoggingConfiguration.BaseConfiguration)}");
-            StdkLoggingConfiguration loadedGlobalConfiguration;
+            var defaultsFromAppSettingsConfigured = configuration.GetValue<BaseConfigurationType?>($"{configurationKey}:{"BaseConfiguration"}");
+            CalviliaLoggingConfiguration loadedGlobalConfiguration;
             switch (defaultsFromAppSettingsConfigured)
             {
                 case BaseConfigurationType.Cloud:
-                    loadedGlobalConfiguration = StdkLoggingConfiguration.CloudDefault;
+                    loadedGlobalConfiguration = CalviliaLoggingConfiguration.CloudDefault;
                     break;
 
                 case BaseConfigurationType.Desktop:
-                    loadedGlobalConfiguration = StdkLoggingConfiguration.DesktopDefault;
+                    loadedGlobalConfiguration = CalviliaLoggingConfiguration.DesktopDefault;
                     break;
 
                 default:
-                    loadedGlobalConfiguration = StdkLoggingConfiguration.EmptyDefault;
+                    loadedGlobalConfiguration = CalviliaLoggingConfiguration.EmptyDefault;
                     break;
             }
 
-            var defaultLogDirectory = configuration.GetValue<string>($"{configurationKey}:{nameof(StdkLoggingConfiguration.DefaultLogDirectoryPath)}");
+            var defaultLogDirectory = configuration.GetValue<string>($"{configurationKey}:{"DefaultLogDirectoryPath"}");
             // A blank directory leaves the default folder unchanged. The same value is passed on
             // below to the handler sections.
             if (!string.IsNullOrWhiteSpace(defaultLogDirectory))
@@ -66,21 +66,21 @@ namespace DradeZa.Calvilia.Base.Logging.Extensions
             }
             
             // Each call returns null when its section is absent; that null still goes into Merge.
-            var destinationApplication = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(StdkLoggingConfiguration.DefaultApplicationHandlerConfiguration)}", defaultLogDirectory);
-            var destinationTrace = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(StdkLoggingConfiguration.DefaultTracesHandlerConfiguration)}", defaultLogDirectory);
-            var destinationJournal = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(StdkLoggingConfiguration.DefaultJournalHandlerConfiguration)}", defaultLogDirectory);
-            var destinationSpy = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(StdkLoggingConfiguration.DefaultSpyHandlerConfiguration)}", defaultLogDirectory);
+            var destinationApplication = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(CalviliaLoggingConfiguration.DefaultApplicationHandlerConfiguration)}", defaultLogDirectory);
+            var destinationTrace = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(CalviliaLoggingConfiguration.DefaultTracesHandlerConfiguration)}", defaultLogDirectory);
+            var destinationJournal = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(CalviliaLoggingConfiguration.DefaultJournalHandlerConfiguration)}", defaultLogDirectory);
+            var destinationSpy = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(CalviliaLoggingConfiguration.DefaultSpyHandlerConfiguration)}", defaultLogDirectory);
 
-            var stdkDestinationApplication = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(StdkLoggingConfiguration.StdkApplicationHandlerConfiguration)}", defaultLogDirectory);
-            var stdkDestinationTrace = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(StdkLoggingConfiguration.StdkTracesHandlerConfiguration)}", defaultLogDirectory);
+            var stdkDestinationApplication = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(CalviliaLoggingConfiguration.CalviliaApplicationHandlerConfiguration)}", defaultLogDirectory);
+            var stdkDestinationTrace = LoadStdkHandlerConfiguration(configuration, $"{configurationKey}:{nameof(CalviliaLoggingConfiguration.CalviliaTracesHandlerConfiguration)}", defaultLogDirectory);
 
             loadedGlobalConfiguration.DefaultApplicationHandlerConfiguration = loadedGlobalConfiguration.DefaultApplicationHandlerConfiguration.Merge(destinationApplication);
             loadedGlobalConfiguration.DefaultTracesHandlerConfiguration = loadedGlobalConfiguration.DefaultTracesHandlerConfiguration.Merge(destinationTrace);
             loadedGlobalConfiguration.DefaultJournalHandlerConfiguration = loadedGlobalConfiguration.DefaultJournalHandlerConfiguration.Merge(destinationJournal);
             loadedGlobalConfiguration.DefaultSpyHandlerConfiguration = loadedGlobalConfiguration.DefaultSpyHandlerConfiguration.Merge(destinationSpy);
 
-            loadedGlobalConfiguration.StdkApplicationHandlerConfiguration = loadedGlobalConfiguration.StdkApplicationHandlerConfiguration.Merge(stdkDestinationApplication);
-            loadedGlobalConfiguration.StdkTracesHandlerConfiguration = loadedGlobalConfiguration.StdkTracesHandlerConfiguration.Merge(stdkDestinationTrace);
+            loadedGlobalConfiguration.CalviliaApplicationHandlerConfiguration = loadedGlobalConfiguration.CalviliaApplicationHandlerConfiguration.Merge(stdkDestinationApplication);
+            loadedGlobalConfiguration.CalviliaTracesHandlerConfiguration = loadedGlobalConfiguration.CalviliaTracesHandlerConfiguration.Merge(stdkDestinationTrace);
 
             return loadedGlobalConfiguration;
         }
@@ -172,7 +172,7 @@ namespace DradeZa.Calvilia.Base.Logging.Extensions
         /// <param name="services">The services.</param>
         /// <param name="stdkLoggingConfiguration">The logging configuration.</param>
         /// <returns>The service collection.</returns>
-        public static IServiceCollection AddStdkLogging(this IServiceCollection services, StdkLoggingConfiguration stdkLoggingConfiguration)
+        public static IServiceCollection AddStdkLogging(this IServiceCollection services, CalviliaLoggingConfiguration stdkLoggingConfiguration)
         {
             // The given configuration instance is shared; the container creates LoggingManager
             // once.

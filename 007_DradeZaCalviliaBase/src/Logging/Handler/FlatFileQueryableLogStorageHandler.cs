@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using DradeZa.Calvilia.Base.Logging.Model;
-using DradeZa.Calvilia.Base.Logging.Model.Filtering;
 using DradeZa.Calvilia.Base.Utility;
 
 namespace DradeZa.Calvilia.Base.Logging.Handler

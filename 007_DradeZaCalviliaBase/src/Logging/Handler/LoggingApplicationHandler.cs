@@ -123,7 +123,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
         /// <summary> Gets the NLogger for giving modification opportunities over this instance. </summary>
         /// <value> The NLogger. </value>
-        public Lazy<NLog.Logger> NLogger => this._loggerHandler.NLogger;
+        public Lazy<global::NLog.Logger> NLogger => this._loggerHandler.NLogger;
 
         /// <summary> Gets the minimum log level to log. </summary>
         /// <value> The minimum log level to log. </value>
@@ -148,20 +148,20 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
                 // This line runs only for the four names accepted above. Trace, Debug and Off can
                 // therefore never become the minimum, even though NLog can parse them.
-                var nLoggerLevel = NLog.LogLevel.FromString(value);
+                var nLoggerLevel = global::NLog.LogLevel.FromString(value);
                 // This stores NLog's own level name, so "warn" or "WARN" is kept as "Warn", the
                 // same spelling as the sub type constants.
                 this._minLogSubType = nLoggerLevel.Name;
                 // Info is the lowest level the check above accepts, so Info passes only when Info
                 // itself is the minimum. Setting "Warn" gives Info false, Warn true and Error
                 // true. Setting "Fatal" turns all three flags off.
-                this._isInfoAllowed = nLoggerLevel == NLog.LogLevel.Info;
+                this._isInfoAllowed = nLoggerLevel == global::NLog.LogLevel.Info;
                 // NLog orders its levels Trace < Debug < Info < Warn < Error < Fatal, so Warn
                 // passes when the minimum is Info or Warn.
-                this._isWarnAllowed = nLoggerLevel <= NLog.LogLevel.Warn;
+                this._isWarnAllowed = nLoggerLevel <= global::NLog.LogLevel.Warn;
                 // Error passes for every allowed minimum except Fatal. Fatal has no flag, so Fatal
                 // messages are never filtered by this class.
-                this._isErrorAllowed = nLoggerLevel <= NLog.LogLevel.Error;
+                this._isErrorAllowed = nLoggerLevel <= global::NLog.LogLevel.Error;
             }
         }
 
@@ -376,7 +376,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
             // Reading NLogger.Value creates the logger on first use. The event's LoggerName is set
             // explicitly to the name of the logger that writes it.
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = message, LoggerName = this.NLogger.Value.Name };
             // The sub type property must match the event's level. Keep the constant and the NLog
             // level paired in every overload.
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
@@ -400,7 +400,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
             // Parameters carries the format arguments, and NLog renders them into the message when
             // it formats the event.
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -421,7 +421,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
             // The exception's own message is the log text, and the exception itself is attached so
             // outputs can render its details.
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -441,7 +441,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
             // The exception is attached as given, without a null check, and the text comes from
             // the message argument.
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -461,7 +461,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -479,7 +479,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
             // Custom properties are added after the mandatory name, log type and sub type
             // properties.
@@ -502,7 +502,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -522,7 +522,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -542,7 +542,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -564,7 +564,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Error, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, ERROR_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -579,7 +579,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             // disposed reaches NLog, whatever MinLogSubType holds.
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -595,7 +595,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             // pass it through.
             Guard.ArgumentNotNullOrEmpty(messageFormat, nameof(messageFormat));
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -608,7 +608,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
             Guard.ArgumentNotNull(exception, nameof(exception));
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -621,7 +621,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         {
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -636,7 +636,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
             Guard.ArgumentNotNullOrEmpty(messageFormat, nameof(messageFormat));
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -649,7 +649,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         {
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -665,7 +665,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
             Guard.ArgumentNotNullOrEmpty(messageFormat, nameof(messageFormat));
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -680,7 +680,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
             Guard.ArgumentNotNull(exception, nameof(exception));
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -695,7 +695,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         {
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -712,7 +712,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), FATAL_LOG_SUB_TYPE);
             Guard.ArgumentNotNullOrEmpty(messageFormat, nameof(messageFormat));
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Fatal, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, FATAL_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -731,7 +731,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Info, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Info, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, INFO_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -750,7 +750,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Info, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Info, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, INFO_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -768,7 +768,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Info, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Info, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, INFO_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -789,7 +789,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Info, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Info, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, INFO_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -807,7 +807,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -826,7 +826,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -844,7 +844,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -862,7 +862,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -882,7 +882,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
 
             this.NLogger.Value.Log(eventInfo);
@@ -899,7 +899,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = message, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = message, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -920,7 +920,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -940,7 +940,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = exception.Message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -960,7 +960,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = message, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 
@@ -982,7 +982,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 return;
             }
 
-            var eventInfo = new NLog.LogEventInfo { Level = NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
+            var eventInfo = new global::NLog.LogEventInfo { Level = global::NLog.LogLevel.Warn, Message = messageFormat, Parameters = formatArguments, Exception = exception, LoggerName = this.NLogger.Value.Name };
             eventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, WARN_LOG_SUB_TYPE);
             eventInfo.AddAllCustomProperties(customProperties);
 

@@ -1,7 +1,7 @@
 namespace DradeZa.Calvilia.Base.Logging.Handler {
     #region
     using Interface;
-    using NLog;
+    using global::NLog;
     using System;
     using System.Collections.Generic;
     using System.IO;

@@ -25,7 +25,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         private static bool _layoutRenderersRegistered;
 
         private readonly IEnumerable<ITargetFactory> _targetsFactories;
-        private readonly ConcurrentDictionary<Guid, NLog.Targets.Target> _targetsCache;
+        private readonly ConcurrentDictionary<Guid, global::NLog.Targets.Target> _targetsCache;
         private readonly string _logType;
         private readonly Func<string> _loggerName;
         private LoggingRule _nLogRule;
@@ -43,7 +43,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             // Lazy, so outputs added in this constructor land only in _targetsCache and are wired
             // into the rule by CreateLogger on first use.
             NLogger = new Lazy<Logger>(CreateLogger);
-            _targetsCache = new ConcurrentDictionary<Guid, NLog.Targets.Target>();
+            _targetsCache = new ConcurrentDictionary<Guid, global::NLog.Targets.Target>();
             _targetsFactories = targetsFactories;
             defaultOutputConfigurations.ForEach(AddOutputConfiguration);
         }
@@ -105,7 +105,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 // A NullTarget is added first so the rule keeps at least one target while the real
                 // ones are removed.
                 if (hasLoggingRule)
-                    _nLogRule.Targets.Add(new NLog.Targets.NullTarget());
+                    _nLogRule.Targets.Add(new global::NLog.Targets.NullTarget());
 
                 foreach (var targetPair in targetList)
                 {
@@ -143,7 +143,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         {
             lock (_targetLock)
             {
-                if (NLog.LogManager.Configuration != null && _nLogRule is not null)
+                if (global::NLog.LogManager.Configuration != null && _nLogRule is not null)
                 {
                     // Retries removal on ArgumentOutOfRangeException, up to four attempts (i =
                     // 0..3), then throws with the last exception.
@@ -153,7 +153,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
                         try
                         {
-                            NLog.LogManager.Configuration.LoggingRules.Remove(_nLogRule);
+                            global::NLog.LogManager.Configuration.LoggingRules.Remove(_nLogRule);
                         }
                         catch(ArgumentOutOfRangeException e)
                         {
@@ -178,20 +178,20 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         {
             // LoggingRule needs a target in its constructor: the first cached target, or a
             // NullTarget when no output was configured. The rest are added below.
-            var nLogTarget = _targetsCache.Values.FirstOrDefault() ?? new NLog.Targets.NullTarget();
+            var nLogTarget = _targetsCache.Values.FirstOrDefault() ?? new global::NLog.Targets.NullTarget();
 
             // Static lock because LogManager.Configuration is read, changed and written back
             // process-wide by every handler.
             lock (_loggerCreationLock)
             {
                 var logger = LogManager.GetLogger(_loggerName());
-                _nLogRule = new LoggingRule(logger.Name, NLog.LogLevel.Trace, nLogTarget);
+                _nLogRule = new LoggingRule(logger.Name, global::NLog.LogLevel.Trace, nLogTarget);
                 foreach (var target in _targetsCache.Values.Skip(1))
                 {
                     _nLogRule.Targets.Add(target);
                 }
 
-                var configuration = LogManager.Configuration ?? new NLog.Config.LoggingConfiguration();
+                var configuration = LogManager.Configuration ?? new global::NLog.Config.LoggingConfiguration();
                 configuration.LoggingRules.Add(_nLogRule);
                 // Reassigning Configuration makes NLog apply the newly added rule.
                 LogManager.Configuration = configuration;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -30,8 +31,11 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             // Matches every file whose name starts with the configured base name, in all
             // subdirectories of the log directory.
             var files = Directory.GetFiles(dir, $"{fileName}*", SearchOption.AllDirectories);
+            // GetFiles has no set order on every file system. Sorted by name, the current file
+            // comes first and its archives follow by number, oldest first.
+            Array.Sort(files, StringComparer.Ordinal);
 
-            // The first file returned is read last; the others keep the order GetFiles returned.
+            // The current file is read last, after its archives.
             foreach (var file in files.Skip(1).Concat(files.Take(1)))
             {
                 // FileShare.ReadWrite allows opening files that are still open for writing.

@@ -97,13 +97,13 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
         #region Stdk Framework Reserved Application Handlers Properties
 
-        ILoggingApplicationHandler ILoggingManager.StdkFrameworkLoggingApplicationHandler => StdkFrameworkLoggingApplicationHandler;
+        ILoggingApplicationHandler ILoggingManager.CalviliaFrameworkLoggingApplicationHandler => CalviliaFrameworkLoggingApplicationHandler;
 
-        public LoggingApplicationHandler StdkFrameworkLoggingApplicationHandler
+        public LoggingApplicationHandler CalviliaFrameworkLoggingApplicationHandler
         {
             get
             {
-                Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(StdkFrameworkLoggingApplicationHandler));
+                Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(CalviliaFrameworkLoggingApplicationHandler));
                 return _stdkReservedLoggingApplicationHandler;
             }
         }
@@ -146,13 +146,13 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
         #region Stdk Framework Reserved Traces Handlers Properties
 
-        ILoggingTraceHandler ILoggingManager.StdkFrameworkLoggingTraceHandler => StdkFrameworkLoggingTraceHandler;
+        ILoggingTraceHandler ILoggingManager.CalviliaFrameworkLoggingTraceHandler => CalviliaFrameworkLoggingTraceHandler;
 
-        public LoggingTraceHandler StdkFrameworkLoggingTraceHandler
+        public LoggingTraceHandler CalviliaFrameworkLoggingTraceHandler
         {
             get
             {
-                Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(StdkFrameworkLoggingTraceHandler));
+                Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(CalviliaFrameworkLoggingTraceHandler));
                 return _stdkReservedLoggingTraceHandler;
             }
         }
@@ -230,7 +230,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
         #region Parameterless Constructor
 
         public LoggingManager()
-            : this(StdkLoggingConfiguration.CloudDefault)
+            : this(CalviliaLoggingConfiguration.CloudDefault)
         {
         }
 
@@ -243,7 +243,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
         /// newlines, become the inner exception. When it supplies no non-blank message, a plain
         /// ArgumentException is thrown instead.
         /// </summary>
-        public LoggingManager(StdkLoggingConfiguration loggingConfiguration)
+        public LoggingManager(CalviliaLoggingConfiguration loggingConfiguration)
         {
             Guard.ArgumentNotNull(loggingConfiguration, nameof(loggingConfiguration));
 
@@ -297,13 +297,13 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
             _stdkReservedLoggingApplicationHandler = new LoggingApplicationHandler(
                     STDK_RESERVED_APPLICATION_HANDLER_NAME,
                     additionalTargetFactories,
-                    loggingConfiguration.StdkApplicationHandlerConfiguration);
+                    loggingConfiguration.CalviliaApplicationHandlerConfiguration);
 
             // Stdk Framework Traces Handler
             _stdkReservedLoggingTraceHandler = new LoggingTraceHandler(
                     STDK_RESERVED_TRACE_HANDLER_NAME,
                     additionalTargetFactories,
-                    loggingConfiguration.StdkTracesHandlerConfiguration)
+                    loggingConfiguration.CalviliaTracesHandlerConfiguration)
             {
                 IsActive = File.Exists(Path.Combine(Path.GetTempPath(), STDK_TRACES_FILE_TOGGLE_NAME))
             };
@@ -403,7 +403,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
         public IEnumerable<LoggingMessage> GetAllLogEntries(bool includeStdkInternalLogs)
         {
             Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(GetAllLogEntries));
-            StdkFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(GetAllLogEntries) });
+            CalviliaFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(GetAllLogEntries) });
 
             return ReadLogsFromAllHandlers(includeStdkInternalLogs);
         }
@@ -415,7 +415,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
             Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(FindLatestLogEntries));
             // Zero is accepted and yields an empty sequence.
             Guard.ArgumentNotNegativeValue(maxCount, nameof(maxCount));
-            StdkFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(FindLatestLogEntries) });
+            CalviliaFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(FindLatestLogEntries) });
 
             // TakeLast here comes from System.Interactive. It reads the whole merged sequence and
             // keeps at most maxCount entries from its end.
@@ -437,7 +437,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
                 throw new ArgumentException("End date for the log period may not be anterior to the period start date.", nameof(toInclusive));
             }
 
-            StdkFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(FindLogEntriesByTimeStamp) });
+            CalviliaFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(FindLogEntriesByTimeStamp) });
 
             // ToUniversalTime treats Unspecified values as local and leaves Utc values unchanged.
             // For example, at UTC+2, 12:00 local becomes 10:00Z before it is compared with the
@@ -468,7 +468,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
         public DisposingDictionary<string, Stream> ExportLogs(bool includeStdkInternalLogs)
         {
             Fence.CheckCallerNotDisposed(IsDisposed, nameof(LoggingManager), nameof(ExportLogs));
-            StdkFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(ExportLogs) });
+            CalviliaFrameworkLoggingTraceHandler.Message("{0}.{1}", new object[] { _logMessagePrefix, nameof(ExportLogs) });
             var result = new DisposingDictionary<string, Stream>();
 
             result.Add(nameof(DefaultLoggingApplicationHandler), DefaultLoggingApplicationHandler.ExportLogs());
@@ -477,7 +477,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
             // those two entries alone.
             if (includeStdkInternalLogs)
             {
-                result.Add(nameof(StdkFrameworkLoggingApplicationHandler), StdkFrameworkLoggingApplicationHandler.ExportLogs());
+                result.Add(nameof(CalviliaFrameworkLoggingApplicationHandler), CalviliaFrameworkLoggingApplicationHandler.ExportLogs());
             }
 
             if (OtherLoggingApplicationHandlers.IsValueCreated)
@@ -492,7 +492,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
             if (includeStdkInternalLogs)
             {
-                result.Add(nameof(StdkFrameworkLoggingTraceHandler), StdkFrameworkLoggingTraceHandler.ExportLogs());
+                result.Add(nameof(CalviliaFrameworkLoggingTraceHandler), CalviliaFrameworkLoggingTraceHandler.ExportLogs());
             }
 
             if (OtherLoggingTraceHandlers.IsValueCreated)
@@ -558,8 +558,8 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
             if (includeStdkReservedHandlers)
             {
-                queryableHandlers.Add(StdkFrameworkLoggingApplicationHandler);
-                queryableHandlers.Add(StdkFrameworkLoggingTraceHandler);
+                queryableHandlers.Add(CalviliaFrameworkLoggingApplicationHandler);
+                queryableHandlers.Add(CalviliaFrameworkLoggingTraceHandler);
             }
 
             // We use a dedicated class to deal with the complexity of reading multiple logs concurrently

@@ -256,7 +256,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                                 // as a failure.
                                 return;
 
-                            case NetworkTargetConnectionsOverflowAction.AllowNewConnections:
+                            case NetworkTargetConnectionsOverflowAction.Grow:
                                 InternalLogger.Debug("Too may connections, but this is allowed");
                                 break;
 

@@ -188,7 +188,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
             }
             catch (Exception ex)
             {
-                NLog.Common.InternalLogger.Error(ex, "Cannot write to the log folder");
+                global::NLog.Common.InternalLogger.Error(ex, "Cannot write to the log folder");
                 try
                 {
                     // The failure is reported through outputs that do not write to the file
@@ -211,7 +211,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                 {
                     // A failure of the fallback report is only logged internally, so validation
                     // can still return false.
-                    NLog.Common.InternalLogger.Error(inner, "Exception try to log permissions issue");
+                    global::NLog.Common.InternalLogger.Error(inner, "Exception try to log permissions issue");
                 }
                 return false;
             }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
 using JetBrains.Annotations;
 using NLog.Targets;
 using DradeZa.Calvilia.Base.Utility;

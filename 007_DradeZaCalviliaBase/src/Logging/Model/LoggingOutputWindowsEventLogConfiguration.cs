@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Runtime.InteropServices;
 using DradeZa.Calvilia.Base.Utility;
 
