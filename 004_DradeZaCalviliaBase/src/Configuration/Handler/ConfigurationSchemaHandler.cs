@@ -219,7 +219,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   /// <param name="defaultValue">default value (given as string and preformatted for easy parsing)</param>
   /// <param name="description">description of the setting usage in the system</param>
   /// <param name="tags">The tags.</param>
-  public void CreateOrUpdateSettingItemDefinition(string settingItemName, string defaultValue, string description, IEnumerable<string> tags)
+  public void CreateOrUpdateSettingItemDefinition(string settingItemName, string defaultValue, string description, IEnumerable<string> tags = null)
   {
    Guard.ArgumentNotNullOrWhiteSpace(settingItemName, "settingItemName");
    Guard.ArgumentNotNull(defaultValue, "defaultValue");

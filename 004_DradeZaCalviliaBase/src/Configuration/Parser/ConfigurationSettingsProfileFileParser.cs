@@ -16,7 +16,6 @@ using DradeZa.Calvilia.Base.Configuration.Model;
 using DradeZa.Calvilia.Base.Configuration.Model.Mutation;
 using DradeZa.Calvilia.Base.Configuration.Model.Persistency.File;
 using DradeZa.Calvilia.Base.ExceptionHandling.Interface;
-using DradeZa.Calvilia.Base.Logging.CrossProcessLogging;
 using DradeZa.Calvilia.Base.Logging.Interface;
 using DradeZa.Calvilia.Base.Utility;
 
@@ -210,7 +209,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 Path = RootFolder.FullName,
                 Filter = $"*.{PROFILE_FILE_NAME_EXTENSION}",
                 IncludeSubdirectories = true,
-                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastAccess
+                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName
             };
 
             ProfileSerializer = new DataContractSerializer(typeof(SettingsProfile), new[]
@@ -727,14 +726,14 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
 
             if (disposing)
             {
-                // The watcher goes first so that no file events arrive while the workers shut
-                // down. The lock is disposed last, after both workers had their join time.
+                // The watcher goes first so that no new file events arrive while the workers shut
+                // down. The lock is left to the garbage collector: a watcher event already under
+                // way, or a worker past its join time, may still take it.
                 ProfileFileWatcher.Dispose();
                 _writerSignal.Set();
                 _readerSignal.Set();
                 _profileWriter.Join(500);
                 _profileReader.Join(100);
-                _profileListLock.Dispose();
             }
         }
 

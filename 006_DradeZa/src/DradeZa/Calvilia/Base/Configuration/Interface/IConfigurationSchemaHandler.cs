@@ -43,9 +43,9 @@ namespace DradeZa.Calvilia.Base.Configuration.Interface
 		/// <param name="settingItemName">Name of the setting item</param>
 		/// <param name="defaultValue">Default value of the setting item</param>
 		/// <param name="description">Description of how the setting is used</param>
-		/// <param name="tags">One or more tags to make it easier to categorize the setting item</param>
+		/// <param name="tags">Zero or more tags to make it easier to categorize the setting item (optional)</param>
 		void CreateOrUpdateSettingItemDefinition(string settingItemName, string defaultValue, string description, 
-			IEnumerable<string> tags);
+			IEnumerable<string> tags = null);
 
 		/// <summary>
 		/// Get all known profile names in the schema
