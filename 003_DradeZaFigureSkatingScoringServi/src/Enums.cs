@@ -31,7 +31,8 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         MixedAge,
         SeniorElite12,
         Masters,
-        Custom
+        Custom,
+        None
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -42,7 +43,12 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         Pairs,
         IceDance,
         SynchronizedSkating,
-        SoloIceDance
+        SoloIceDance,
+        TrainingSynchronized,
+        SinglesPairGroup,
+        ICEDANCE_FD,
+        ICEDANCE_FD_TEAM,
+        ICEDANCE_PD_TEAM
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -60,7 +66,9 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         None,
         Requested,
         Ongoing,
-        Finished
+        Finished,
+        Approved,
+        CatSit
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -99,7 +107,9 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         TechnicalPanel,
         Cutter,
         Exam,
-        NotAssigned
+        NotAssigned,
+        TechnicalSpecialist,
+        Assistant
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -121,7 +131,9 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         None,
         Preparation,
         Performance,
-        Judging
+        Judging,
+        Started,
+        Aborted
     }
 
     /// <summary>
@@ -140,7 +152,16 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         ScoringAutoTag,
 
         [Description("USFSA")]
-        UsFederation
+        UsFederation,
+
+        [Description("Scoring Hot Backup")]
+        Scoring,
+
+        [Description("FSM Hot Backup")]
+        FSM,
+
+        [Description("Auto Tag")]
+        AutoTag
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -149,7 +170,11 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
         Short,
         Free,
         PatternDanceWithKeyPoint,
-        PatternDanceWithoutKeyPoint
+        PatternDanceWithoutKeyPoint,
+        RhythmDance,
+        FreeDance,
+        Pattern,
+        Final
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

@@ -238,14 +238,14 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 			var exceptionHandler = new ExceptionHandler();
 			exceptionHandler.Initialize(loggingManager);
 
-			var configurationManager = new ConfigurationManager();
+			var configurationManager = new DradeZa.Calvilia.Base.Configuration.Manager.ConfigurationManager();
 			configurationManager.Initialize(exceptionHandler, loggingManager);
 
 			services.AddSingleton(configurationManager);
 
 			var schemaHandler = configurationManager.GetOrCreateSchemaHandler("ENVIRONMENT", "1.1");
 
-			schemaHandler.CreateOrUpdateSettingItemDefinition("workingPath", "public\\video", "video working folder");
+			schemaHandler.CreateOrUpdateSettingItemDefinition("workingPath", "public/video", "video working folder");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("filePath", "public", "scoring webapp folder");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("binPath", @".\", "ffmpeg binary folder");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("exportPath", "export", "MP4 export root folder");
@@ -332,7 +332,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 
 			if (_standaloneMode)
 			{
-				state.LoadSegmentTemplate(CategoryGroup.IceDance, SegmentType.DanceFree, CategoryLevel.None);
+				state.LoadSegmentTemplate(CategoryGroup.IceDance, SegmentType.FreeDance, CategoryLevel.None);
 				state.ResetStandaloneCompetitor();
 				jState.SetCurrentEvent(state.Item.CurrentEvent, true, false);
 				jState.ResetStandaloneCompetitor();

@@ -47,7 +47,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
                     _loggingWrapper.Info($"Update for expert deduction Id={item.Id} competitor Id={item.CompetitorId} received.");
                 });
 
-                _ovrInput.UpdateDeductions(new JudgeDto() { Type = JudgeType.Expert }, scores, true);
+                _ovrInput.UpdateDeductions(new JudgeDto() { Type = JudgeType.TechnicalPanel }, scores, true);
                 return new ServerResponse() { StatusCode = HttpStatusCode.OK, Message = $"Expert Deductions updated." };
             }
             catch (ArgumentException aex)

@@ -34,9 +34,9 @@ public class JudgeController : ControllerBase
     [Route ("/events/{eventId}/judges/{judgeOrder}/help")]
     public ActionResult<IServerResponse> HelpRequest (string eventId, int judgeOrder)
     {
-        var  judgeDto = new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.Unknown};
+        var  judgeDto = new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.NotAssigned};
         Task help = _ovrInput.HelpRequest (judgeOrder);
-        help.ContinueWith (_ => { _judgingState.UpdateHelpRequest (judgeDto, true); });
+        help.ContinueWith (_ => { _judgingState.UpdateHelpRequest (judgeDto, true, true); });
 
         var response =
             new ServerResponse
@@ -51,13 +51,13 @@ public class JudgeController : ControllerBase
     [Route ("events/{eventId}/currentcompetitor/judge/{judgeOrder}/scores-confirmed")]
     public ActionResult<IServerResponse> ScoresConfirmed (string eventId, int judgeOrder, [FromQuery] bool confirmed)
     {
-        var  judgeDto = new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.Unknown};
+        var  judgeDto = new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.NotAssigned};
         var help = _ovrInput.ScoresConfirmed (judgeDto, confirmed);
         help.ContinueWith (t =>
                            {
                                if (t.Result != null)
                                {
-                                   _judgingState.UpdateScoresConfirmed (judgeDto, t.Result!.ScoresConfirmed);
+                                   _judgingState.UpdateScoresConfirmed (judgeDto, t.Result!.ScoresConfirmed, true);
                                }
                            }
                           );
@@ -104,7 +104,7 @@ public class JudgeController : ControllerBase
             }
 
             var judgeDto = new JudgeDto {Order = judgeOrder};
-            _ovrInput.UpdateComponentScores (judgeDto, scores);
+            _ovrInput.UpdateComponentScores (judgeDto, scores, true);
 
             var response = new ServerResponse
                            {
@@ -143,7 +143,7 @@ public class JudgeController : ControllerBase
                                                          )
                            );
 
-            _ovrInput.UpdateDeductions (new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.Unknown}, scores);
+            _ovrInput.UpdateDeductions (new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.NotAssigned}, scores, true);
 
             var response = new ServerResponse
                            {
@@ -194,7 +194,7 @@ public class JudgeController : ControllerBase
             }
 
             var judgeDto = new JudgeDto {Order = judgeOrder};
-            _ovrInput.UpdateElementGoes (judgeDto, scores);
+            _ovrInput.UpdateElementGoes (judgeDto, scores, true);
 
             var response = new ServerResponse
                            {

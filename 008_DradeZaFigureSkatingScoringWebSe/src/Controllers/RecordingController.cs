@@ -279,7 +279,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
             { 
                 this._ovrInput.UpdateGoeAfterInsertOrRemoveElement(cutterElements, true);
                 this.RecordingState.UpdateElements(cutterElements, true);
-                this._ovrInput.UpdateElementList(false, sendToClients: true);
+                this._ovrInput.UpdateElementList(false, forwardToRemoteServer: true);
                 return new ServerResponse
                 {
                     StatusCode = HttpStatusCode.Created,
@@ -329,11 +329,11 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
 
                 if (verify) 
                 { 
-                    this._ovrInput.VerifyElementList(sendToClients: true); 
+                    this._ovrInput.VerifyElementList(forwardToRemoteServer: true); 
                 } 
                 else 
                 { 
-                    this._ovrInput.UpdateElementList(true, sendToClients: true); 
+                    this._ovrInput.UpdateElementList(true, forwardToRemoteServer: true); 
                 }
 
                 return new ServerResponse

@@ -107,7 +107,7 @@ public class RemoteSyncController : ControllerBase
 
 
             _judgingState.SetCurrentEvent(data.CurrentEvent, false, false);
-            _judgingState.SetCurrentCompetitor(data.CurrentCompetitor);
+            _judgingState.SetCurrentCompetitor(data.CurrentCompetitor, false);
 
             var response = new ServerResponse();
             response.StatusCode = System.Net.HttpStatusCode.OK;
@@ -164,9 +164,9 @@ public class RemoteSyncController : ControllerBase
                 throw new ArgumentException("Data.SingleJudgingState is null");
             }
 
-            if (data.OfficialEventArgs.ClientTypes == MessageReceiverGroup.Judges)
+            if (data.OfficialEventArgs.ClientTypes == MessageReceiverGroup.SingleOfficial)
             {
-                _judgingState.ReplaceJudgeState(data.OfficialEventArgs.JudgeOrder, data.SingleJudgingState, true);
+                _judgingState.ReplaceJudgeState(data.OfficialEventArgs.JudgeOrder, data.SingleJudgingState);
             }
 
             var response = new ServerResponse();

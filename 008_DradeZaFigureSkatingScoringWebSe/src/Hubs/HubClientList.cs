@@ -20,7 +20,7 @@ public class HubClientList : IHubClientList
         }
         catch (ArgumentException)
         {
-            judgeType = JudgeType.Unknown;
+            judgeType = JudgeType.NotAssigned;
         }
 
         int judgeOrder = ScoringHubHelpers.GetJudgeOrderByClient(username);
@@ -114,7 +114,7 @@ public class HubClientList : IHubClientList
         lock (_clients)
         {
             List<string> connectionIds = _clients
-                .Where(item => item.StatusCode == STATUS_OK && item.ClientType == MessageReceiverGroup.Judge)
+                .Where(item => item.StatusCode == STATUS_OK && item.ClientType == MessageReceiverGroup.AllJudges)
                 .Select(item => item.ConnectionId).ToList();
             return hub.Clients.Clients(connectionIds);
         }
@@ -125,7 +125,7 @@ public class HubClientList : IHubClientList
         lock (_clients)
         {
             List<string> connectionIds = _clients
-                .Where(item => item.StatusCode == STATUS_OK && item.ClientType == MessageReceiverGroup.TechController)
+                .Where(item => item.StatusCode == STATUS_OK && item.ClientType == MessageReceiverGroup.TechnicalPanel)
                 .Select(item => item.ConnectionId).ToList();
             return hub.Clients.Clients(connectionIds);
         }

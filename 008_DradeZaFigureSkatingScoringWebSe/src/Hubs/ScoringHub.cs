@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.SignalR;
+using SignalRSwaggerGen.Attributes;
 using DradeZa.FigureSkating.Scoring.ServiceContracts;
 using DradeZa.FigureSkating.Scoring.WebService.Interface;
 using DradeZa.FigureSkating.Scoring.WebService.Logging;
@@ -6,6 +7,7 @@ using DradeZa.FigureSkating.Scoring.WebService.Services;
 
 namespace DradeZa.FigureSkating.Scoring.WebService.Hubs;
 
+[SignalRHub]
 public class ScoringHub : Hub<IScoringHub>
 {
     private const string CLIENT_HEADER = "Client";
@@ -79,7 +81,7 @@ public class ScoringHub : Hub<IScoringHub>
         catch (ArgumentException)
         {
             validId = false;
-            judgeType = JudgeType.Unknown;
+            judgeType = JudgeType.NotAssigned;
         }
 
         if (!duplicateClient && validId)

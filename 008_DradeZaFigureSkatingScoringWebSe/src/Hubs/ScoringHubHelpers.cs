@@ -23,12 +23,12 @@ public static class ScoringHubHelpers
 
         if (client.StartsWith("Judge"))
         {
-            return MessageReceiverGroup.Judge;
+            return MessageReceiverGroup.AllJudges;
         }
 
         if (client.StartsWith("Expert"))
         {
-            return MessageReceiverGroup.TechController;
+            return MessageReceiverGroup.TechnicalPanel;
         }
 
         if (client.StartsWith("Exam"))
@@ -91,7 +91,7 @@ public static class ScoringHubHelpers
 
         if (client.StartsWith("Judge0"))
         {
-            return JudgeType.Supervisor;
+            return JudgeType.Referee;
         }
 
         if (client.StartsWith("Judge"))
@@ -101,7 +101,7 @@ public static class ScoringHubHelpers
 
         if (client.StartsWith("Expert"))
         {
-            return JudgeType.TechController;
+            return JudgeType.TechnicalPanel;
         }
 
         if (client.StartsWith("Cutter"))
@@ -121,7 +121,7 @@ public static class ScoringHubHelpers
     {
         return order switch
         {
-            -1 => JudgeType.TechController,
+            -1 => JudgeType.TechnicalPanel,
             -2 => JudgeType.Cutter,
             -3 => JudgeType.Exam,
             _ => JudgeType.Judge,

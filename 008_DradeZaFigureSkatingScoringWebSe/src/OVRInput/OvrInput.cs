@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using DradeZa.FigureSkating.Scoring.ServiceContracts;
-using DradeZa.FigureSkating.Scoring.WebService.Configuration.Interfaces;
 using DradeZa.FigureSkating.Scoring.WebService.Logging;
 using DradeZa.FigureSkating.Scoring.WebService.Recording;
 using DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag;
@@ -159,7 +158,7 @@ public class OvrInput : IDisposable
 
     private void OnHelpResolved(int judgeId)
     {
-        HelpResolvedHandler?.Invoke(this, new OfficialEventArgs(judgeId, MessageReceiverGroup.Official, false));
+        HelpResolvedHandler?.Invoke(this, new OfficialEventArgs(judgeId, MessageReceiverGroup.SingleOfficial, false));
         OnResetHelpRequest(judgeId);
     }
 
@@ -175,7 +174,7 @@ public class OvrInput : IDisposable
 
     private void OnHurryUp(int judgeId)
     {
-        HurryUpHandler?.Invoke(this, new OfficialEventArgs(judgeId, MessageReceiverGroup.Official, false));
+        HurryUpHandler?.Invoke(this, new OfficialEventArgs(judgeId, MessageReceiverGroup.SingleOfficial, false));
     }
 
     private void OnHurryUpAll()
@@ -212,7 +211,7 @@ public class OvrInput : IDisposable
     {
         try
         {
-            _recordingState.SetPerformanceState(performanceState);
+            _recordingState.SetPerformanceState(performanceState, false);
         }
         catch (Exception exception)
         {
@@ -242,7 +241,7 @@ public class OvrInput : IDisposable
         {
             if (_judgingState.Item.PanelState.ElementsAuthorized)
             {
-                _judgingState.UpdateElementsAuthorized(false);
+                _judgingState.UpdateElementsAuthorized(false, false);
                 _elementsReauthorized = true;
             }
             else if (_recordingState.Item.IsInitDevice)
@@ -260,16 +259,19 @@ public class OvrInput : IDisposable
     {
         try
         {
-            if (!_judgingState.Item.PanelState.ElementsAuthorized)
+            var panelState = _judgingState.Item.PanelState;
+            if (!panelState.ElementsAuthorized)
             {
-                _judgingState.UpdateElementsAuthorized(true);
+                // A copy carries the change, so UpdatePanelStatus compares it with the current
+                // state, exports and then stores it.
+                panelState = new PanelStateDto { ElementsAuthorized = true, ExpertReviewState = panelState.ExpertReviewState, VarietyBonus = panelState.VarietyBonus };
                 _elementsReauthorized = false;
             }
             else
             {
                 _elementsReauthorized = true;
             }
-            UpdatePanelStatus(_judgingState.Item.PanelState);
+            UpdatePanelStatus(panelState);
         }
         catch (Exception exception)
         {
@@ -287,7 +289,7 @@ public class OvrInput : IDisposable
             {
                 return;
             }
-            _judgingState.UpdateScoresConfirmed(judge, false);
+            _judgingState.UpdateScoresConfirmed(judge, false, false);
         }
         catch (Exception exception)
         {
@@ -305,7 +307,7 @@ public class OvrInput : IDisposable
             {
                 return;
             }
-            _judgingState.UpdateHelpRequest(judge, false);
+            _judgingState.UpdateHelpRequest(judge, false, false);
         }
         catch (Exception exception)
         {
@@ -775,7 +777,7 @@ public class OvrInput : IDisposable
         var expertScore = _judgingState.Item.Expert
                                                 .FirstOrDefault(dto => dto.DeductionDtoId == 10);
 
-        var judgeDto = new JudgeDto { Type = JudgeType.TechnicalController };
+        var judgeDto = new JudgeDto { Type = JudgeType.TechnicalPanel };
         var fallInSum = 0;
         if (_standaloneMode)
         {
@@ -936,9 +938,9 @@ public class OvrInput : IDisposable
             // before the state below is updated.
             if (panelState.ElementsAuthorized && !_judgingState.Item.PanelState.ElementsAuthorized)
             {
-                _recordManager.ExportSingleSkater(true, _recordingState.CurrentEvent!.Id, _recordingState.CurrentCompetitor!.Id);
+                _recordManager.ExportSingleSkater(true, _recordingState.CurrentEvent!.Id, _recordingState.CurrentCompetitor!.Id, true);
             }
-            _judgingState.UpdatePanelStatus(panelState);
+            _judgingState.UpdatePanelStatus(panelState, true);
         }
         catch (Exception exception)
         {
@@ -1296,9 +1298,9 @@ public class OvrInput : IDisposable
         DetectJudgeReferees(result.Judges);
 
         _recordingState.SetIsInitDevice(isInitDevice);
-        _judgingState.SetCurrentEvent(result, false);
-        _recordingState.SetCurrentEvent(result);
-        _recordingState.OrderElements();
+        _judgingState.SetCurrentEvent(result, false, false);
+        _recordingState.SetCurrentEvent(result, false);
+        _recordingState.OrderElements(false);
 
         await GetElementGroupInformation(
             result.SegmentConfiguration.CategoryType,

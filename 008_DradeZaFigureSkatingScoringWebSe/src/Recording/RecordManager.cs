@@ -5,7 +5,6 @@ using FFMpegCore;
 using FFMpegCore.Arguments;
 using FFMpegCore.Enums;
 using DradeZa.FigureSkating.Scoring.ServiceContracts;
-using DradeZa.FigureSkating.Scoring.WebService.Event;
 using DradeZa.FigureSkating.Scoring.WebService.Logging;
 using DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag;
 using DradeZa.FigureSkating.Scoring.WebService.Recording.Common;
@@ -21,7 +20,7 @@ public class RecordManager : IRecordManager
     public const int INVALID_COMPETITOR_ID = -1;
     private const string FFMETADATAFILE = "FFMETADATAFILE.txt";
 
-    private readonly Action<string, Instances.DataType> _ffmpegOutputCallback;
+    private readonly Action<string> _ffmpegOutputCallback;
     private readonly Timer _processCheckTimer;
     private readonly List<string> _currentPlaylistFiles = [];
     private string _tempPlayListPath;
@@ -69,7 +68,7 @@ public class RecordManager : IRecordManager
         LoggingWrapper.Info($"Read from configuration profile: BinPath={_binPath}");
         LoggingWrapper.Info($"Read from configuration profile: WorkingPath={_workingPath}");
         LoggingWrapper.Info($"Read from configuration profile: AutoExport={_autoExport} ExportPath={_exportPath}");
-        _ffmpegOutputCallback =  (s, _) => { if(!s.Contains("Opening")) LoggingWrapper.LogRecording(s); };
+        _ffmpegOutputCallback =  s => { if(!s.Contains("Opening")) LoggingWrapper.LogRecording(s); };
         _processCheckTimer =new Timer(5000);
         _processCheckTimer.Elapsed += (_, _) =>
         {
@@ -95,9 +94,8 @@ public class RecordManager : IRecordManager
 
     public ProcessStateDto GetProcessState() 
     {
-        // Reports an empty state unless the current recording folder name contains the current
-        // competition id.
-        if (DirectoryInfoRecording == null || !DirectoryInfoRecording.Name.Contains(_currentCompetitionId.ToString()))
+        // Reports an empty state until a recording has been started.
+        if (DirectoryInfoRecording == null)
         {
             return new ProcessStateDto();
         }
@@ -165,7 +163,7 @@ public class RecordManager : IRecordManager
             {
                 // Global recording already running: the skater playlist starts now. Otherwise the
                 // path is stored and the start poll in StartRecording activates it.
-                RecordingState.SetSkaterRecordingStatus(true, $"/{_currentCompetitionId}/{_currentCompetitorId}/PlayList.m3u8", DateTime.Now);
+                RecordingState.SetSkaterRecordingStatus(true, $"/{_currentCompetitionId}/{_currentCompetitorId}/PlayList.m3u8", DateTime.Now, null);
 
             }
             else
@@ -186,11 +184,11 @@ public class RecordManager : IRecordManager
         // recording that stops with the skater's playlist.
         _recordingSkaterOnly = !competitorId.Equals(INVALID_COMPETITOR_ID);
       
-        FFMpegOptions.Configure(new FFMpegOptions { RootDirectory = _binPath });
+        GlobalFFOptions.Configure(new FFOptions { BinaryFolder = _binPath });
 
         // Skater-only recordings live in their own competitor subfolder; global recordings use the
         // event folder shared by all competitors.
-        var recordingPath = _recordingSkaterOnly ? $"{eventId}\\{competitorId}" : $"{eventId}";
+        var recordingPath = _recordingSkaterOnly ? $"{eventId}/{competitorId}" : $"{eventId}";
         DirectoryInfoRecording = new DirectoryInfo(Path.Combine(_workingPath, recordingPath));
         // The recording folder is wiped on every start, so segments from an earlier run of the
         // same event or competitor are lost. A failed delete is only logged.
@@ -211,7 +209,7 @@ public class RecordManager : IRecordManager
         var globalPlaylistPath = Path.Combine(DirectoryInfoRecording.FullName, "stream.m3u8");
         var args =   FFMpegArguments.FromMinMaxPortUrlInput (new Uri(_streamUrl), _forcePorts, _forceTcp, _forceMulticast)
             .OutputToFile(globalPlaylistPath, true,AddOutputArguments)
-            .NotifyOnOutput(_ffmpegOutputCallback);
+            .NotifyOnOutput(_ffmpegOutputCallback).NotifyOnError(_ffmpegOutputCallback);
 
         LoggingWrapper.Info("Complete Arguments FFMPEG: " + args.Arguments);
         // Any earlier ffmpeg run is cancelled only after the new arguments are built and the poll
@@ -226,7 +224,7 @@ public class RecordManager : IRecordManager
             if (!globalPlayList.Exists)
                 return;
             // start immediately, playlist is running
-            RecordingState.SetGlobalPlaylist(Path.Combine(Path.PathSeparator.ToString(), recordingPath, "stream.m3u8"));
+            RecordingState.SetGlobalPlaylist($"/{recordingPath}/stream.m3u8");
             RecordingState.SetGlobalRecordingStatus(true);
 
             // The poll timer stops itself on first success, and the null check in the failure task
@@ -244,7 +242,7 @@ public class RecordManager : IRecordManager
                 var recordingOffset = _hlsTime > 0
                     ? TimeSpan.FromMilliseconds(_addRecordingOffset + _hlsTime * 1000)
                     : TimeSpan.FromMilliseconds(500 + _addRecordingOffset);
-                RecordingState.SetSkaterRecordingStatus(true, _tempPlayListPath, DateTime.Now - recordingOffset);
+                RecordingState.SetSkaterRecordingStatus(true, _tempPlayListPath, DateTime.Now - recordingOffset, null);
                 _tempPlayListPath = String.Empty;
                 LoggingWrapper.Info("Skater playlist initiated.");
             }
@@ -253,12 +251,13 @@ public class RecordManager : IRecordManager
         timer.Start();
         lock (RecordingState.Item)
         {
-            // Target is an empty placeholder; CancellableThrough replaces it through the ref with
-            // the real cancel action for this ffmpeg process.
+            // Target is an empty placeholder; CancellableThrough replaces it through the out with
+            // the real cancel action for this ffmpeg process. The cancel action sends 'q' and gives
+            // ffmpeg up to 5 s to close the playlist before it is killed.
             _cancelRecording = Target;
             var start = DateTime.Now;
             var ffmpegTask = args
-                .CancellableThrough(ref _cancelRecording)
+                .CancellableThrough(out _cancelRecording, 5000)
                 .ProcessAsynchronously();
             Task.Factory.StartNew(() =>
 
@@ -381,8 +380,8 @@ public class RecordManager : IRecordManager
             return null;
         }
 
-        FFMpegOptions.Configure(new FFMpegOptions { RootDirectory = _binPath });
-        var recordingPath = $"{eventId}\\{competitorId}";
+        GlobalFFOptions.Configure(new FFOptions { BinaryFolder = _binPath });
+        var recordingPath = $"{eventId}/{competitorId}";
         _directoryInfoRecording = new DirectoryInfo(Path.Combine(_workingPath, recordingPath));
         if (!_directoryInfoRecording.Exists)
         {
@@ -411,7 +410,7 @@ public class RecordManager : IRecordManager
 
         var args = inputArguments
             .OutputToFile(outputVideoPath ?? string.Empty, true, AddExportArguments)
-                .NotifyOnOutput(_ffmpegOutputCallback);
+                .NotifyOnOutput(_ffmpegOutputCallback).NotifyOnError(_ffmpegOutputCallback);
         LoggingWrapper.Info("Complete Export Arguments FFMPEG: " + args.Arguments);
         lock (RecordingState.Item)
         {
@@ -426,7 +425,7 @@ public class RecordManager : IRecordManager
 
             _cancelExport = Target;
             args
-                .CancellableThrough(ref _cancelExport)
+                .CancellableThrough(out _cancelExport)
                 .ProcessAsynchronously();
 #pragma warning restore 4014
         }
@@ -444,7 +443,7 @@ public class RecordManager : IRecordManager
             // Use signed integers for timestamps
             var ffMetadataContent =   new StringBuilder();
             ffMetadataContent.AppendLine(";FFMETADATA1");
-            ffMetadataContent.AppendLine($"title = {competitor.Name}");
+            ffMetadataContent.AppendLine($"title={competitor.Name}");
 
             // Elements without a name produce no chapter.
             foreach (var element in RecordingState.Item.Elements.Where(
@@ -514,7 +513,7 @@ public class RecordManager : IRecordManager
             {
                 // Segments sit in the parent folder when the playlist is in a competitor
                 // subfolder, hence the relative prefix.
-                playlistContent.AppendLine($"..\\{file}");
+                playlistContent.AppendLine($"../{file}");
             }
         }
         // ENDLIST is written on every rewrite so the file is always a complete playlist that
@@ -661,6 +660,7 @@ public class RecordManager : IRecordManager
             // false.
             _hlsTime= int.TryParse(SettingsProfile.GetValue("hlsTime"), out var value) ? value : 1;
             _isAutoTaggingEnabled = bool.TryParse(SettingsProfile.GetValue("autoTag"), out var isAutoTag) && isAutoTag;
+            _addRecordingOffset = int.TryParse(SettingsProfile.GetValue("addRecordingOffset"), out var offset) ? offset : 0;
 
         }
         catch (Exception e)

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using AutoMapper;
 
 using DradeZa.FigureSkating.Scoring.ServiceContracts;
-using DradeZa.FigureSkating.Scoring.WebService.Helpers;
 using DradeZa.FigureSkating.Scoring.WebService.Logging;
 using DradeZa.FigureSkating.Scoring.WebService.State;
 using DradeZa.FigureSkating.Scoring.WebService.State.Events;
@@ -162,17 +161,17 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
 
                 switch (e.ClientTypes)
                 {
-                    case MessageReceiverGroup.Panel:
+                    case MessageReceiverGroup.SingleOfficial:
                         PutJudgeState(e,
                                       _judgingState.Item.SingleJudge[e.JudgeOrder]);
                         break;
 
-                    case MessageReceiverGroup.Official:
+                    case MessageReceiverGroup.TechnicalPanel:
                         PutExpertState(e, _judgingState.Item.Expert);
                         break;
 
-                    case MessageReceiverGroup.Athlete:
-                        // Athlete-group changes send event and competitor state, not per-judge
+                    case MessageReceiverGroup.AllOfficials:
+                        // AllOfficials changes send event and competitor state, not per-judge
                         // data.
                         PutEventState(_judgingState.Item.CurrentEvent,
                                       _judgingState.Item.CurrentCompetitor);

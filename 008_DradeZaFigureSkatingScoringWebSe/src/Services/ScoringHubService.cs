@@ -311,18 +311,18 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
 
             switch (e.SendTo.Group)
             {
-                case MessageReceiverGroup.Scorer:
+                case MessageReceiverGroup.AllOfficials:
                     _clientList.GetAllValidClients(_hubContext).ForceAction(e.ForcedAction);
                     break;
-                case MessageReceiverGroup.Judge:
+                case MessageReceiverGroup.SingleOfficial:
                     // For the single-judge case, JudgeId is treated as a judge order when
                     // resolving the client name.
                     _hubContext.Clients.User(ScoringHubHelpers.GetJudgeClientByOrder(e.SendTo.JudgeId)).ForceAction(e.ForcedAction);
                     break;
-                case MessageReceiverGroup.Judges:
+                case MessageReceiverGroup.AllJudges:
                     _clientList.GetValidJudges(_hubContext).ForceAction(e.ForcedAction);
                     break;
-                case MessageReceiverGroup.TechPanel:
+                case MessageReceiverGroup.TechnicalPanel:
                     _clientList.GetValidTechPanelClients(_hubContext).ForceAction(e.ForcedAction);
                     break;
                 case MessageReceiverGroup.Exam:
@@ -369,13 +369,13 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             // Groups not listed here are ignored; a single state change goes to only one audience.
             switch (e.ClientTypes)
             {
-                case MessageReceiverGroup.Scorer:
+                case MessageReceiverGroup.AllOfficials:
                     SendAllJudgingStateUpdate(_judgingState);
                     break;
-                case MessageReceiverGroup.Judge:
+                case MessageReceiverGroup.SingleOfficial:
                     SendSingleJudgeScoreStateUpdate(_judgingState, e.JudgeOrder);
                     break;
-                case MessageReceiverGroup.TechPanel:
+                case MessageReceiverGroup.TechnicalPanel:
                     SendTechPanelScoreStateUpdate(_judgingState);
                     break;
                 case MessageReceiverGroup.Exam:

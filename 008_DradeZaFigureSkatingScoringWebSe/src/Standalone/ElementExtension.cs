@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Linq;
-using Microsoft.OpenApi;
+using Microsoft.OpenApi.Extensions;
 using DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag;
 
 namespace DradeZa.FigureSkating.Scoring.WebService.Standalone

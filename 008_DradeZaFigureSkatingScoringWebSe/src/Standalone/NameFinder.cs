@@ -25,7 +25,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Standalone
             // Judges see key points removed. For synchronized categories every '<' is removed as
             // well.
             string name = GetNameWithoutLevel(executedElement, false, true, true);
-            if (categoryType != CategoryType.TrainingSynchronized && categoryType != CategoryType.Synchronized)
+            if (categoryType != CategoryType.TrainingSynchronized && categoryType != CategoryType.SynchronizedSkating)
             {
                 return name;
             }

@@ -1,4 +1,4 @@
-using Microsoft.OpenApi;
+using Microsoft.OpenApi.Extensions;
 using DradeZa.FigureSkating.Scoring.WebService.Recording;
 using DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag;
 using System;
@@ -110,6 +110,6 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Standalone
         /// IsSynchronizedElementType.
         /// </summary>
         private static bool IsCustomElementType(string abbreviation, ElementType elementType) =>
-            abbreviation.IsSynchronizedElementType(elementType.GetAttributeOfType<TypeCodeAttribute>()?.Value);
+            ElementTypeExtension.IsSynchronizedElementType(abbreviation, elementType.GetAttributeOfType<TypeCodeAttribute>()?.Value);
     }
 }

@@ -30,7 +30,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
 
         /// <summary>
         /// Ice dance and solo ice dance share the IceDance group for rhythm and free dance only;
-        /// their other segments go to PatternDance or SoloDance. Any category not listed falls back
+        /// their other segments go to PatternDance or SoloIceDance. Any category not listed falls back
         /// to Singles.
         /// </summary>
         public CategoryGroup GetCategoryGroup(CategoryType categoryType, SegmentType segmentType)
@@ -44,7 +44,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 case CategoryType.SoloIceDance:
                     return segmentType is SegmentType.RhythmDance or SegmentType.FreeDance
                         ? CategoryGroup.IceDance
-                        : CategoryGroup.SoloDance;
+                        : CategoryGroup.SoloIceDance;
                 case CategoryType.Pairs:
                     return CategoryGroup.Pairs;
                 case CategoryType.SynchronizedSkating:

@@ -37,7 +37,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 // atInit keeps the restored competitor instead of clearing it, and re-pushes the
                 // event to every judge entry.
                 SetCurrentEvent(CurrentEvent, true, false);
-                SendUpdate(MessageReceiverGroup.RemoteControl);
+                SendUpdate(MessageReceiverGroup.AllOfficials);
             }
         }
 
@@ -71,7 +71,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         public void ReplaceJudgeState(int judgeOrder, SingleJudgingState state)
         {
             SingleJudge[judgeOrder] = state;
-            SendUpdate(MessageReceiverGroup.Judges, judgeOrder);
+            SendUpdate(MessageReceiverGroup.SingleOfficial, judgeOrder);
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 EnsureListsForJudgeOrder(in judgeOrder);
             }
 
-            SendUpdate(MessageReceiverGroup.RemoteControl);
+            SendUpdate(MessageReceiverGroup.AllOfficials);
         }
 
         public void SetCurrentCompetitor(CompetitorDto competitor, bool forwardToRemoteServer)
@@ -126,7 +126,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
             }
 
             // The update is sent even when nothing changed, so clients resync.
-            SendUpdate(MessageReceiverGroup.RemoteControl, forwardToRemoteServer: forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.AllOfficials, forwardToRemoteServer: forwardToRemoteServer);
         }
 
         public void SetCurrentEvent(EventDto? competition, bool atInit, bool forwardToRemoteServer)
@@ -157,28 +157,28 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 CurrentEvent.Judges = competition.Judges;
             }
 
-            SendUpdate(MessageReceiverGroup.RemoteControl, forwardToRemoteServer: forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.AllOfficials, forwardToRemoteServer: forwardToRemoteServer);
         }
         
         public void UpdateComponentScores(JudgeDto judge, List<ComponentScoreDto> scores, bool forwardToRemoteServer)
         {
             EnsureListsForJudgeOrder(judge.Order);
             SingleJudge[judge.Order].ComponentScores = scores;
-            SendUpdate(MessageReceiverGroup.Judges, judge.Order, forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.SingleOfficial, judge.Order, forwardToRemoteServer);
         }
 
         public void UpdateDeductions(JudgeDto judge, List<DeductionScoreDto> scores, bool forwardToRemoteServer)
         {
             EnsureListsForJudgeOrder(judge.Order);
             SingleJudge[judge.Order].Deductions = scores;
-            SendUpdate(MessageReceiverGroup.Judges, judge.Order, forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.SingleOfficial, judge.Order, forwardToRemoteServer);
         }
 
         public void UpdateElementGoes(JudgeDto judge, List<ElementScoreDto> scores, bool forwardToRemoteServer)
         {
             EnsureListsForJudgeOrder(judge.Order);
             SingleJudge[judge.Order].ElementGoes = scores;
-            SendUpdate(MessageReceiverGroup.Judges, judge.Order, forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.SingleOfficial, judge.Order, forwardToRemoteServer);
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         {
             PanelState.ElementsAuthorized = confirmed;
             PanelStateChanged?.Invoke(this, new
-                OfficialEventArgs(-1, MessageReceiverGroup.RemoteControl, forwardToRemoteServer));
+                OfficialEventArgs(-1, MessageReceiverGroup.AllOfficials, forwardToRemoteServer));
         }
 
         public void UpdateExpertDeductions(List<DeductionScoreDto> scores, bool forwardToRemoteServer)
@@ -201,8 +201,8 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
 
             // The expert client and the live scoreboard each get their own update, and each call
             // persists again.
-            SendUpdate(MessageReceiverGroup.ExpertClient, forwardToRemoteServer: forwardToRemoteServer);
-            SendUpdate(MessageReceiverGroup.LiveScoreBoard, forwardToRemoteServer: forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.TechnicalPanel, forwardToRemoteServer: forwardToRemoteServer);
+            SendUpdate(MessageReceiverGroup.Exam, forwardToRemoteServer: forwardToRemoteServer);
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         public void UpdatePanelStatus(PanelStateDto panelState, bool forwardToRemoteServer)
         {
             PanelState = panelState;
-            PanelStateChanged?.Invoke(this, new OfficialEventArgs(-1, MessageReceiverGroup.RemoteControl, forwardToRemoteServer));
+            PanelStateChanged?.Invoke(this, new OfficialEventArgs(-1, MessageReceiverGroup.AllOfficials, forwardToRemoteServer));
         }
 
         public void UpdateScoresConfirmed(JudgeDto judge, bool confirmed, bool forwardToRemoteServer)
@@ -238,7 +238,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
             if (SingleJudge[judge.Order].ScoresConfirmed != confirmed)
             {
                 SingleJudge[judge.Order].ScoresConfirmed = confirmed;
-                SendUpdate(MessageReceiverGroup.Judges, judge.Order, forwardToRemoteServer);
+                SendUpdate(MessageReceiverGroup.SingleOfficial, judge.Order, forwardToRemoteServer);
                 
                 // The first technical specialist or assistant is notified too, unless that judge
                 // made the change.
@@ -246,7 +246,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                     is JudgeType.TechnicalSpecialist or JudgeType.Assistant);
                 if (technicalSpecialist != null && technicalSpecialist.Order != judge.Order)
                 {
-                    SendUpdate(MessageReceiverGroup.Judges, technicalSpecialist.Order, forwardToRemoteServer);
+                    SendUpdate(MessageReceiverGroup.SingleOfficial, technicalSpecialist.Order, forwardToRemoteServer);
                 }
             }
         }

@@ -5,7 +5,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
     using Logging;
     using Newtonsoft.Json;
     using ServiceContracts;
-    using Stdk.Base.Configuration.Interface;
+    using DradeZa.Calvilia.Base.Configuration.Interface;
 
     /// <summary>
     /// Live recording state for one device: current event and competitor, elements kept sorted by
@@ -235,7 +235,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
 
             OrderElements(false);
 
-            PerformanceState = PerformanceState.Unknown;
+            PerformanceState = PerformanceState.None;
             SendUpdate(false);
         }
 
@@ -543,7 +543,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                     Id = cutterEvent.Id * 10 + i,
                     Order = i,
                     Name = $"Judge {i}",
-                    Type = JudgeType.Panel,
+                    Type = JudgeType.Judge,
                 });
             }
 
@@ -556,17 +556,17 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         {
             switch (currentEvent.SegmentConfiguration.CategoryType)
             {
-                case CategoryType.HumanLadies:
-                case CategoryType.HumanMen:
+                case CategoryType.Women:
+                case CategoryType.Men:
                     return "Demo Skater";
                         
-                case CategoryType.HumanPair:
+                case CategoryType.Pairs:
                     return "Demo Couple";
                         
                 case CategoryType.IceDance:
                     return "Demo Couple";
                        
-                case CategoryType.Synchronized:
+                case CategoryType.SynchronizedSkating:
                     return "Demo Team";
              
                 default:
@@ -592,7 +592,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                         
             element.IsSecondHalf = element.HasChangedJudgeIceDance = element.HasChanged = element.IsNoValue = false;
                         
-            element.ReviewState = ElementReviewState.Unknown;
+            element.ReviewState = ElementReviewState.None;
                         
             element.ExecutionTime = 0;
         }
@@ -602,7 +602,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
             Persist();
             // The receiver group and -1 are passed unchanged on every state change. Only the
             // forward flag differs between calls.
-            StateChanged?.Invoke(this, new WebService.State.Events.OfficialEventArgs(-1, MessageReceiverGroup.OtherTotal, forwardToRemoteServer));
+            StateChanged?.Invoke(this, new WebService.State.Events.OfficialEventArgs(-1, MessageReceiverGroup.AllOfficials, forwardToRemoteServer));
         }
         
         private void SetCurrentSkaterPlaylist(string? path)

@@ -8,7 +8,7 @@ public class AutoTagConfiguration
     /// <summary>
     /// List of element type specifications. Each type can have its own offset timing.
     /// </summary>
-    public List<CutInSpec> ElementTypes { get; set; }
+    public List<CutInSpec> ElementTypes { get; set; } = [];
     /// <summary>
     /// Default offset in seconds added to CutIn time if no value set by CutInSpec.
     /// Accounts for video buffer delay and ISU registration timing.

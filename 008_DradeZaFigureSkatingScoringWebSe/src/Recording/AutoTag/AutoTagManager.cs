@@ -12,27 +12,6 @@ using System.IO;
 namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
 {
 	/// <summary>
-	/// Type code for elemets
-	/// </summary>
-	public class TypeCodeAttribute : Attribute
-	{
-		/// <summary>
-		/// Type-Code value
-		/// </summary>
-		public string Value { get; }
-
-		/// <summary>
-		/// Create instance for type code attribute
-		/// </summary>
-		/// <param name="value"></param>
-		public TypeCodeAttribute(string value)
-		{
-			Value = value;
-		}
-	}
-
-
-	/// <summary>
 	/// Chooses a type code for each scored element and sets its clip start and end in seconds from
 	/// the skater's recording start, using lead-in offsets from autoTag.json.
 	/// </summary>
@@ -85,7 +64,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
 		{
 			// Synchronized categories use their own name checks and never reach the general ones
 			// below.
-			if (segment != null && segment.CategoryType == CategoryType.Synchronized)
+			if (segment != null && segment.CategoryType == CategoryType.SynchronizedSkating)
 			{
 				return GetAutoTagTypeSynchronized(element);
 			}
@@ -94,90 +73,90 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
 			// name.
 			if(segment != null && (segment.SegmentType == SegmentType.Pattern || segment.SegmentType == SegmentType.Final))
 			{
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Pattern)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Pattern)?.Value!;
 			}
 
 			// Order matters: combination and sequence checks come before the single-element checks
 			// they would also match, e.g. a jump combination before a plain jump, and a combo spin
 			// before a spin.
 			if (element.Name.IsPatternElement())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Pattern)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Pattern)?.Value!;
 
 			if (element.Name.IsJumpCombination())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.JumpCombo)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.JumpCombo)?.Value!;
 
 			if (element.Name.IsJumpSequence())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.JumpSequence)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.JumpSequence)?.Value!;
 
 			if (element.Name.IsLiftCombination())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.LiftCombo)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.LiftCombo)?.Value!;
 
 			// A step sequence carrying the combination flag is tagged as a combo step sequence
 			// before the plain step sequence check near the end.
 			if (element.Name.IsStepSequence() && element.Name.HasCombinationFlag())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboStepSequence)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboStepSequence)?.Value!;
 
 			if (element.Name.IsComboSetTwizzles())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboSetTwizzles)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboSetTwizzles)?.Value!;
 
 			if (element.Name.IsComboStepSequence())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboStepSequence)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboStepSequence)?.Value!;
 
 			if (element.Name.IsCombination())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboElement)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboElement)?.Value!;
 
 			if (element.Name.IsJumpElement())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Jump)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Jump)?.Value!;
 
 			if (element.Name.IsLift())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Lift)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Lift)?.Value!;
 
 			if (element.Name.IsTwistLift())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TwistLift)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TwistLift)?.Value!;
 
 			if (element.Name.IsPairSpin())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PairSpin)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PairSpin)?.Value!;
 
 			if (element.Name.IsTwizzle())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Twizzle)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Twizzle)?.Value!;
 
 			if (element.Name.IsStepSequence())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.StepSequence)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.StepSequence)?.Value!;
 
 			if (element.Name.IsThrow())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ThrowJump)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ThrowJump)?.Value!;
 
 			if (element.Name.IsChangeFootComboSpin())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboSpinChangeFoot)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboSpinChangeFoot)?.Value!;
 
 			if (element.Name.IsChangeFootSpin())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.SpinChangeFoot)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.SpinChangeFoot)?.Value!;
 
 			if (element.Name.IsComboSpin())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboSpin)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboSpin)?.Value!;
 
 			if (element.Name.IsSpin())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Spin)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Spin)?.Value!;
 
 			if (element.Name.IsDeathSpiral())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.DeathSpiral)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.DeathSpiral)?.Value!;
 
 			if (element.Name.IsSpiralElement())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.SpiralElement)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.SpiralElement)?.Value!;
 
 			if (element.Name.IsPivotFigure())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PivotFigure)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PivotFigure)?.Value!;
 
 			if (element.Name.IsChoreographic())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ChoreoElement)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ChoreoElement)?.Value!;
 
 			if (element.Name.IsEdgeElement())
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Edge)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Edge)?.Value!;
 
 			// Ice dance and singles/pairs group names that match no check fall back to Pattern;
 			// any other category gets an empty code.
 			if (segment?.CategoryType == CategoryType.IceDance || segment?.CategoryType == CategoryType.SinglesPairGroup)
-				return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Pattern)?.Value!;
+				return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Pattern)?.Value!;
 
 			// An empty code matches no configured type unless the file has one with an empty
 			// TypeCode, so the default offset applies.
@@ -266,82 +245,82 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
         private string GetAutoTagTypeSynchronized(ElementDto element)
         {
             if (element.Name.IsPivotingBlock())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PivotingBlock)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PivotingBlock)?.Value!;
 
             if (element.Name.IsPivotingLine())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PivotingLine)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PivotingLine)?.Value!;
 
             if (element.Name.IsLinearLine())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.LinearLine)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.LinearLine)?.Value!;
 
             if (element.Name.IsLinearBlock())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.LinearBlock)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.LinearBlock)?.Value!;
 
             if (element.Name.IsArtisticBlock())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticBlock)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticBlock)?.Value!;
 
             if (element.Name.IsArtisticCircle())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticCircle)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticCircle)?.Value!;
 
             if (element.Name.IsArtisticWheel())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticWheel)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticWheel)?.Value!;
 
             if (element.Name.IsArtisticLine())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticLine)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ArtisticLine)?.Value!;
 
             if (element.Name.IsIntersection())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Intersection)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.Intersection)?.Value!;
 
             if (element.Name.IsCreativeElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.CreativeElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.CreativeElement)?.Value!;
 
             if (element.Name.IsMixedElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.MixedElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.MixedElement)?.Value!;
 
             if (element.Name.IsMoveElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.MoveElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.MoveElement)?.Value!;
 
             if (element.Name.IsTwizzleElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TwizzleElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TwizzleElement)?.Value!;
 
             if (element.Name.IsComboElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.ComboElement)?.Value!;
 
             if (element.Name.IsRotatingWheel())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.RotatingWheel)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.RotatingWheel)?.Value!;
 
             if (element.Name.IsRotatingCircle())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.RotatingCircle)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.RotatingCircle)?.Value!;
             
             if (element.Name.IsTravelingElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TravelingWheel)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TravelingWheel)?.Value!;
 
             if (element.Name.IsPairElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PairElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.PairElement)?.Value!;
 
             if (element.Name.IsStepSequence())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.StepSequence)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.StepSequence)?.Value!;
 
             if (element.Name.IsGroupLiftElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.GroupLiftElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.GroupLiftElement)?.Value!;
 
             if (element.Name.IsTwizzleElement())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TwizzleElement)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TwizzleElement)?.Value!;
 
             if (element.Name.IsBlockStepSequence())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.BlockStepSequence)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.BlockStepSequence)?.Value!;
 
             if (element.Name.IsCircleStepSequence())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.CircleStepSequence)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.CircleStepSequence)?.Value!;
 
             if (element.Name.IsTravelingCircle())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TravelingCircle)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TravelingCircle)?.Value!;
 
             if (element.Name.IsTravelingWheel())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TravelingWheel)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.TravelingWheel)?.Value!;
 
             if (element.Name.IsMovesInTheField())
-                return Microsoft.OpenApi.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.MovesInTheField)?.Value!;
+                return Microsoft.OpenApi.Extensions.EnumExtensions.GetAttributeOfType<TypeCodeAttribute>(ElementType.MovesInTheField)?.Value!;
 
             return string.Empty;
         }

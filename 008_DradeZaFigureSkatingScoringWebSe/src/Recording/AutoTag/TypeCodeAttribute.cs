@@ -9,7 +9,7 @@ public sealed class TypeCodeAttribute : Attribute
     /// <summary>
     /// Gets the ISU type code for this element type.
     /// </summary>
-    public string Code { get; }
+    public string Value { get; }
 
     /// <summary>
     /// Initializes a new instance of the <see cref="TypeCodeAttribute"/> class.
@@ -18,7 +18,7 @@ public sealed class TypeCodeAttribute : Attribute
     public TypeCodeAttribute(string type)
     {
         // A null code fails at attribute construction, so every marked field always has a non-null
-        // Code. An empty string is still accepted.
-        Code = type ?? throw new ArgumentNullException(nameof(type));
+        // Value. An empty string is still accepted.
+        Value = type ?? throw new ArgumentNullException(nameof(type));
     }
 }
