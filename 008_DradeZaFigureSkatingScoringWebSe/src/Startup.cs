@@ -84,6 +84,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 			// for Restart on RecordingController
 			app.ApplicationServices.GetService<RemoteSyncService>();
 
+			// listens to OvrInput and the states from the start, so nothing the FSM pushes is lost
+			app.ApplicationServices.GetService<IScoringHubService>();
+
 			app.ApplicationServices.GetService<OvrInput>();
 
 			var contentTypeProvider = new FileExtensionContentTypeProvider

@@ -35,8 +35,9 @@ public class JudgeController : ControllerBase
     public ActionResult<IServerResponse> HelpRequest (string eventId, int judgeOrder)
     {
         var  judgeDto = new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.NotAssigned};
-        Task help = _ovrInput.HelpRequest (judgeOrder);
-        help.ContinueWith (_ => { _judgingState.UpdateHelpRequest (judgeDto, true, true); });
+        // set before asking: standalone mode resolves the help at once, inside HelpRequest
+        _judgingState.UpdateHelpRequest (judgeDto, true, true);
+        _ = _ovrInput.HelpRequest (judgeOrder);
 
         var response =
             new ServerResponse

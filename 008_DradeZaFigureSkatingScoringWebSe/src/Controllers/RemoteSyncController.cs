@@ -219,7 +219,7 @@ public class RemoteSyncController : ControllerBase
                 throw new ArgumentException("Data.ExpertDeductions is null");
             }
 
-            _judgingState.UpdateExpertDeductions(data.ExpertDeductions, true);
+            _judgingState.UpdateExpertDeductions(data.ExpertDeductions, false);
 
             var response = new ServerResponse();
             response.StatusCode = System.Net.HttpStatusCode.OK;
@@ -278,7 +278,7 @@ public class RemoteSyncController : ControllerBase
                     _recordingState.CurrentCompetitor.Id, true);
             }
 
-            _judgingState.UpdatePanelStatus(data.PanelState, true);
+            _judgingState.UpdatePanelStatus(data.PanelState, false);
 
 
             var response = new ServerResponse();

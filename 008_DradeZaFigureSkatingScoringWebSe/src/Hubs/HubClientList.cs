@@ -14,22 +14,23 @@ public class HubClientList : IHubClientList
     public void AddClient(HubCallerContext context, string username, bool validClient)
     {
         JudgeType judgeType;
+        int judgeOrder = 0;
         try
         {
             judgeType = ScoringHubHelpers.GetJudgeType(username);
+            judgeOrder = ScoringHubHelpers.GetJudgeOrderByClient(username);
         }
         catch (ArgumentException)
         {
             judgeType = JudgeType.NotAssigned;
         }
 
-        int judgeOrder = ScoringHubHelpers.GetJudgeOrderByClient(username);
         var item = new InternalClientStateDto
         {
             Client = username,
             ConnectionId = context.ConnectionId,
             StatusCode = validClient ? STATUS_OK : STATUS_ERROR,
-            StatusText = string.Empty,
+            StatusText = context.Items["StatusText"] as string,
             JudgeDetails = new JudgeDto {Type = judgeType, Id = judgeOrder, Order = judgeOrder},
             ClientType = ScoringHubHelpers.GetClientType(username)
         };

@@ -301,8 +301,9 @@ public class OvrInput : IDisposable
     {
         try
         {
+            // the judge id of Help / HelpResolved is the judge's order (JudgeController, ScoringHubService)
             var judge = _judgingState.Item.CurrentEvent
-                                                .Judges.FirstOrDefault(dto => dto.Id == judgeId);
+                                                .Judges.FirstOrDefault(dto => dto.Order == judgeId);
             if (judge == null)
             {
                 return;
@@ -671,9 +672,15 @@ public class OvrInput : IDisposable
                 judgeDeduction.Score = -judgeDeduction.FallIn - judgeDeduction.FallOut;
             }
 
-            _judgingState.UpdateDeductions(judge, deductionScores, forwardToRemoteServer);
+            // The technical panel's deductions (the falls) are the expert deductions; a judge's are
+            // his own. The panel's JudgeDto has order 0, the referee's, so it keeps out of SingleJudge.
+            if (judge.Type == JudgeType.TechnicalPanel)
+            {
+                _judgingState.UpdateExpertDeductions(deductionScores, forwardToRemoteServer);
+                return;
+            }
 
-            _judgingState.UpdateExpertDeductions(deductionScores, forwardToRemoteServer);
+            _judgingState.UpdateDeductions(judge, deductionScores, forwardToRemoteServer);
 
             _judgingState.UpdateScoresConfirmed(judge, false, forwardToRemoteServer);
         }
@@ -894,7 +901,8 @@ public class OvrInput : IDisposable
                     }
                 }
 
-                var judgeForWhichAlreadyScoresSent = judgingState.CurrentEvent.Judges.FirstOrDefault(dto => dto.Id == singleJudge.Key);
+                // SingleJudge is keyed by judge order
+                var judgeForWhichAlreadyScoresSent = judgingState.CurrentEvent.Judges.FirstOrDefault(dto => dto.Order == singleJudge.Key);
                 if (judgeForWhichAlreadyScoresSent != null)
                 {
                     UpdateElementGoes(judgeForWhichAlreadyScoresSent, recalculatedScores, forwardToRemoteServer);
@@ -1435,11 +1443,10 @@ public class OvrInput : IDisposable
 
         try
         {
-            await _hubConnection[i].StartAsync().ConfigureAwait(false);
-            // The connected flag is set only after StartAsync succeeds, so callers never invoke a
-            // hub that is not running.
-            await Task.Delay(5).ConfigureAwait(false);
+            // The connected flag is set before StartAsync, so a message the FSM pushes at once on
+            // connect can already call back (calls wait until the start is done); a failed start clears it.
             _ovrConnected[i] = true;
+            await _hubConnection[i].StartAsync().ConfigureAwait(false);
             _loggingWrapper.Info($"Connected to FSM {(i == 0 ? "A" : "B")} ({hubUrl})");
             UpdateConnectionStatus();
         }
@@ -1823,9 +1830,9 @@ public class OvrInput : IDisposable
                 element.IsNoValue = !string.IsNullOrEmpty(plainName) && string.Equals(element.Name, plainName);
             }
 
-            // The current list becomes the baseline for the next verify. It is a new list that
-            // holds the same element objects.
-            _tempElements = elements.Select(input => input).ToList();
+            // A copy of the current list becomes the baseline for the next verify (the elements
+            // themselves are changed in place by the next update).
+            _tempElements = JsonConvert.DeserializeObject<List<DTO.ElementDto>>(JsonConvert.SerializeObject(elements))!;
             _recordingState.UpdateElements(elements, forwardToRemoteServer);
             _judgingState.UpdateElementsAuthorized(false, forwardToRemoteServer);
             return;

@@ -102,7 +102,6 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
         private static JsonSerializerOptions GetDefaultJsonSerializerOptions() =>
             new()
             {
-                DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
                 Converters = { new JsonStringEnumConverter() },
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             };
@@ -142,7 +141,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             };
 
             PublishData("/remotesync/recordingstate",
-                        JsonSerializer.Serialize(model));
+                        JsonSerializer.Serialize(model, _jsonSerializerOptions));
         }
 
         private void OnJudgeStateChanged(object sender, OfficialEventArgs e)
@@ -194,7 +193,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             };
 
             PublishData("/remotesync/judgestate",
-                        JsonSerializer.Serialize(model));
+                        JsonSerializer.Serialize(model, _jsonSerializerOptions));
         }
 
         private void PutExpertState(OfficialEventArgs officialEventArgs,
@@ -207,7 +206,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             };
 
             PublishData("/remotesync/expertstate",
-                        JsonSerializer.Serialize(model));
+                        JsonSerializer.Serialize(model, _jsonSerializerOptions));
         }
 
         private void OnPanelStateChanged(object sender, OfficialEventArgs e)
@@ -241,7 +240,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             };
 
             PublishData("/remotesync/panelstate",
-                        JsonSerializer.Serialize(model));
+                        JsonSerializer.Serialize(model, _jsonSerializerOptions));
         }
 
         private void PutEventState(EventDto currentEvent,
@@ -254,7 +253,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             };
 
             PublishData("/remotesync/eventstate",
-                        JsonSerializer.Serialize(model));
+                        JsonSerializer.Serialize(model, _jsonSerializerOptions));
         }
 
         private void InitProcessingTasksAndQueues()

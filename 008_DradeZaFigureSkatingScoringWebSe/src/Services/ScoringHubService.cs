@@ -255,9 +255,8 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             // them first.
             var judgeScoreStateDto = _mapper.Map<SingleJudgingState, JudgeScoreStateDto>(data.Item.SingleJudge[judgeOrder]);
 
-            // Addressed by SignalR user identifier rather than the client list, so it reaches only
-            // connections whose user id equals the judge client name.
-            _hubContext.Clients.User(ScoringHubHelpers.GetJudgeClientByOrder(judgeOrder)).JudgeScoreStateUpdate(judgeScoreStateDto);
+            // Addressed through the client list, so a refused connection under the same name gets nothing.
+            _clientList.GetValidClientsByName(_hubContext, ScoringHubHelpers.GetJudgeClientByOrder(judgeOrder)).JudgeScoreStateUpdate(judgeScoreStateDto);
         }
 
         // Sends JudgingState data to TechPanel
@@ -317,13 +316,16 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
                 case MessageReceiverGroup.SingleOfficial:
                     // For the single-judge case, JudgeId is treated as a judge order when
                     // resolving the client name.
-                    _hubContext.Clients.User(ScoringHubHelpers.GetJudgeClientByOrder(e.SendTo.JudgeId)).ForceAction(e.ForcedAction);
+                    _clientList.GetValidClientsByName(_hubContext, ScoringHubHelpers.GetJudgeClientByOrder(e.SendTo.JudgeId)).ForceAction(e.ForcedAction);
                     break;
                 case MessageReceiverGroup.AllJudges:
                     _clientList.GetValidJudges(_hubContext).ForceAction(e.ForcedAction);
                     break;
                 case MessageReceiverGroup.TechnicalPanel:
                     _clientList.GetValidTechPanelClients(_hubContext).ForceAction(e.ForcedAction);
+                    break;
+                case MessageReceiverGroup.Cutter:
+                    _clientList.GetValidCutterClients(_hubContext).ForceAction(e.ForcedAction);
                     break;
                 case MessageReceiverGroup.Exam:
                     _clientList.GetValidExamClients(_hubContext).ForceAction(e.ForcedAction);

@@ -264,8 +264,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         public PanelStateDto PanelState { get; private set; }
         /// <summary>
         /// Returns a copy taken under the lock, so callers can iterate while the list is being
-        /// replaced.
+        /// replaced. Restore sets it through the private setter.
         /// </summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<DeductionScoreDto> Expert
         {
             get
@@ -273,6 +274,14 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 lock (_expert)
                 {
                     return new List<DeductionScoreDto>(_expert);
+                }
+            }
+            private set
+            {
+                lock (_expert)
+                {
+                    _expert.Clear();
+                    _expert.AddRange(value);
                 }
             }
         }

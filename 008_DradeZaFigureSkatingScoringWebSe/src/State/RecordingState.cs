@@ -170,6 +170,8 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 filePath = BuildFilePath(catGroup, segType);
                 var json = File.ReadAllText(filePath);
                 var @event = JsonConvert.DeserializeObject<EventDto>(json)!;
+                // Level None (the start in Startup) keeps the template's own level and name.
+                level = level == CategoryLevel.None ? @event.SegmentConfiguration.CategoryLevel : level;
                 @event.SegmentConfiguration.CategoryLevel = level;
                 // Templates are stored with a Senior or Junior name, and the requested level is
                 // swapped into the name. For example, with level Novice, "Senior Men" becomes
