@@ -13,7 +13,7 @@ namespace FsmStandIn
         public bool IsMainMode { get; set; } = true;
 
         /// <summary>Wait after a service connects before EnableFeatures and SegmentChanged are pushed to it.</summary>
-        public int PushOnConnectDelayMs { get; set; } = 1000;
+        public int PushOnConnectDelayMs { get; set; }
 
         /// <summary>Feature permissions by PermissionForScoringFeatureDto name (unknown names are skipped).</summary>
         public Dictionary<string, bool> Features { get; set; } = new();

@@ -27,8 +27,7 @@ namespace FsmStandIn
 
         /// <summary>
         /// The service waits for SegmentChanged before it asks for the event, so the current
-        /// segment is pushed to each service that connects (after a short wait, as the service
-        /// counts itself connected only a moment after the handshake).
+        /// segment is pushed to each service that connects (after PushOnConnectDelayMs, 0 by default).
         /// </summary>
         public override Task OnConnectedAsync()
         {

@@ -100,11 +100,15 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
 
             // If the client is a judge, send him the score state and add him to the judge group
             var judgeType = ScoringHubHelpers.GetJudgeType(username);
-            // The tech panel score state is broadcast to every tech panel client, not only the one
-            // that just connected.
+            // The tech panel (and exam) score state is broadcast to every tech panel (exam) client,
+            // not only the one that just connected.
             if (judgeType == JudgeType.TechnicalPanel)
             {
                 SendTechPanelScoreStateUpdate(_judgingState);
+            }
+            else if (judgeType == JudgeType.Exam)
+            {
+                SendExamJudgingStateUpdate(_judgingState);
             }
 
             // only proceed for known judges
