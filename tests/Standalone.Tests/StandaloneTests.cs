@@ -221,7 +221,8 @@ namespace Standalone.Tests
 
             ElementTypeExtension.ClearSkatingElements();
             Assert.Equal(200, await Send(HttpMethod.Post, "/standalone/setsegment/IceDance/RhythmDance/Junior"));
-            var recording = await Got(judge, "RecordingStateUpdate", r => r.GetProperty("elements").GetArrayLength() == 5);
+            // The event comes first, the demo competitor in a later update.
+            var recording = await Got(judge, "RecordingStateUpdate", r => r.GetProperty("elements").GetArrayLength() == 5 && r.GetProperty("currentCompetitor").ValueKind == JsonValueKind.Object);
             Assert.Equal("Junior Ice Dance Rhythm Dance", recording.GetProperty("currentEvent").GetProperty("name").GetString());
             Assert.Equal(25, recording.GetProperty("currentCompetitor").GetProperty("id").GetInt32());
             Assert.True(ElementTypeExtension.IsSkatingElementType("SyTw", "T"));
