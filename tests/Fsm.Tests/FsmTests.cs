@@ -212,6 +212,7 @@ namespace Fsm.Tests
             var judge = await rig.Connect("Judge1");
             var cutter = await rig.Connect("Cutter1");
             var unknown = await rig.Connect("Nobody1");
+            await unknown.WaitFor("ClientStateUpdate");
             foreach (var message in new[] { "ReloadScreen", "ReloadVideo" })
             {
                 await rig.Route(HttpMethod.Post, $"/admin/{message.ToLowerInvariant()}all");

@@ -677,8 +677,14 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             // After disposal this returns without doing anything instead of throwing.
             if (_isDisposing == 0)
             {
-                SettingsProfile profile = GetProfileOrThrow(settingsSchemaName, settingsProfileName).Profile;
+                ProfileInfo profileInfo = GetProfileOrThrow(settingsSchemaName, settingsProfileName);
+                SettingsProfile profile = profileInfo.Profile;
                 string profilePath = GetProfileFilePath(profile.SchemaName, profile.SettingsProfileName);
+                // A write still queued for the profile would create the file again.
+                lock (_profilesToSave)
+                {
+                    _profilesToSave.Remove(profileInfo);
+                }
                 try
                 {
                     File.Delete(profilePath);
