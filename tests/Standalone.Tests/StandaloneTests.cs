@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -16,8 +15,8 @@ using DradeZa.FigureSkating.Scoring.WebService.State.Interfaces;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Shared;
 using Xunit;
-using ConfigurationManager = DradeZa.Calvilia.Base.Configuration.Manager.ConfigurationManager;
 
 // The current folder, $HOME and the service's static state are process-wide: one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,19 +28,13 @@ namespace Standalone.Tests
     /// folder (also $HOME) with a copy of 008's data/ and a settings profile that sets standaloneMode.
     /// Judges' screens are SignalR clients of /scoringhub?client=JudgeN (Expert1: the technical panel).
     /// </summary>
-    public sealed class StandaloneTests : IDisposable
+    public sealed class StandaloneTests : InProcessServiceTest
     {
         private const string Judge1 = "/events/26/currentcompetitor/judge/1/";
         private const string Element0 = "/events/26/recordings/26/elements/0/false";
-        private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
-        private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("standalone-tests-");
-        private readonly string _oldDir = Directory.GetCurrentDirectory();
-        private readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
-        private readonly int _port = FreePort();
         private readonly List<HubConnection> _connections = new();
-        private IHost _host;
 
-        public StandaloneTests()
+        public StandaloneTests() : base("standalone-tests-")
         {
             var repo = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.sln")))
@@ -49,32 +42,13 @@ namespace Standalone.Tests
             Directory.CreateDirectory(Path.Combine(_dir.FullName, "data"));
             foreach (var file in Directory.GetFiles(Path.Combine(repo.FullName, "008_DradeZaFigureSkatingScoringWebSe/data"), "*.json").Where(f => !f.EndsWith("State.json")))
                 File.Copy(file, Path.Combine(_dir.FullName, "data", Path.GetFileName(file)));
-            Environment.SetEnvironmentVariable("HOME", _dir.FullName);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             foreach (var connection in _connections)
                 connection.DisposeAsync().AsTask().Wait();
-            if (_host != null)
-            {
-                _host.StopAsync().Wait();
-                _host.Services.GetService<ConfigurationManager>()?.Dispose();
-                _host.Dispose();
-            }
-            Thread.Sleep(1500); // state files are written debounced, 1 s after the last change
-            Directory.SetCurrentDirectory(_oldDir);
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            _dir.Delete(true);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            base.Dispose();
         }
 
         /// <summary>
@@ -98,9 +72,7 @@ namespace Standalone.Tests
                 <settingItem><comment>test</comment><name>FsmPort</name><value>{FreePort()}</value></settingItem>
                 </settingItems><version>1.1</version></configurationProfile>
                 """);
-            Directory.SetCurrentDirectory(_dir.FullName);
-            _host = Program.CreateHostBuilder([]).Build();
-            await _host.StartAsync();
+            await StartHostInFolder();
         }
 
         /// <summary>A screen on the scoring hub; it keeps every message it gets, by name.</summary>

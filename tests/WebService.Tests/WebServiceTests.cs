@@ -4,18 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
 using DradeZa.FigureSkating.Scoring.WebService;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
+using Shared;
 using Xunit;
-using ConfigurationManager = DradeZa.Calvilia.Base.Configuration.Manager.ConfigurationManager;
 
 // The service reads appsettings.json and its data paths from the current folder and writes its
 // settings profile under $HOME, all process-wide, so the tests of this project run one after the other.
@@ -27,38 +23,10 @@ namespace WebService.Tests
     /// The jobs of the web service, each on a real host on a free loopback port in a temp folder
     /// (which is also $HOME, so the profile goes to temp/.dradeza). No FSM is needed.
     /// </summary>
-    public sealed class WebServiceTests : IDisposable
+    public sealed class WebServiceTests : InProcessServiceTest
     {
-        private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
-        private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("webservice-tests-");
-        private readonly string _oldDir = Directory.GetCurrentDirectory();
-        private readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
-        private readonly int _port = FreePort();
-        private IHost _host;
-
-        public WebServiceTests() => Environment.SetEnvironmentVariable("HOME", _dir.FullName);
-
-        public void Dispose()
+        public WebServiceTests() : base("webservice-tests-")
         {
-            if (_host != null)
-            {
-                _host.StopAsync().Wait();
-                _host.Services.GetService<ConfigurationManager>()?.Dispose();
-                _host.Dispose();
-            }
-            Thread.Sleep(1500); // state files are written debounced, 1 s after the last change
-            Directory.SetCurrentDirectory(_oldDir);
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            _dir.Delete(true);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private string Url(string path) => $"http://127.0.0.1:{_port}{path}";
@@ -73,9 +41,7 @@ namespace WebService.Tests
         private async Task StartHost(bool trace = false)
         {
             WriteSettings(trace: trace);
-            Directory.SetCurrentDirectory(_dir.FullName);
-            _host = Program.CreateHostBuilder([]).Build();
-            await _host.StartAsync();
+            await StartHostInFolder();
         }
 
         private static async Task Until(Func<bool> condition, int seconds = 60)
