@@ -11,6 +11,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
+using Shared;
 using Xunit;
 
 namespace Fsm.Tests
@@ -30,8 +31,8 @@ namespace Fsm.Tests
         private Process _service, _fsm;
 
         public string Dir { get; } = Directory.CreateTempSubdirectory("fsm-tests-").FullName;
-        public int Port { get; } = FreePort();
-        public int FsmPort { get; } = FreePort();
+        public int Port { get; } = TestEnvironment.FreePort();
+        public int FsmPort { get; } = TestEnvironment.FreePort();
 
         /// <param name="hotBackup">The stand-in permits the FSM hot backup (so FSM B may stay connected).</param>
         public Rig(bool hotBackup = false)
@@ -45,21 +46,13 @@ namespace Fsm.Tests
         /// <summary>The settings profile with FSM A (and B when asked) at the stand-in; the configuration library adds the other settings.</summary>
         public void WriteProfile(bool fsmB)
         {
-            var profile = Path.Combine(Dir, ".dradeza/configuration/DradeZa.FigureSkating.Scoring.WebService/ENVIRONMENT");
-            Directory.CreateDirectory(profile);
             var settings = new Dictionary<string, string> { ["FsmAdress"] = "127.0.0.1", ["FsmPort"] = FsmPort.ToString() };
             if (fsmB)
             {
                 settings["FsmAdressB"] = "127.0.0.1";
                 settings["FsmPortB"] = FsmPort.ToString();
             }
-            File.WriteAllText(Path.Combine(profile, "PRODUCTION.Profile.xml"), $"""
-                <?xml version="1.0" encoding="utf-8"?>
-                <!--Parser Metadata:0;2020-01-01T00:00:00Z;00000000-0000-0000-0000-000000000000;-->
-                <configurationProfile xmlns="http://schemas.example/Configuration/ConfigurationProfile.xsd"><applicationName>DradeZa.FigureSkating.Scoring.WebService</applicationName>
-                <description /><schemaName>ENVIRONMENT</schemaName><settingItems>{string.Concat(settings.Select(s =>
-                    $"<settingItem><comment /><name>{s.Key}</name><value>{s.Value}</value></settingItem>"))}</settingItems><version>1.1</version></configurationProfile>
-                """);
+            TestEnvironment.WriteProfile(Dir, "DradeZa.FigureSkating.Scoring.WebService", "PRODUCTION", settings);
         }
 
         private static string FindRepo()
@@ -68,15 +61,6 @@ namespace Fsm.Tests
             while (!File.Exists(Path.Combine(dir.FullName, "DradeZa.FigureSkating.Scoring.sln")))
                 dir = dir.Parent;
             return dir.FullName;
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private Process Start(string dll, params string[] args)

@@ -12,6 +12,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Microsoft.AspNetCore.SignalR.Client;
+using Shared;
 using Xunit;
 
 namespace HotBackup.Tests
@@ -41,7 +42,7 @@ namespace HotBackup.Tests
                 repo = repo.Parent;
             var web = Path.Combine(repo.FullName, "008_DradeZaFigureSkatingScoringWebSe");
             var fsmBin = Path.Combine(repo.FullName, "stubs", "FsmStandIn", "bin", bin.Parent.Name, bin.Name);
-            int fsmPort = FreePort(), otherPort = FreePort();
+            int fsmPort = TestEnvironment.FreePort(), otherPort = TestEnvironment.FreePort();
             Fsm = $"http://127.0.0.1:{fsmPort}";
 
             var fsm = JsonNode.Parse(File.ReadAllText(Path.Combine(fsmBin, "fsm.json")));
@@ -74,22 +75,16 @@ namespace HotBackup.Tests
             Directory.CreateDirectory(Path.Combine(dir, "data"));
             foreach (var file in Directory.GetFiles(Path.Combine(web, "data"), "*.json").Where(f => !f.EndsWith("State.json")))
                 File.Copy(file, Path.Combine(dir, "data", Path.GetFileName(file)));
-            int port = FreePort(), cameraPort = FreePort(true);
+            int port = TestEnvironment.FreePort(), cameraPort = TestEnvironment.FreePort(true);
             var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(web, "appsettings.json")));
             settings["Host"]["Port"] = port.ToString();
             File.WriteAllText(Path.Combine(dir, "appsettings.json"), settings.ToJsonString());
-            var profile = Path.Combine(dir, ".dradeza/configuration/DradeZa.FigureSkating.Scoring.WebService/ENVIRONMENT", settings["SportProfile"] + ".Profile.xml");
-            Directory.CreateDirectory(Path.GetDirectoryName(profile));
-            var items = new Dictionary<string, string>
+            TestEnvironment.WriteProfile(dir, "DradeZa.FigureSkating.Scoring.WebService", settings["SportProfile"].ToString(), new Dictionary<string, string>
             {
                 ["workingPath"] = Path.Combine(dir, "video"), ["binPath"] = "/usr/bin", ["forceMinMaxPort"] = "false",
                 ["streamUrl"] = $"udp://127.0.0.1:{cameraPort}", ["FsmAdress"] = "127.0.0.1", ["FsmPort"] = fsmPort.ToString(),
                 ["ScoringUrlOther"] = other, ["serverName"] = name
-            }.Select(s => $"<settingItem><comment>hot backup tests</comment><name>{s.Key}</name><value>{s.Value}</value></settingItem>");
-            File.WriteAllText(profile, $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!--Parser Metadata:0;2000-01-01T00:00:00.0000000+00:00;{Guid.Empty};-->\n"
-                + "<configurationProfile xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://schemas.example/Configuration/ConfigurationProfile.xsd\">"
-                + "<applicationName>DradeZa.FigureSkating.Scoring.WebService</applicationName><description i:nil=\"true\" /><schemaName>ENVIRONMENT</schemaName>"
-                + $"<settingItems>{string.Concat(items)}</settingItems><version>1.1</version></configurationProfile>");
+            });
 
             Start(dir, "sh", Path.Combine(web, "../stubs/camera/camera.sh"), cameraPort.ToString());
             Start(dir, "dotnet", Path.Combine(web, "bin", bin.Parent.Name, bin.Name, "DradeZa.FigureSkating.Scoring.WebService.dll"));
@@ -167,13 +162,6 @@ namespace HotBackup.Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             _processes.Add(process);
-        }
-
-        private static int FreePort(bool udp = false)
-        {
-            using var socket = udp ? new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) : new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)socket.LocalEndPoint).Port;
         }
 
         public void Dispose()

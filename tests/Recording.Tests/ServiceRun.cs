@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Shared;
 using Xunit;
 
 namespace Recording.Tests
@@ -44,12 +45,11 @@ namespace Recording.Tests
             Directory.CreateDirectory(Path.Combine(Root, "data"));
             foreach (var file in Directory.GetFiles(Path.Combine(web, "data"), "*.json").Where(f => !f.EndsWith("State.json")))
                 File.Copy(file, Path.Combine(Root, "data", Path.GetFileName(file)));
-            int servicePort = FreePort(false), fsmPort = FreePort(false), cameraPort = FreePort(true);
+            int servicePort = TestEnvironment.FreePort(), fsmPort = TestEnvironment.FreePort(), cameraPort = TestEnvironment.FreePort(true);
             var appSettings = JsonNode.Parse(File.ReadAllText(Path.Combine(web, "appsettings.json")));
             appSettings["Host"]["Port"] = servicePort.ToString();
             File.WriteAllText(Path.Combine(Root, "appsettings.json"), appSettings.ToJsonString());
-            ProfilePath = Path.Combine(Root, ".dradeza", "configuration", "DradeZa.FigureSkating.Scoring.WebService", "ENVIRONMENT", appSettings["SportProfile"] + ".Profile.xml");
-            WriteProfile(new Dictionary<string, string>
+            ProfilePath = TestEnvironment.WriteProfile(Root, "DradeZa.FigureSkating.Scoring.WebService", appSettings["SportProfile"].ToString(), new Dictionary<string, string>
             {
                 ["workingPath"] = Video, ["exportPath"] = Export, ["binPath"] = "/usr/bin", ["forceMinMaxPort"] = "false",
                 ["streamUrl"] = $"udp://127.0.0.1:{cameraPort}", ["FsmAdress"] = "127.0.0.1", ["FsmPort"] = fsmPort.ToString(),
@@ -197,35 +197,6 @@ namespace Recording.Tests
             process.BeginErrorReadLine();
             _processes.Add(process);
             return process;
-        }
-
-        /// <summary>
-        /// A profile with only the settings the tests need; the configuration library adds the
-        /// others with their defaults. It needs the metadata line (a wrong hash is accepted).
-        /// </summary>
-        private void WriteProfile(Dictionary<string, string> settings)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ProfilePath));
-            var items = string.Concat(settings.Select(s => $"<settingItem><comment>recording tests</comment><name>{s.Key}</name><value>{s.Value}</value></settingItem>"));
-            File.WriteAllText(ProfilePath, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n"
-                + $"<!--Parser Metadata:0;2000-01-01T00:00:00.0000000+00:00;{Guid.Empty};-->\n"
-                + "<configurationProfile xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://schemas.example/Configuration/ConfigurationProfile.xsd\">"
-                + "<applicationName>DradeZa.FigureSkating.Scoring.WebService</applicationName><description i:nil=\"true\" /><schemaName>ENVIRONMENT</schemaName>"
-                + $"<settingItems>{items}</settingItems><version>1.1</version></configurationProfile>");
-        }
-
-        private static int FreePort(bool udp)
-        {
-            if (udp)
-            {
-                using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-                return ((IPEndPoint)client.Client.LocalEndPoint).Port;
-            }
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using DradeZa.FigureSkating.Scoring.WebService;
@@ -20,7 +18,7 @@ namespace Shared
     {
         protected static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
         protected readonly DirectoryInfo _dir;
-        protected readonly int _port = FreePort();
+        protected readonly int _port = TestEnvironment.FreePort();
         protected IHost _host;
         private readonly string _oldDir = Directory.GetCurrentDirectory();
         private readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
@@ -51,15 +49,6 @@ namespace Shared
             Directory.SetCurrentDirectory(_oldDir);
             Environment.SetEnvironmentVariable("HOME", _oldHome);
             _dir.Delete(true);
-        }
-
-        protected static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

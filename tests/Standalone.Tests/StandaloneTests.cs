@@ -61,17 +61,10 @@ namespace Standalone.Tests
                 $$"""{"Host":{"Protocol":"http","IpAddress":"127.0.0.1","Port":"{{_port}}"},"SportProfile":"PRODUCTION"}""");
             // Kept under the entry assembly's name: the test host here, the service's own name when it runs.
             var app = Assembly.GetEntryAssembly()!.GetName().Name;
-            var profile = Path.Combine(_dir.FullName, ".dradeza/configuration", app, "ENVIRONMENT/PRODUCTION.Profile.xml");
-            Directory.CreateDirectory(Path.GetDirectoryName(profile));
-            File.WriteAllText(profile, $"""
-                <?xml version="1.0" encoding="utf-8"?>
-                <!--Parser Metadata:0;2000-01-01T00:00:00.0000000+00:00;{Guid.Empty};-->
-                <configurationProfile xmlns:i="http://www.w3.org/2001/XMLSchema-instance" xmlns="http://schemas.example/Configuration/ConfigurationProfile.xsd">
-                <applicationName>{app}</applicationName><description i:nil="true" /><schemaName>ENVIRONMENT</schemaName><settingItems>
-                <settingItem><comment>test</comment><name>standaloneMode</name><value>{standalone.ToString().ToLower()}</value></settingItem>
-                <settingItem><comment>test</comment><name>FsmPort</name><value>{FreePort()}</value></settingItem>
-                </settingItems><version>1.1</version></configurationProfile>
-                """);
+            TestEnvironment.WriteProfile(_dir.FullName, app, "PRODUCTION", new Dictionary<string, string>
+            {
+                ["standaloneMode"] = standalone.ToString().ToLower(), ["FsmPort"] = TestEnvironment.FreePort().ToString()
+            });
             await StartHostInFolder();
         }
 
