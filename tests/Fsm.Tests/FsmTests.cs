@@ -92,6 +92,8 @@ namespace Fsm.Tests
             var judge2 = await rig.Connect("Judge2");
             await judge1.WaitFor("JudgeScoreStateUpdate", EventLoaded);
             await judge2.WaitFor("JudgeScoreStateUpdate", EventLoaded);
+            // its own first state (ClientStateUpdate ... JudgeScoreStateUpdate) may come after the event's
+            await Rig.Until(() => judge2.Methods().SkipWhile(m => m != "ClientStateUpdate").Contains("JudgeScoreStateUpdate"), "judge 2's first state");
             await judge2.Settle();
             judge2.Clear();
 
@@ -121,7 +123,8 @@ namespace Fsm.Tests
             await status.WaitFor("StatusUpdate", s => Help(s, false));
 
             // written to data/judgingState.json and restored at the next start (without the FSM)
-            await Rig.Until(() => rig.DataFile("judgingState.json").Contains("8.5"), "the judging state is written");
+            // (the writes are debounced: a slow run may write the marks before the confirmation)
+            await Rig.Until(() => rig.DataFile("judgingState.json") is var state && state.Contains("8.5") && state.Contains("\"ScoresConfirmed\": true"), "the judging state is written");
             rig.StopService();
             rig.StopFsm();
             await rig.StartService();
