@@ -711,6 +711,12 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 {
                     _profileListLock.ExitReadLock();
                 }
+
+                // A reload queued by the file's last changes would find the file gone.
+                lock (_profilesToRead)
+                {
+                    _profilesToRead.Remove(profileInfo);
+                }
             }
         }
 
