@@ -178,6 +178,10 @@ namespace Configuration.Tests
             Assert.Equal(new[] { "10", "20", "30" }, new[] { "a", "b", "c" }.Select(all.GetValue));
             Assert.Throws<KeyNotFoundException>(() => schema.CopySettingItems("SOURCE", "UNKNOWN"));
 
+            // As in the hand-edit test: the copy's write, once taken by the writer, may still be on its way.
+            var parser = manager.DefaultSchemaParser.SettingsProfileParser;
+            Assert.True(WaitFor(() => !parser.HasPendingWriteChanges(SCHEMA, "ALL")));
+            Thread.Sleep(300);
             schema.DeleteProfile("ALL");
             Assert.False(File.Exists(ProfileFile(manager, "ALL")));
             Assert.Equal(new[] { "SOURCE", "TARGET" }, schema.GetAllKnownProfileNames().OrderBy(n => n));
