@@ -153,6 +153,52 @@ namespace Configuration.Tests
         }
 
         [Fact]
+        public void FileReplacedByRenameIsPickedUpAndKeptAtDispose()
+        {
+            var manager = NewManager();
+            var profile = Schema(manager, "a", "b").GetOrCreateSettingsProfileHandler("PRODUCTION");
+            var path = ProfileFile(manager, "PRODUCTION");
+            var changed = new List<string>();
+            profile.ValueChanged += (_, e) => { lock (changed) changed.Add(e.SettingItemName + "=" + e.SettingItem.Value); };
+            var parser = manager.DefaultSchemaParser.SettingsProfileParser;
+            Assert.True(WaitFor(() => !parser.HasPendingWriteChanges(SCHEMA, "PRODUCTION")));
+            Thread.Sleep(300);
+            // As sed -i and many editors save: a new file renamed over the profile.
+            var temporary = Path.Combine(Path.GetDirectoryName(path), "sedTmp01");
+            File.WriteAllText(temporary, Read(path).Replace("<value>default-b</value>", "<value>replaced</value>"));
+            File.Move(temporary, path, true);
+            Assert.True(WaitFor(() => profile.GetValue("b") == "replaced"));
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "b=replaced" }, changed);
+            manager.Dispose();
+            Assert.Contains("<value>replaced</value>", Read(path));
+        }
+
+        [Fact]
+        public void OnlyPendingOrSavedValuesAreWrittenAtDispose()
+        {
+            Schema(NewManager(), "a", "b").GetOrCreateSettingsProfileHandler("PRODUCTION");
+            _managers[0].Dispose();
+
+            var manager = NewManager();
+            var profile = Schema(manager, "a", "b").GetOrCreateSettingsProfileHandler("PRODUCTION");
+            var parser = manager.DefaultSchemaParser.SettingsProfileParser;
+            var path = ProfileFile(manager, "PRODUCTION");
+            // Loaded unchanged: nothing to write.
+            Assert.False(parser.HasPendingWriteChanges(SCHEMA, "PRODUCTION"));
+            profile.DirectWrite = false;
+            profile.SetValue("a", "saved");
+            Assert.True(parser.HasPendingWriteChanges(SCHEMA, "PRODUCTION"));
+            profile.Save();
+            Assert.False(parser.HasPendingWriteChanges(SCHEMA, "PRODUCTION"));
+            profile.SetValue("b", "never saved");
+            manager.Dispose();
+            var file = Read(path);
+            Assert.Contains("<value>saved</value>", file);
+            Assert.DoesNotContain("never saved", file);
+        }
+
+        [Fact]
         public void ProfilesAreListedCopiedAndDeleted()
         {
             var manager = NewManager();

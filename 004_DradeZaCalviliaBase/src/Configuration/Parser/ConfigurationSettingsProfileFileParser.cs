@@ -649,6 +649,12 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         {
             CheckDisposedState();
             ProfileInfo profileInfo = GetProfileOrThrow(settingsSchemaName, settingsProfileName);
+            // This write takes the place of a queued one, which the writer, or Dispose, would do
+            // again later from memory.
+            lock (_profilesToSave)
+            {
+                _profilesToSave.Remove(profileInfo);
+            }
             DoSaveProfile(profileInfo);
         }
 
@@ -659,6 +665,10 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             IEnumerable<ProfileInfo> profilesToSave = GetAllKnownProfileNames(settingsSchemaName).Select(settingsProfileName => GetProfileOrThrow(settingsSchemaName, settingsProfileName));
             foreach (ProfileInfo profileInfo in profilesToSave)
             {
+                lock (_profilesToSave)
+                {
+                    _profilesToSave.Remove(profileInfo);
+                }
                 DoSaveProfile(profileInfo);
             }
         }
@@ -815,6 +825,14 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                     // LastWriteRequest.
                     _profilesToSave.Add(profileInfo);
                     _writerSignal.Set();
+                }
+            }
+            else
+            {
+                // Held as pending until Save; nothing is queued for the writer.
+                lock (_profilesToSave)
+                {
+                    profileInfo.LastWriteRequest = DateTime.UtcNow;
                 }
             }
         }
@@ -1188,7 +1206,11 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 Header = profileHeader,
                 UpdateNotificationHandle = updateNotificationHandle,
                 SettingItems = settingItems,
-                DirectWrite = directWrite
+                DirectWrite = directWrite,
+                LastWriteRequest = DateTime.MaxValue,
+                FirstWriteRequest = DateTime.MaxValue,
+                LastReadRequest = DateTime.MaxValue,
+                FirstReadRequest = DateTime.MaxValue
             };
 
             // The first loaded profile of a schema decides the schema's entry; later loads do not
@@ -1437,12 +1459,13 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
 
         private void HandleExistingProfileFileRenamed(object sender, RenamedEventArgs args)
         {
-            // A rename is handled as a deletion of the old name followed by the creation of the
-            // new one.
+            // A rename is handled as a deletion of the old name followed by a change of the new
+            // one: a file renamed onto a loaded profile (an editor replacing the file) reloads it,
+            // any other is reported as added.
             var deleteArgs = new FileSystemEventArgs(WatcherChangeTypes.Deleted, Path.GetDirectoryName(args.OldFullPath), Path.GetFileName(args.OldFullPath));
-            var createArgs = new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetDirectoryName(args.FullPath), Path.GetFileName(args.FullPath));
+            var changeArgs = new FileSystemEventArgs(WatcherChangeTypes.Changed, Path.GetDirectoryName(args.FullPath), Path.GetFileName(args.FullPath));
             HandleExistingProfileFileDeleted(sender, deleteArgs);
-            HandleNewProfileFileCreated(sender, createArgs);
+            UpdateProfileAfterFileChanged(sender, changeArgs);
         }
 
         private void RaiseNewProfileAddedEvent(string schemaName, string profileName, string filePath)
