@@ -141,8 +141,13 @@ public class OvrInput : IDisposable
         {
             _loggingWrapper.Warn("FSM Hot backup is not enabled. Closing FSM B connection.");
             // Runs detached so the SignalR handler thread is not blocked while it waits on its own
-            // connection.
-            _ = Task.Run(async () => await DisposeHubConnectionAsync(1).ConfigureAwait(false));
+            // connection. The closed connection is no longer current, so its Closed event does not
+            // report the status.
+            _ = Task.Run(async () =>
+            {
+                await DisposeHubConnectionAsync(1).ConfigureAwait(false);
+                UpdateConnectionStatus();
+            });
         }
 
         // Backup FSM gets enabled, therefore init the FSM hub connection
@@ -375,22 +380,30 @@ public class OvrInput : IDisposable
         });
     }
 
-    private void ConnectionA_Closed()
+    /// <summary>
+    /// The Closed event of a connection that is no longer the current one (SignalR may raise it
+    /// after StopAsync returned, when a new connection is up) changes nothing.
+    /// </summary>
+    private void ConnectionA_Closed(HubConnection? closedConnection = null)
     {
+        _loggingWrapper.Warn("You have been disconnected from FSM A.");
+        if (closedConnection != null && closedConnection != _hubConnection[0])
+            return;
         _ovrConnected[0] = false;
         UpdateConnectionStatus();
-        _loggingWrapper.Warn("You have been disconnected from FSM A.");
         if (_doReconnect)
         {
             _reconnectATimer = new System.Threading.Timer(OnReconnectA, null, 10000, Timeout.Infinite); // retry in 10s to avoid pressure
         }
     }
 
-    private void ConnectionB_Closed()
+    private void ConnectionB_Closed(HubConnection? closedConnection = null)
     {
+        _loggingWrapper.Warn("You have been disconnected from FSM B.");
+        if (closedConnection != null && closedConnection != _hubConnection[1])
+            return;
         _ovrConnected[1] = false;
         UpdateConnectionStatus();
-        _loggingWrapper.Warn("You have been disconnected from FSM B.");
         if (_doReconnect && _recordingState.FsmHotBackup)
         {
             _reconnectBTimer = new System.Threading.Timer(OnReconnectB, null, 10000, Timeout.Infinite); // retry in 10s to avoid pressure
@@ -1074,6 +1087,7 @@ public class OvrInput : IDisposable
             try
             {
                 var hubConnection = _hubConnection[i];
+                _hubConnection[i] = null!;
                 if (hubConnection != null)
                 {
                     hubConnection.StopAsync().GetAwaiter().GetResult();
@@ -1085,7 +1099,6 @@ public class OvrInput : IDisposable
                 _loggingWrapper.Error(exception, $"Disconnect FSM hub {i}");
             }
 
-            _hubConnection[i] = null!;
             _ovrConnected[i] = false;
         }
     }
@@ -1422,7 +1435,7 @@ public class OvrInput : IDisposable
 
             _hubConnection[i].Closed += _ =>
             {
-                ConnectionA_Closed();
+                ConnectionA_Closed(hubConnection);
                 return Task.CompletedTask;
             };
         }
@@ -1436,7 +1449,7 @@ public class OvrInput : IDisposable
 
             _hubConnection[i].Closed += _ =>
             {
-                ConnectionB_Closed();
+                ConnectionB_Closed(hubConnection);
                 return Task.CompletedTask;
             };
         }
@@ -1994,6 +2007,7 @@ public class OvrInput : IDisposable
     {
         var prev = _hubConnection[i];
         if (prev == null) return;
+        _hubConnection[i] = null!;
 
         try
         {
@@ -2013,7 +2027,6 @@ public class OvrInput : IDisposable
             // ignorieren
         }
 
-        _hubConnection[i] = null!;
         _ovrConnected[i] = false;
     }
     #endregion
