@@ -121,7 +121,7 @@ namespace Configuration.Tests
         }
 
         [Fact]
-        public void HandEditIsPickedUpOnceSaveWritesAndCancelDrops()
+        public void HandEditInPlaceOrByRenameIsPickedUpOnceSaveWritesAndCancelDrops()
         {
             var manager = NewManager();
             var profile = Schema(manager, "a", "b").GetOrCreateSettingsProfileHandler("PRODUCTION");
@@ -140,6 +140,13 @@ namespace Configuration.Tests
             Assert.Equal(new[] { "b=by hand" }, changed);
             // Neither reading the file nor writing the picked-up value back counts as a new change.
             Assert.Equal(1, reloads);
+            // As sed -i and many editors save: a new file renamed over the profile.
+            var temporary = Path.Combine(Path.GetDirectoryName(path), "sedTmp01");
+            File.WriteAllText(temporary, Read(path).Replace("<value>by hand</value>", "<value>replaced</value>"));
+            File.Move(temporary, path, true);
+            Assert.True(WaitFor(() => profile.GetValue("b") == "replaced"));
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "b=by hand", "b=replaced" }, changed);
 
             profile.DirectWrite = false;
             profile.SetValue("a", "saved");
@@ -149,28 +156,6 @@ namespace Configuration.Tests
             profile.SetValue("a", "unsaved");
             profile.Cancel();
             Assert.Equal("saved", profile.GetValue("a"));
-            Assert.Contains("<value>by hand</value>", Read(path));
-        }
-
-        [Fact]
-        public void FileReplacedByRenameIsPickedUpAndKeptAtDispose()
-        {
-            var manager = NewManager();
-            var profile = Schema(manager, "a", "b").GetOrCreateSettingsProfileHandler("PRODUCTION");
-            var path = ProfileFile(manager, "PRODUCTION");
-            var changed = new List<string>();
-            profile.ValueChanged += (_, e) => { lock (changed) changed.Add(e.SettingItemName + "=" + e.SettingItem.Value); };
-            var parser = manager.DefaultSchemaParser.SettingsProfileParser;
-            Assert.True(WaitFor(() => !parser.HasPendingWriteChanges(SCHEMA, "PRODUCTION")));
-            Thread.Sleep(300);
-            // As sed -i and many editors save: a new file renamed over the profile.
-            var temporary = Path.Combine(Path.GetDirectoryName(path), "sedTmp01");
-            File.WriteAllText(temporary, Read(path).Replace("<value>default-b</value>", "<value>replaced</value>"));
-            File.Move(temporary, path, true);
-            Assert.True(WaitFor(() => profile.GetValue("b") == "replaced"));
-            Thread.Sleep(500);
-            Assert.Equal(new[] { "b=replaced" }, changed);
-            manager.Dispose();
             Assert.Contains("<value>replaced</value>", Read(path));
         }
 
