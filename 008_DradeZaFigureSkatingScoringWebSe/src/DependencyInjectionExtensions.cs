@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -73,10 +74,10 @@ public static class DependencyInjectionExtensions
 
                                 var requestMessage = new HttpRequestMessage(new HttpMethod(context.Request.Method), context.Request.Path);
 
-                                // An empty body is sent with no content.
+                                // An empty body is sent with no content; a body keeps its content type.
                                 if (!string.IsNullOrEmpty(requestBody))
                                 {
-                                    requestMessage.Content = new StringContent(requestBody);
+                                    requestMessage.Content = new StringContent(requestBody, MediaTypeHeaderValue.Parse(context.Request.ContentType ?? "text/plain"));
                                 }
 
                                 requestMessage.Headers.Add(RedundanceHeader, RedundanceValue);

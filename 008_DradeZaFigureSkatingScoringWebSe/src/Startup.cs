@@ -189,7 +189,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 			{
 				options.AddPolicy("MyPolicy",
 					builder => builder
-						.SetIsOriginAllowed(_ => true)
+						.WithOrigins((Configuration.GetSection("CorsOrigins").Get<string>() ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries))
 						.AllowCredentials()
 						.AllowAnyMethod()
 						.AllowAnyHeader());

@@ -276,6 +276,27 @@ namespace HotBackup.Tests
         }
 
         [Fact]
+        public void RecordingStateOfAnotherEvent_IsAppliedOnTheBackup_WithThatEventsElements()
+        {
+            _p.SetHotBackup(true);
+            var @event = _p.Event.DeepClone();
+            @event["Id"] = 2;
+            @event["SegmentConfiguration"]["SegmentElements"].AsArray().Add(JsonNode.Parse("{\"Id\":\"12\",\"Order\":12}"));
+            var state = new JsonObject
+            {
+                ["CurrentEvent"] = @event, ["CurrentCompetitor"] = @event["StartList"][0].DeepClone(),
+                ["Elements"] = JsonNode.Parse("[{\"Id\":\"12\",\"Order\":12,\"Name\":\"3Lz\"}]")
+            };
+            var answer = _p.Send(HttpMethod.Put, _p.Backup + "/remotesync/recordingstate", new JsonObject { ["RecordingState"] = state }.ToJsonString());
+            Assert.Equal(200, (int)answer["statusCode"]);
+            TwoInstances.WaitFor(() =>
+            {
+                var recording = _p.State(_p.Backup, "recordingState.json");
+                return (int)recording["CurrentEvent"]["Id"] == 2 && recording["Elements"].AsArray().Any(e => (string)e["Name"] == "3Lz");
+            }, "the backup's state file");
+        }
+
+        [Fact]
         public void RemoteSyncRoutes_RefuseWhileHotBackupIsOff()
         {
             var routes = new[] { "recordingstate", "eventstate", "judgestate", "expertstate", "panelstate" };

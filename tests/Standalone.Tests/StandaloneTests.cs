@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using DradeZa.FigureSkating.Scoring.WebService;
@@ -191,6 +192,24 @@ namespace Standalone.Tests
             Assert.Equal("Junior Ice Dance Rhythm Dance", recording.GetProperty("currentEvent").GetProperty("name").GetString());
             Assert.Equal(25, recording.GetProperty("currentCompetitor").GetProperty("id").GetInt32());
             Assert.True(ElementTypeExtension.IsSkatingElementType("SyTw", "T"));
+
+            // A template saved from an FSM's ICEDANCE_FD segment (group Singles): a verify compares
+            // with the blank elements of the new segment.
+            var template = JsonNode.Parse(File.ReadAllText("data/segmentConf_IceDance_FreeDance.json"));
+            template["SegmentConfiguration"]["CategoryType"] = "ICEDANCE_FD";
+            File.WriteAllText("data/segmentConf_Singles_FreeDance.json", template.ToJsonString());
+            Assert.Equal(200, await Send(HttpMethod.Post, "/standalone/setsegment/Singles/FreeDance/Senior"));
+            await Send(HttpMethod.Put, "/events/26/recordings/26/elements/0/true", """{"Id":"0","Order":0,"Name":"CuLi3","FallIn":1}""");
+            await Got(judge, "RecordingStateUpdate", r => First(r, "elements").GetProperty("hasChangedJudgeIceDance").ValueKind == JsonValueKind.True);
+        }
+
+        [Fact]
+        public void ElementNames_ARepeatedJumpIsNoCombination_ALevelIsCutOffOnly()
+        {
+            Assert.False("3Lz+REP".IsJumpCombination());
+            Assert.False("3Lz+REP".IsCombination());
+            Assert.True("3Lz+2T+REP".IsJumpCombination());
+            Assert.Equal("FiDs", new NameFinder().GetNameWithoutErrorMarksAndLevel("FiDs3"));
         }
 
         [Fact]

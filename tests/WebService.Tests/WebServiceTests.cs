@@ -35,7 +35,8 @@ namespace WebService.Tests
             File.WriteAllText(Path.Combine(_dir.FullName, "appsettings.json"), JsonSerializer.Serialize(new
             {
                 Host = new { Protocol = "http", IpAddress = ipAddress, Port = _port.ToString() },
-                SportProfile = "PRODUCTION", LogTrace = trace, CacheControlVideo = "max-age=11", CacheControlConfig = "max-age=22"
+                SportProfile = "PRODUCTION", LogTrace = trace, CacheControlVideo = "max-age=11", CacheControlConfig = "max-age=22",
+                CorsOrigins = "http://judges.example:8080"
             }));
 
         private async Task StartHost(bool trace = false)
@@ -101,6 +102,23 @@ namespace WebService.Tests
                          "/events/{eventId}/judges/{judgeOrder}/help", "/test", "/remotesync/judgestate", "/standalone/resetcompetitor",
                          "/hubs/ScoringHub/", "/hubs/StatusHub/" })
                 Assert.Contains(path, swagger);
+        }
+
+        [Fact]
+        public async Task CrossOriginRequests_AreAllowedOnlyFromTheConfiguredOrigins()
+        {
+            await StartHost();
+            async Task<string> AllowedOrigin(string origin)
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Options, Url("/events"));
+                request.Headers.Add("Origin", origin);
+                request.Headers.Add("Access-Control-Request-Method", "POST");
+                using var response = await Http.SendAsync(request);
+                return response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null;
+            }
+
+            Assert.Equal("http://judges.example:8080", await AllowedOrigin("http://judges.example:8080"));
+            Assert.Null(await AllowedOrigin("http://elsewhere.example"));
         }
 
         [Fact]

@@ -60,9 +60,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
         public ActionResult<IServerResponse> SetCompetitor([FromBody] CompetitorDto? competitor)
         {
             String statusString;
-            if (competitor.Id == 0)
+            if (competitor is null || competitor.Id == 0)
             {
-                statusString = $"SetCompetitor: Wrong competitor ID: {competitor.Id}";
+                statusString = $"SetCompetitor: Wrong competitor ID: {competitor?.Id}";
                 this.LoggingWrapper.Info(statusString);
                 return new ServerResponse
                 {
@@ -112,6 +112,10 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
         [Route("/events")]
         public ActionResult<IServerResponse> SetEvent([FromBody] EventDto? evt)
         {
+            if (evt is null)
+            {
+                return new ServerResponse { StatusCode = HttpStatusCode.BadRequest, Message = "SetEvent: no event" };
+            }
             String logMessage = $"Competition {evt.Name} with ID {evt.Id} set";
             this.LoggingWrapper.Info(logMessage);
             this.RecordingState.SetCurrentEvent(evt, true);
@@ -274,9 +278,10 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
         [Route("/events/{eventId}/recordings/{competitorId}/elements")]
         public ActionResult<IServerResponse> UpdateElementList([FromBody] List<ElementDto>? cutterElements)
         {
-            this.LoggingWrapper.Info($"Elements {cutterElements.Count}  received.");
+            this.LoggingWrapper.Info($"Elements {cutterElements?.Count}  received.");
             try
             { 
+                ArgumentNullException.ThrowIfNull(cutterElements);
                 this._ovrInput.UpdateGoeAfterInsertOrRemoveElement(cutterElements, true);
                 this.RecordingState.UpdateElements(cutterElements, true);
                 this._ovrInput.UpdateElementList(false, forwardToRemoteServer: true);
@@ -311,10 +316,11 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
         [Route("/events/{eventId}/recordings/{competitorId}/elements/{elementId}/{verify}")]
         public ActionResult<IServerResponse> UpdateElement([FromBody] ElementDto? cutterElement, bool verify)
         {
-            this.LoggingWrapper.Info($"Update for element {cutterElement.Name} with Id {cutterElement.Id} Index {cutterElement.Order} received.");
+            this.LoggingWrapper.Info($"Update for element {cutterElement?.Name} with Id {cutterElement?.Id} Index {cutterElement?.Order} received.");
 
             try
             {
+                ArgumentNullException.ThrowIfNull(cutterElement);
                 if (!verify
                     && !string.IsNullOrWhiteSpace(cutterElement.Name)
                     && cutterElement.ReviewState is not ElementReviewState.Approved

@@ -44,7 +44,7 @@ public class ScoringHub : Hub<IScoringHub>
         _clientList.AddClient(Context, username, validClient);
 
         // prepare software client
-        var countdown = new System.Timers.Timer(300);
+        var countdown = new System.Timers.Timer(300) { AutoReset = false };
         countdown.Elapsed += (_, _) =>
         {
             _scoringHubService.InitNewClient(connectionId, username);

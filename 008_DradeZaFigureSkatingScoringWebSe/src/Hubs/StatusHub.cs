@@ -27,7 +27,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Hubs
             var connectionId = Context.ConnectionId;
             _logger.Info($"Connected to status hub: ConnectionId={connectionId}");
 
-            var timer = new System.Timers.Timer(300);
+            var timer = new System.Timers.Timer(300) { AutoReset = false };
             timer.Elapsed += (_, _) =>
             {
                 _statusHubService.InitNewClient(connectionId);

@@ -495,6 +495,7 @@ public class OvrInput : IDisposable
 
     public void Dispose()
     {
+        _statusTimer?.Dispose();
         Disconnect();
     }
 
@@ -1082,6 +1083,8 @@ public class OvrInput : IDisposable
     private void Disconnect()
     {
         _doReconnect = false;
+        _reconnectATimer?.Dispose();
+        _reconnectBTimer?.Dispose();
         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
         {
             try
@@ -1564,14 +1567,16 @@ public class OvrInput : IDisposable
                     // connection order, A before B.
                     var answeringFsm = (answeringTask == myTaskList[0]) ? "A" : "B";
                     var answeringIndex = (answeringTask == myTaskList[0]) ? 0 : 1;
+                    // A failed call counts as an answer without data, so the other FSM is still asked.
+                    var answered = answeringTask.IsCompletedSuccessfully;
 
-                    logger.TraceMessage("Received {0} response from FSM {1}: {2}", methodName, answeringFsm, ShowSignalResult(answeringTask.Result, isNullResultOk));
+                    logger.TraceMessage("Received {0} response from FSM {1}: {2}", methodName, answeringFsm, ShowSignalResult(answered ? answeringTask.Result : default, isNullResultOk));
 
                     // Any answer, even null, counts as a sign of life for that connection. Only an
                     // answer with data, or a null accepted by isNullResultOk, refreshes the main
                     // timestamp.
                     ovrInput.SetLastFsmMessage(answeringIndex, DateTime.Now);
-                    if (answeringTask.Result != null || isNullResultOk)
+                    if (answered && (answeringTask.Result != null || isNullResultOk))
                     {
                         ovrInput.SetLastMainFsmMessage(answeringIndex, DateTime.Now);
                     }
@@ -1619,7 +1624,7 @@ public class OvrInput : IDisposable
                     }
 
                     // the first answer is only used if it holds data, unless a null result is accepted
-                    if (answeringTask.Result != null || isNullResultOk)
+                    if (answered && (answeringTask.Result != null || isNullResultOk))
                     {
                         return answeringTask;
                     }
@@ -1630,9 +1635,9 @@ public class OvrInput : IDisposable
                 return myTaskList[0];
             });
 
-            // allFinishedAsync yields a Task<T?>. Its .Result is the chosen inner task, which is
-            // then awaited.
-            var result = await allFinishedAsync.Result;
+            // allFinishedAsync yields the chosen inner task; both are awaited, so the caller's
+            // thread is never blocked.
+            var result = await await allFinishedAsync;
             return result;
         }
         catch (Exception exception)
@@ -1799,9 +1804,8 @@ public class OvrInput : IDisposable
             for (var i = 0; i < elements.Count; i++)
             {
                 var element = elements[i];
-                // This assumes no more than MAX_ELEMENTS elements, and that the previous list has
-                // at least as many entries as this one.
-                var tempElement = _tempElements[i];
+                // An element beyond the previous list is compared with an empty one.
+                var tempElement = i < _tempElements.Count ? _tempElements[i] : new DTO.ElementDto();
                 element.Name ??= string.Empty;
 
                 element.NameNoLevel = _nameFinder.GetNameWithoutLevelReferee(categoryType, element.Name);
@@ -1832,7 +1836,7 @@ public class OvrInput : IDisposable
                         element.HasChangedJudgeIceDance = true;
                     }
 
-                    if (element.Info?.Contains("!") != tempElement.Info.Contains("!"))
+                    if (element.Info?.Contains("!") != tempElement.Info?.Contains("!"))
                     {
                         element.HasChangedJudgeIceDance = true;
                     }
@@ -1953,7 +1957,7 @@ public class OvrInput : IDisposable
 
                     _recordingState.UpdateElements(updatedElements, forwardToRemoteServer);
                 }
-            });
+            }).Unwrap();
         }
     }
 

@@ -150,7 +150,8 @@ public class RecordManager : IRecordManager
                 _recordingSkaterOnly ? DirectoryInfoRecording : DirectoryInfoRecording.CreateSubdirectory($"{_currentCompetitorId}");
             _currentLocalPlaylistPath = Path.Combine(directoryInfoSkating.FullName, "PlayList.m3u8");
             // The watcher sees only new .ts files in the recording folder, so the skater playlist
-            // holds only segments created after this point.
+            // holds only segments created after this point. A watcher of an earlier request goes.
+            _watcher?.Dispose();
             _watcher = new FileSystemWatcher
             {
                 Filter = "*.ts",
@@ -268,6 +269,9 @@ public class RecordManager : IRecordManager
                 }
                 catch (Exception e)
                 {
+                    // A stop cancels the task; anything else is a failure of ffmpeg.
+                    if (e.GetBaseException() is not OperationCanceledException)
+                        LoggingWrapper.Error(e, "ffmpeg recording failed");
                     // A non-null timer means ffmpeg failed before the playlist appeared, so the
                     // pending skater playlist is torn down as well.
                     if (timer != null)
@@ -318,7 +322,10 @@ public class RecordManager : IRecordManager
         }
 
         _tempPlayListPath = String.Empty;
-        _currentPlaylistFiles.Clear();
+        lock (_currentPlaylistFiles)
+        {
+            _currentPlaylistFiles.Clear();
+        }
         RecordingState.SetSkaterRecordingStatus(false, String.Empty, null, DateTime.Now);
         // A skater-only recording has no other user, so the ffmpeg recording process stops along
         // with the playlist.
@@ -393,7 +400,7 @@ public class RecordManager : IRecordManager
         // input and without MapMetadataArgument.
         _withMetadata = CreateMp4Playlist(_directoryInfoRecording.FullName, RecordingState.CurrentCompetitor);
 
-        var outputVideoPath = GetOutputVideoPath(RecordingState.CurrentCompetitor.Id);
+        var outputVideoPath = GetOutputVideoPath(competitorId);
         // An existing export for the same competitor is replaced.
         if (File.Exists(outputVideoPath))
         {
@@ -626,9 +633,12 @@ public class RecordManager : IRecordManager
         }
         // Each new segment rewrites the whole playlist file from the growing list; the list is
         // cleared only in StopPlaylistCreation.
-        _currentPlaylistFiles.Add(e.Name);
-        LoggingWrapper.Info("File created: " + e.Name);
-        CreateSkaterPlaylist();
+        lock (_currentPlaylistFiles)
+        {
+            _currentPlaylistFiles.Add(e.Name);
+            LoggingWrapper.Info("File created: " + e.Name);
+            CreateSkaterPlaylist();
+        }
     }
 
 

@@ -345,7 +345,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
 
                 // Blocks the queue thread until the response arrives or the 5 second timeout
                 // passes. A timeout lands in the general catch and counts as a failure.
-                HttpResponseMessage responseMessage = httpClient.SendAsync(httpRequestMessage).Result;
+                using HttpResponseMessage responseMessage = httpClient.SendAsync(httpRequestMessage).Result;
                 if (responseMessage.StatusCode == HttpStatusCode.OK)
                 {
                     return true;

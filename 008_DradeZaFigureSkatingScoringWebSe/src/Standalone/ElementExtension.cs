@@ -45,8 +45,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Standalone
 
         public static bool IsCombination(this string unitName)
         {
-            // Key-point suffixes such as "+KP..." do not make an element a combination.
-            return unitName.Contains('+') && !unitName.ToUpper().Contains("+KP");
+            // Key-point suffixes such as "+KP..." and the repetition flag "+REP" do not make an
+            // element a combination.
+            return unitName.RemoveJumpRepetitionFlag().Contains('+') && !unitName.ToUpper().Contains("+KP");
         }
 
         public static bool IsCombinationFlag(this string unitName)

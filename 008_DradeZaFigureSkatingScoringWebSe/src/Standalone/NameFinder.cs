@@ -158,7 +158,8 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Standalone
                     names = subElementWithoutmarks.Remove(subElementWithoutmarks.Length - 1, 1);
                 }
 
-                names = removeErrorMarks ? RemoveErrorMarks(names) : names;
+                // A name whose level was cut off is not cleaned again, so "FiDs3" keeps its 's'.
+                names = removeErrorMarks && names == subElementWithoutmarks ? RemoveErrorMarks(names) : names;
                 strBuilder.Append(names);
                 // With removeErrorMarks set, only the invalid mark survives, re-added as a
                 // trailing '*'.

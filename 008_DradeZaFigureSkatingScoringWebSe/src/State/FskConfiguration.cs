@@ -137,6 +137,10 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 {
                     var content = File.ReadAllText(filePath);
                     var elementTypes = JsonConvert.DeserializeObject<List<ElementTypeDto>>(content);
+                    if (elementTypes == null || elementTypes.Any(type => type.TypeCode == null))
+                    {
+                        throw new JsonSerializationException("No element types or a type without type code");
+                    }
                     _loggingWrapper.TraceMessage("Loaded element types successfully from " + filePath);
                     UpdateElementTypeExtensions(catGroup, elementTypes);
                 }

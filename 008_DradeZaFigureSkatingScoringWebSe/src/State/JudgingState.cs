@@ -132,7 +132,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         public void SetCurrentEvent(EventDto? competition, bool atInit, bool forwardToRemoteServer)
         {
             // A different event also drops the competitor for every judge, except during init.
-            if (atInit || CurrentEvent == null || !CurrentEvent.Id.Equals(competition.Id))
+            if (atInit || CurrentEvent == null || competition == null || !CurrentEvent.Id.Equals(competition.Id))
             {
                 CurrentEvent = competition;
                 foreach (var singleJudge in SingleJudge)

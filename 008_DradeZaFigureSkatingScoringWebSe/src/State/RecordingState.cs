@@ -319,6 +319,8 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
                 CurrentEvent = data.CurrentEvent!;
                 CurrentCompetitor = null;
                 SetCurrentSkaterPlaylist(string.Empty);
+                // The elements of another event are those of its segment, as OrderElements takes them.
+                Elements = CurrentEvent.SegmentConfiguration.SegmentElements.ToList();
             }
             CurrentEvent.StartList = data.CurrentEvent!.StartList;
             CurrentEvent.Judges = data.CurrentEvent.Judges;
@@ -332,8 +334,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
             CurrentCompetitor = data.CurrentCompetitor;
             CurrentStatusChanged?.Invoke(this, EventArgs.Empty);
 
-            // UpdateElement throws for an unknown element Id, which aborts the sync partway
-            // through with earlier changes already applied.
+            // UpdateElement throws for an element Id that the event does not hold.
             foreach (var element in data.Elements)
             {
                 UpdateElement(element);

@@ -33,12 +33,11 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
 			}
 			set
 			{
-				// Only a real change reloads, but the loaded config is thrown away, so
-				// _autoTagConfig stays the same until ReloadConfig.
+				// Only a real change reloads the configuration.
 				if (_isAutoTaggingEnabled != value)
 				{
 					_isAutoTaggingEnabled = value;
-					LoadAutoTagConfig();
+					_autoTagConfig = LoadAutoTagConfig();
 				}
 			}
 		}
