@@ -174,6 +174,26 @@ namespace Logging.Tests
         }
 
         [Fact]
+        public void OutputAddedAfterFirstUseReceivesAndDisposedLoggerStops()
+        {
+            using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var port = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
+            var handler = new LoggingApplicationHandler("A", new LoggingOutputConfiguration[] { new LoggingOutputFlatFileConfiguration { LogDirectoryPath = _dir.FullName, LogFileName = "a.log" } });
+            handler.Info("first");
+
+            handler.AddOutputConfiguration(new LoggingOutputUdpConfiguration { TargetPort = port });
+            handler.Info("second " + _tag);
+            Assert.Contains("second " + _tag, Receive(listener));
+
+            var logger = handler.NLogger.Value;
+            handler.Dispose();
+            logger.Info("after " + _tag);
+            listener.Client.ReceiveTimeout = 1000;
+            IPEndPoint from = null;
+            Assert.Throws<SocketException>(() => listener.Receive(ref from));
+        }
+
+        [Fact]
         public void UdpOutputSplitsLargeMessagesIntoNumberedChunks()
         {
             using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));

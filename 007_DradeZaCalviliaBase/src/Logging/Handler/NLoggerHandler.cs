@@ -84,8 +84,11 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 if (_targetsCache.TryAdd(configuration.ConfigurationIdentifier, target))
                 {
                     // Before the logger exists there is no rule yet; CreateLogger picks the cached
-                    // target up later.
+                    // target up later. Once it exists, the loggers are reconfigured so the new
+                    // target is initialized and written to.
                     _nLogRule?.Targets.Add(target);
+                    if (_nLogRule is not null)
+                        LogManager.ReconfigExistingLoggers();
                     LoggingOutputConfigurationsSource.Add(configuration);
                 }
                 else
@@ -166,6 +169,9 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                         if (i >= 3)
                             throw new NLogConfigurationException("The configuration could not be removed", removalException);
                     }
+
+                    // Existing loggers keep the removed rule's targets until they are reconfigured.
+                    global::NLog.LogManager.ReconfigExistingLoggers();
 
                     // Flush errors are ignored; the continuation does nothing.
                     foreach (var target in _nLogRule.Targets)
