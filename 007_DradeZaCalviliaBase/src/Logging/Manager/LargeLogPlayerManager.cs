@@ -222,7 +222,9 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
             RemainingStepsToPlay = steps;
             State = LogPlayerState.Playing;
-            // Releases the worker blocked in DoPlay.
+            // Drops the signal of the worker's last park, so DoPause waits for the next one, then
+            // releases the worker blocked in DoPlay.
+            _threadPausedEvent.Reset();
             _threadReleasedEvent.Set();
         }
 

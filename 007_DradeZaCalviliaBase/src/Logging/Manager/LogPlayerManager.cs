@@ -468,9 +468,11 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
             }
 
             // Steps and state are set before the worker is released, so it sees them when it
-            // wakes.
+            // wakes. The signal of the worker's last park is dropped, so DoPause waits for the
+            // next one.
             this.RemainingStepsToPlay = steps;
             this.State = LogPlayerState.Playing;
+            this._threadPausedEvent.Reset();
             this._threadReleasedEvent.Set();
         }
 
