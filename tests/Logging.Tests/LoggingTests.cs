@@ -100,6 +100,20 @@ namespace Logging.Tests
         }
 
         [Fact]
+        public void DesktopFrameworkTraceHandlerSendsToUdpTargetLikeTheDefaultOne()
+        {
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6111));
+            var configuration = CalviliaLoggingConfiguration.DesktopDefault;
+            configuration.ChangeLoggingFolder(_dir.FullName);
+            using var manager = new LoggingManager(configuration);
+            manager.CalviliaFrameworkLoggingTraceHandler.IsActive = true;
+
+            manager.CalviliaFrameworkLoggingTraceHandler.Message("framework trace " + _tag);
+
+            Assert.Contains("framework trace " + _tag, Receive(udp));
+        }
+
+        [Fact]
         public void FfmpegHandlerWritesToFolderUdpTargetAndSyslog()
         {
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 6111));

@@ -79,7 +79,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                     DefaultTracesHandlerConfiguration = LoggingHandlerConfiguration.TraceHandlerDesktopDefault,
                     
                     CalviliaApplicationHandlerConfiguration = LoggingHandlerConfiguration.ApplicationHandlerDesktopDefault,
-                    CalviliaTracesHandlerConfiguration = LoggingHandlerConfiguration.TraceHandlerCloudDefault
+                    CalviliaTracesHandlerConfiguration = LoggingHandlerConfiguration.TraceHandlerDesktopDefault
                 };
             }
         }
