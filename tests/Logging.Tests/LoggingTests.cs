@@ -15,6 +15,7 @@ using DradeZa.Calvilia.Base.Logging.Interface;
 using DradeZa.Calvilia.Base.Logging.Manager;
 using DradeZa.Calvilia.Base.Logging.Model;
 using Newtonsoft.Json.Linq;
+using NLog.Targets.Syslog.Settings;
 using Xunit;
 
 // NLog's configuration is process-wide, so the tests of this project run one after the other.
@@ -128,6 +129,22 @@ namespace Logging.Tests
             Assert.Equal("FFMPEG", (string)JObject.Parse(chunk[4])["LogHandler"]);
             Assert.Matches($"^<12>[A-Z][a-z]{{2}} [ 0-9]\\d \\d\\d:\\d\\d:\\d\\d \\S+ \\S+: .*WARN.*ffmpeg {_tag}$", Receive(syslog));
             Assert.Contains(manager.OtherLoggingApplicationHandlers.Value["FFMPEG"].GetAllLogEntries(), e => e.Message == "ffmpeg " + _tag);
+        }
+
+        [Fact]
+        public void SyslogCloneHasItsOwnSettings()
+        {
+            var original = new LoggingOutputSyslogConfiguration();
+            var clone = (LoggingOutputSyslogConfiguration)original.DeepClone();
+
+            clone.Enforcement.TruncateMessageTo = 80;
+            clone.MessageCreation.Facility = Facility.Kernel;
+            clone.MessageSend.Udp.Port = 1514;
+
+            Assert.Equal(1024, original.Enforcement.TruncateMessageTo);
+            Assert.Equal(Facility.User, original.MessageCreation.Facility);
+            Assert.Equal(514, original.MessageSend.Udp.Port);
+            Assert.Equal((true, 80, Facility.Kernel, "127.0.0.1"), (clone.Enforcement.ReplaceInvalidCharacters, clone.Enforcement.TruncateMessageTo, clone.MessageCreation.Facility, clone.MessageSend.Udp.Server));
         }
 
         [Fact]

@@ -61,11 +61,12 @@ namespace DradeZa.Calvilia.Base.Logging.Model
         /// <inheritdoc />
         public override LoggingOutputConfiguration DeepClone()
         {
+            // The three settings objects are copied, so a change on the clone leaves this one as is.
             return new LoggingOutputSyslogConfiguration
             {
-                Enforcement = Enforcement,
-                MessageCreation = MessageCreation,
-                MessageSend = MessageSend
+                Enforcement = new EnforcementConfig { ReplaceInvalidCharacters = Enforcement.ReplaceInvalidCharacters, TruncateMessageTo = Enforcement.TruncateMessageTo },
+                MessageCreation = new MessageBuilderConfig { Facility = MessageCreation.Facility },
+                MessageSend = new MessageTransmitterConfig { Udp = new UdpConfig { Server = MessageSend.Udp.Server, Port = MessageSend.Udp.Port } }
             };
         }
 
