@@ -225,6 +225,17 @@ namespace Logging.Tests
         }
 
         [Fact]
+        public void FlatFileStorageSkipsBlankLines()
+        {
+            var path = Path.Combine(_dir.FullName, "flat.log");
+            File.WriteAllText(path, "{\"TimeStamp\":\"2026-01-01T00:00:00+00:00\",\"Message\":\"1\"}\n\n  \n{\"TimeStamp\":\"2026-01-02T00:00:00+00:00\",\"Message\":\"2\"}\n");
+            var storage = new FlatFileQueryableLogStorageHandler(path);
+
+            Assert.Equal(new[] { "1", "2" }, storage.GetAllLogEntries().Select(e => e.Message));
+            Assert.Equal(new[] { "2" }, storage.FindLogEntriesByTimeStamp(new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc), DateTime.MaxValue).Select(e => e.Message));
+        }
+
+        [Fact]
         public void UdpOutputSplitsLargeMessagesIntoNumberedChunks()
         {
             using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));

@@ -46,8 +46,9 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
         private IEnumerable<LoggingMessage> ReadLogs()
         {
-            // Lazy: the file is read again on every enumeration.
-            return _readingHandler.GetLogLines().Select(JsonConvert.DeserializeObject<LoggingMessage>);
+            // Lazy: the file is read again on every enumeration. An empty or blank line
+            // deserializes to null and is skipped.
+            return _readingHandler.GetLogLines().Select(JsonConvert.DeserializeObject<LoggingMessage>).Where(oneMessage => oneMessage != null);
         }
     }
 }
