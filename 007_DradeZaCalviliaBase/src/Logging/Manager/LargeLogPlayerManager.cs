@@ -471,11 +471,12 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
             if (disposing)
             {
-                // Sets the exit flag and releases the worker, then waits at most 200 ms for it
-                // before disposing the handles it uses.
+                // Sets the exit flag, cancels a pending sleep and releases the worker, then waits
+                // for it to leave its loop before disposing the handles it uses.
                 _threadMustExit = true;
+                _sleepHandler.Cancel();
                 _threadReleasedEvent.Set();
-                _worker.Join(200);
+                _worker.Join();
                 _threadReleasedEvent.Dispose();
                 _threadPausedEvent.Dispose();
                 _sleepHandler.Dispose();

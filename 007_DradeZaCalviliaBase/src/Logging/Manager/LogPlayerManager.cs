@@ -605,9 +605,11 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
                 // The flag is set before the worker is released, because the worker checks it
                 // right after waking.
                 this._threadMustExit = true;
+                this._sleepHandler.Cancel();
                 this._threadReleasedEvent.Set();
-                // Waits at most 200 ms for the worker to leave its loop.
-                this._worker.Join(200);
+                // Waits for the worker to leave its loop, a pending sleep being cancelled above,
+                // before the handles it uses are disposed.
+                this._worker.Join();
                 this._threadReleasedEvent.Dispose();
                 this._threadPausedEvent.Dispose();
                 this._sleepHandler.Dispose();
