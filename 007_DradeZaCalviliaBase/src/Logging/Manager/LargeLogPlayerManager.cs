@@ -358,7 +358,8 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
                 }
 
                 // End-of-pass handling before delivery. With RemainingLoops = 3, the sources are
-                // played three times, and -1 restarts forever.
+                // played three times, and -1 restarts forever. Sources without any message pause
+                // even so.
                 if (_nextMessage == null)
                 {
                     if (RemainingLoops > 1)
@@ -370,7 +371,8 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
                     {
                         InitializeMessageBuffer();
                     }
-                    else
+
+                    if (_nextMessage == null)
                     {
                         State = LogPlayerState.Paused;
                         continue;

@@ -685,10 +685,12 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
                     {
                         this.CurrentIndex = 0;
                     }
-                    else
+
+                    if (this.CurrentIndex >= this._logMessages.Count)
                     {
-                        // Last pass done: the index stays past the end, so a later Play pauses
-                        // again here until Stop, Rewind or SetCurrentIndex moves it back.
+                        // Last pass done, or no message loaded: the index stays past the end, so a
+                        // later Play pauses again here until Stop, Rewind or SetCurrentIndex moves
+                        // it back.
                         this.State = LogPlayerState.Paused;
                         continue;
                     }
