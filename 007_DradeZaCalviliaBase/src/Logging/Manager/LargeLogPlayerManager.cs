@@ -267,13 +267,13 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
             if (State != LogPlayerState.Paused)
                 throw new InvalidOperationException($"{nameof(JumpToTimestamp)} may only be executed when paused.");
 
-            LoggingMessage nextMessage = null;
-            // Discards messages older than timeStamp; the first one at or after it becomes next,
-            // or null if none exists. The current _nextMessage itself is not compared.
-            while (_messageBuffer.TryPop(out nextMessage) && nextMessage.OriginTimeStamp < timeStamp){}
+            var previousMessage = _nextMessage;
+            // Discards messages older than timeStamp, waiting for the buffer to refill; the first
+            // one at or after it becomes next, or null once the sources are exhausted. The current
+            // _nextMessage itself is not compared.
+            do { ReadNextMessage(); } while (_nextMessage != null && _nextMessage.OriginTimeStamp < timeStamp);
 
-            _previousMessage = _nextMessage;
-            _nextMessage = nextMessage;
+            _previousMessage = previousMessage;
         }
 
         public void Stop()
