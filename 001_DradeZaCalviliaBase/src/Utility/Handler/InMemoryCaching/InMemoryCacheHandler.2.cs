@@ -126,6 +126,8 @@ namespace DradeZa.Calvilia.Base.Utility.Handler.InMemoryCaching
 
                 BackendSetMethod.Invoke(_storeConnectionHandler, key, value);
                 Cache.Add(key, new InMemoryCacheEntry<TKey, TValue>(key, value));
+
+                CacheSizeReduction();
             }
         }
 

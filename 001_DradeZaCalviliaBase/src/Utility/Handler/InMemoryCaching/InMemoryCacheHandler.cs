@@ -109,6 +109,8 @@ namespace DradeZa.Calvilia.Base.Utility.Handler.InMemoryCaching
 
                 BackendSetMethod.Invoke(key, value);
                 Cache.Add(key, new InMemoryCacheEntry<TKey, TValue>(key, value));
+
+                CacheSizeReduction();
             }
         }
 
