@@ -117,6 +117,11 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
             using (var streamWriter = new StreamWriter(memoryStream, Encoding.UTF8, 1024, true))
             {
                 var readingHandler = GetLogReadingHandler(outputConfigurations, logType);
+                if (readingHandler == null)
+                {
+                    throw new InvalidOperationException("None of the provided logging configurations allows to read logs back.");
+                }
+
                 foreach (var line in readingHandler.GetLogLines())
                 {
                     streamWriter.WriteLine(line);
