@@ -148,7 +148,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
                 // This line runs only for the four names accepted above. Trace, Debug and Off can
                 // therefore never become the minimum, even though NLog can parse them.
-                var nLoggerLevel = global::NLog.LogLevel.FromString(value);
+                var nLoggerLevel = global::NLog.LogLevel.FromString(value.Trim());
                 // This stores NLog's own level name, so "warn" or "WARN" is kept as "Warn", the
                 // same spelling as the sub type constants.
                 this._minLogSubType = nLoggerLevel.Name;
@@ -389,6 +389,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         /// <param name="formatArguments"> Optional format arguments. </param>
         public void Error(string messageFormat, params object[] formatArguments)
         {
+            Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), ERROR_LOG_SUB_TYPE);
             // Arguments are guarded before the level filter, so an empty format throws even when
             // Error is filtered out.
             Guard.ArgumentNotNullOrEmpty(messageFormat, nameof(messageFormat));
