@@ -37,7 +37,8 @@ namespace DradeZa.Calvilia.Base.Logging.Model
             this.IsActive = other.IsActive;
             this.MinLogSubType = other.MinLogSubType;
             // Each output is cloned, so the copy never shares output objects with the source.
-            this.OutputConfigurations = configurationEnumerable.Select(oneConfig => oneConfig.DeepClone()).ToList();
+            // Null entries are dropped, as in Merge.
+            this.OutputConfigurations = configurationEnumerable.Where(oneConfig => oneConfig != null).Select(oneConfig => oneConfig.DeepClone()).ToList();
         }
 
         [NotNull]
