@@ -182,14 +182,15 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
         private Logger CreateLogger()
         {
-            // LoggingRule needs a target in its constructor: the first cached target, or a
-            // NullTarget when no output was configured. The rest are added below.
-            var nLogTarget = _targetsCache.Values.FirstOrDefault() ?? new global::NLog.Targets.NullTarget();
-
             // Static lock because LogManager.Configuration is read, changed and written back
-            // process-wide by every handler.
+            // process-wide by every handler. The target lock keeps AddOutputConfiguration out
+            // until the rule holds every cached target.
+            lock (_targetLock)
             lock (_loggerCreationLock)
             {
+                // LoggingRule needs a target in its constructor: the first cached target, or a
+                // NullTarget when no output was configured. The rest are added below.
+                var nLogTarget = _targetsCache.Values.FirstOrDefault() ?? new global::NLog.Targets.NullTarget();
                 var logger = LogManager.GetLogger(_loggerName());
                 _nLogRule = new LoggingRule(logger.Name, global::NLog.LogLevel.Trace, nLogTarget);
                 foreach (var target in _targetsCache.Values.Skip(1))
