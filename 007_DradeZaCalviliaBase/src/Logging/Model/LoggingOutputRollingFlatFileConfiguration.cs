@@ -44,9 +44,8 @@ namespace DradeZa.Calvilia.Base.Logging.Model
         /// The size limit.
         /// </value>
         [PublicAPI]
-        public static long SizeLimit
+        public long SizeLimit
         {
-            // Static, so one limit applies to every instance, and DeepClone does not carry it.
             get
             {
                 return _sizeLimit;
@@ -102,7 +101,8 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                 ConcurrentWriteAttemptDelay = ConcurrentWriteAttemptDelay,
                 ConcurrentWriteAttempts = ConcurrentWriteAttempts,
                 ConcurrentWrites = ConcurrentWrites,
-                MaxArchiveFiles = MaxArchiveFiles
+                MaxArchiveFiles = MaxArchiveFiles,
+                SizeLimit = SizeLimit
             };
         }
 
@@ -115,6 +115,6 @@ namespace DradeZa.Calvilia.Base.Logging.Model
         private const long MIN_SIZE = 200 * KB_SIZE;
         private const long MAX_SIZE = 500 * MB_SIZE;
 
-        private static long _sizeLimit = MAX_SIZE;
+        private long _sizeLimit = MAX_SIZE;
     }
 }

@@ -178,7 +178,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                 ArchiveEvery = rollingFileConfiguration.ArchiveEvery,
                 ArchiveFileName = archivedFilePath,
                 ArchiveNumbering = rollingFileConfiguration.ArchiveNumbering,
-                ArchiveAboveSize = LoggingOutputRollingFlatFileConfiguration.SizeLimit,
+                ArchiveAboveSize = rollingFileConfiguration.SizeLimit,
                 MaxArchiveFiles = rollingFileConfiguration.MaxArchiveFiles,
                 ArchiveDateFormat = rollingFileConfiguration.ArchiveDateFormat,
             };
