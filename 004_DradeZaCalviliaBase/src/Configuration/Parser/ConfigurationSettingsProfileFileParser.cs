@@ -596,8 +596,9 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 Match profileFileNameMatch = ProfileFileNameExpression.Match(oneEntry.FullName);
                 Group schemaNameGroup = profileFileNameMatch.Groups[EXPRESSION_GROUP_SCHEMA_NAME];
                 Group profileNameMatchGroup = profileFileNameMatch.Groups[EXPRESSION_GROUP_PROFILE_NAME];
-                // Only entries belonging to the requested schema are restored.
-                if (schemaNameGroup.Success && profileNameMatchGroup.Success && (schemaNameGroup.Value == settingsSchemaName))
+                // Only entries belonging to the requested schema are restored, and only a plain
+                // file name, so the profile file stays inside the schema folder.
+                if (schemaNameGroup.Success && profileNameMatchGroup.Success && (schemaNameGroup.Value == settingsSchemaName) && (Path.GetFileName(profileNameMatchGroup.Value) == profileNameMatchGroup.Value))
                 {
                     DoRestoreProfile(settingsSchemaName, profileNameMatchGroup.Value, oneEntry);
                 }
