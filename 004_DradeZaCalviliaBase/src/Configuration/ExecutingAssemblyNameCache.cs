@@ -46,8 +46,6 @@ namespace DradeZa.Calvilia.Base.Configuration
             // lastMethod ends as the outermost remaining frame.
             foreach (var methodInfo in stackFrames.Select(t => t.GetMethod()).OfType<MethodInfo>())
             {
-                lastMethod = methodInfo;
-
                 // A later void Main overrides an earlier one, so the outermost matching Main on
                 // the stack wins.
                 if (methodInfo.Name == "Main" && methodInfo.ReturnType == typeof(void))
@@ -56,8 +54,11 @@ namespace DradeZa.Calvilia.Base.Configuration
                 }
                 else if (invokeByReflection is null && methodInfo.Name == "InvokeMethod" && methodInfo.IsStatic && methodInfo.DeclaringType == typeof(RuntimeMethodHandle))
                 {
-                    invokeByReflection = methodInfo;
+                    // The frame just inside the runtime's invoke is the method it invoked.
+                    invokeByReflection = lastMethod;
                 }
+
+                lastMethod = methodInfo;
             }
 
             // Fallback order: void Main, then the reflection entry point, then the outermost
