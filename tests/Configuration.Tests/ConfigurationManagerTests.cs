@@ -262,6 +262,17 @@ namespace Configuration.Tests
         }
 
         [Fact]
+        public void NamesByTagsStayAsReturnedWhileDefinitionsAreAdded()
+        {
+            var schema = Schema(NewManager(), "a", "b");
+            foreach (var name in schema.GetSettingItemNamesByTags(new string[0]))
+            {
+                schema.CreateOrUpdateSettingItemDefinition(name + "2", "", "");
+            }
+            Assert.Equal(new[] { "a", "a2", "b", "b2" }, schema.GetSettingItemNamesByTags(new string[0]).OrderBy(n => n));
+        }
+
+        [Fact]
         public void SchemasValidateWrittenFilesAndReportBrokenOnes()
         {
             var manager = NewManager();

@@ -269,8 +269,17 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         public IEnumerable<SettingItemDefinition> GetAllSettingItemDefinitions(string schemaName)
         {
             CheckDisposedState();
-            // Returns the schema's own list, not a copy.
-            return GetSchemaOrThrow(schemaName).SettingDefinitions;
+            var schemaInfo = GetSchemaOrThrow(schemaName);
+            // A copy of the schema's list, taken under the lock; the definitions are shared.
+            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(1000);
+            try
+            {
+                return schemaInfo.SettingDefinitions.ToList();
+            }
+            finally
+            {
+                schemaInfo.SchemaChangesLock.ExitReadLock();
+            }
         }
 
         /// <summary>
@@ -370,12 +379,14 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             {
                 // An item matches only when it carries every requested tag. An empty tag list
                 // matches every item, since All is true on an empty sequence. Example: tags
-                // {"a","b"} select an item tagged {"a","b","c"} but not one tagged {"a"}.
+                // {"a","b"} select an item tagged {"a","b","c"} but not one tagged {"a"}. The names
+                // are copied while the lock is held.
                 return schemaInfo
                     .Schema
                     .SettingItemDefinitions
                     .Where(oneDef => tags.All(oneTag => oneDef.tagsSource.Contains(oneTag)))
-                    .Select(oneDef => oneDef.Name);
+                    .Select(oneDef => oneDef.Name)
+                    .ToList();
             }
             finally
             {
