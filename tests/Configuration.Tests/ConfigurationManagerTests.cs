@@ -10,10 +10,13 @@ using DradeZa.Calvilia.Base.Configuration.ClientLib.XmlSchema;
 using DradeZa.Calvilia.Base.Configuration.Handler;
 using DradeZa.Calvilia.Base.Configuration.Interface;
 using DradeZa.Calvilia.Base.Configuration.Manager;
+using DradeZa.Calvilia.Base.Configuration.Sources;
 using DradeZa.Calvilia.Base.ExceptionHandling.Handler;
 using DradeZa.Calvilia.Base.Logging.Manager;
 using DradeZa.Calvilia.Base.Logging.Model;
+using Microsoft.Extensions.Configuration;
 using Xunit;
+using ConfigurationManager = DradeZa.Calvilia.Base.Configuration.Manager.ConfigurationManager;
 
 namespace Configuration.Tests
 {
@@ -270,6 +273,19 @@ namespace Configuration.Tests
                 schema.CreateOrUpdateSettingItemDefinition(name + "2", "", "");
             }
             Assert.Equal(new[] { "a", "a2", "b", "b2" }, schema.GetSettingItemNamesByTags(new string[0]).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void PrefixedJsonAndXmlSettingsAreFoundInAnyCase()
+        {
+            Directory.CreateDirectory(_root);
+            File.WriteAllText(Path.Combine(_root, "s.json"), "{\"Section\":{\"Item\":\"j\"}}");
+            File.WriteAllText(Path.Combine(_root, "s.xml"), "<settings><Section><Item>x</Item></Section></settings>");
+            var configuration = new ConfigurationBuilder().SetBasePath(_root)
+                .Add(new CalviliaJsonConfigurationSource { Path = "s.json", ConfigurationPrefix = "Json" })
+                .Add(new CalviliaXmlConfigurationSource { Path = "s.xml", ConfigurationPrefix = "Xml" }).Build();
+            Assert.Equal("j", configuration["json:section:item"]);
+            Assert.Equal("x", configuration["xml:section:item"]);
         }
 
         [Fact]

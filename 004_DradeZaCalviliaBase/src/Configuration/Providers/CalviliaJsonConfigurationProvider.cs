@@ -44,7 +44,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Providers
                 // With prefix "Timing:", key "Section:Item" becomes "Timing:Section:Item".
                 return Data
                     .Select(x => new {Key = prefix + x.Key, x.Value})
-                    .ToDictionary(x => x.Key, x => x.Value);
+                    .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
             }
         }
     }

@@ -26,7 +26,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Providers
             // "Timing:Section:Item".
             Data = XmlStreamConfigurationProvider.Read(stream, XmlDocumentDecryptor.Instance)
                 .Select(x => new { Key = _prefix+x.Key, x.Value })
-                .ToDictionary(x => x.Key, x => x.Value);
+                .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
         }
     }
 }
