@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Xml;
 using System.Xml.Schema;
+using DradeZa.Calvilia.Base.Configuration;
 using DradeZa.Calvilia.Base.Configuration.ClientLib.XmlSchema;
 using DradeZa.Calvilia.Base.Configuration.Handler;
 using DradeZa.Calvilia.Base.Configuration.Interface;
@@ -97,6 +98,20 @@ namespace Configuration.Tests
                 Thread.Sleep(50);
             }
             return condition();
+        }
+
+        [Fact]
+        public void InitializeCanBeRepeatedAfterTheFolderFailed()
+        {
+            Directory.CreateDirectory(_root);
+            var file = Path.Combine(_root, "not-a-folder");
+            File.WriteAllText(file, "");
+            var manager = new ConfigurationManager();
+            _managers.Add(manager);
+            var exceptionHandler = new ExceptionHandler(_loggingManager);
+            Assert.Throws<ConfigurationStorageException>(() => manager.Initialize(exceptionHandler, _loggingManager, new DirectoryInfo(file)));
+            manager.Initialize(exceptionHandler, _loggingManager, new DirectoryInfo(_root));
+            Assert.Equal("default-a", Schema(manager, "a").GetOrCreateSettingsProfileHandler("PRODUCTION").GetValue("a"));
         }
 
         [Fact]

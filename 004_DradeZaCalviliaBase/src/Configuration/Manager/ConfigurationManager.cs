@@ -983,7 +983,17 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 // The parser constructor may throw anything. WrapParserExceptions lets the listed
                 // exception types through unchanged and turns every other exception into a
                 // ConfigurationStorageException.
-                DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser( configurationRootFolder, LoggingManager, exceptionHandler ) );
+                try
+                {
+                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser( configurationRootFolder, LoggingManager, exceptionHandler ) );
+                }
+                catch
+                {
+                    // A parser that could not be built leaves the manager uninitialized, so that
+                    // Initialize can be called again.
+                    _isInitialized = 0;
+                    throw;
+                }
 
                 try
                 {
@@ -1038,7 +1048,15 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 DefaultReportGenerator = new CsvConfigurationReportGenerator();
                 // The custom assembly name is handed to the parser as well, so schema files are
                 // resolved for that name instead of the executing assembly's.
-                DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser( configurationRootFolder, customAssemblyName, loggingManager, exceptionHandler ) );
+                try
+                {
+                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser( configurationRootFolder, customAssemblyName, loggingManager, exceptionHandler ) );
+                }
+                catch
+                {
+                    _isInitialized = 0;
+                    throw;
+                }
 
                 // Create default environment schema
                 try
@@ -1088,7 +1106,15 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 DefaultReportGenerator = new CsvConfigurationReportGenerator();
                 // Both the explicit version and the custom assembly name are used: the version for
                 // the environment schema, the name for the parser.
-                DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser(configurationRootFolder, customAssemblyName, LoggingManager, exceptionHandler ) );
+                try
+                {
+                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser(configurationRootFolder, customAssemblyName, LoggingManager, exceptionHandler ) );
+                }
+                catch
+                {
+                    _isInitialized = 0;
+                    throw;
+                }
 
                 // Create default environment schema
                 try
@@ -1135,7 +1161,15 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 DefaultReportGenerator = new CsvConfigurationReportGenerator();
                 // The parser gets no assembly name, matching the executing assembly name stored in
                 // CustomAssemblyName above.
-                DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser(configurationRootFolder, loggingManager, exceptionHandler ) );
+                try
+                {
+                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser(configurationRootFolder, loggingManager, exceptionHandler ) );
+                }
+                catch
+                {
+                    _isInitialized = 0;
+                    throw;
+                }
 
                 // Create default environment schema
                 try
