@@ -710,7 +710,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                     ExceptionHandler.CaptureAsError(exception2, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved to file.", profile.SettingsProfileName, profile.SchemaName));
                 }
 
-                _profileListLock.EnterReaderLockOrThrow(1000);
+                _profileListLock.EnterWriterLockOrThrow(1000);
                 try
                 {
                     string profileKey = BuildProfileKey(settingsSchemaName, settingsProfileName);
@@ -720,7 +720,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 }
                 finally
                 {
-                    _profileListLock.ExitReadLock();
+                    _profileListLock.ExitWriteLock();
                 }
 
                 // A reload queued by the file's last changes would find the file gone.
