@@ -1427,7 +1427,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                         string profileName = profileNameGroup.Value;
                         string profileKey = BuildProfileKey(schemaName, profileName);
                         bool removedKnownProfile = false;
-                        _profileListLock.EnterReaderLockOrThrow(1000);
+                        _profileListLock.EnterWriterLockOrThrow(1000);
                         try
                         {
                             if (LoadedProfileInfoItems.TryGetValue(profileKey, out ProfileInfo _))
@@ -1442,7 +1442,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                         }
                         finally
                         {
-                            _profileListLock.ExitReadLock();
+                            _profileListLock.ExitWriteLock();
                         }
 
                         if (removedKnownProfile)
