@@ -266,12 +266,20 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         public bool HasPendingWriteChangesInAnyProfile(string settingsSchemaName)
         {
             CheckDisposedState();
-            foreach (var pi in LoadedProfileInfoItems.Values.Where(pi => pi.Profile.SchemaName == settingsSchemaName))
+            _profileListLock.EnterReaderLockOrThrow(1000);
+            try
             {
-                if (pi.LastWriteRequest != DateTime.MaxValue)
+                foreach (var pi in LoadedProfileInfoItems.Values.Where(pi => pi.Profile.SchemaName == settingsSchemaName))
                 {
-                    return true;
+                    if (pi.LastWriteRequest != DateTime.MaxValue)
+                    {
+                        return true;
+                    }
                 }
+            }
+            finally
+            {
+                _profileListLock.ExitReadLock();
             }
 
             return false;
@@ -280,12 +288,20 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         public bool HasPendingWriteChangesInAnySchema()
         {
             CheckDisposedState();
-            foreach (ProfileInfo info in LoadedProfileInfoItems.Values)
+            _profileListLock.EnterReaderLockOrThrow(1000);
+            try
             {
-                if (info.LastWriteRequest != DateTime.MaxValue)
+                foreach (ProfileInfo info in LoadedProfileInfoItems.Values)
                 {
-                    return true;
+                    if (info.LastWriteRequest != DateTime.MaxValue)
+                    {
+                        return true;
+                    }
                 }
+            }
+            finally
+            {
+                _profileListLock.ExitReadLock();
             }
 
             return false;
