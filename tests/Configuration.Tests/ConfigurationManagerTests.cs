@@ -237,6 +237,17 @@ namespace Configuration.Tests
         }
 
         [Fact]
+        public void ProfilesOfASchemaThatItsNamePrefixesAreNotListed()
+        {
+            var manager = NewManager();
+            Schema(manager, "a").GetOrCreateSettingsProfileHandler("PRODUCTION");
+            var shorter = manager.GetOrCreateSchemaHandler("ENV", "1");
+            shorter.CreateOrUpdateSettingItemDefinition("a", "", "");
+            shorter.GetOrCreateSettingsProfileHandler("OTHER");
+            Assert.Equal(new[] { "OTHER" }, shorter.GetAllKnownProfileNames());
+        }
+
+        [Fact]
         public void BackupIsRestoredIntoLoadedProfiles()
         {
             var manager = NewManager();

@@ -476,7 +476,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             _profileListLock.EnterReaderLockOrThrow(1000);
             try
             {
-                profilesKnownInMemory = LoadedProfileInfoItems.Where(oneKvp => oneKvp.Key.StartsWith(schemaName, StringComparison.Ordinal)).Select(v => v.Value.Header.ProfileName).ToList();
+                profilesKnownInMemory = LoadedProfileInfoItems.Where(oneKvp => oneKvp.Value.Profile.SchemaName == schemaName).Select(v => v.Value.Header.ProfileName).ToList();
             }
             finally
             {
