@@ -949,11 +949,19 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   /// <exception cref="KeyNotFoundException">If a profile with the given name is not existing</exception>
   private ConfigurationSettingsProfileHandler GetExistingSettingsProfileHandlerOrThrow(string profileName, string errorMessage)
   {
-   // This existence check reads the dictionary without taking the lock. A profile that is known
-   // but not yet loaded is therefore reported as missing.
-   if (!this.ProfileHandlers.ContainsKey(profileName))
+   // Only loaded profiles are in the dictionary, so a profile that is known but not yet loaded is
+   // reported as missing.
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   try
    {
-    throw new KeyNotFoundException(errorMessage);
+    if (!this.ProfileHandlers.ContainsKey(profileName))
+    {
+     throw new KeyNotFoundException(errorMessage);
+    }
+   }
+   finally
+   {
+    this.ProfileHandlersListLock.ExitReadLock();
    }
 
    return this.DoGetOrCreateSettingsProfileHandler(profileName);
