@@ -246,6 +246,8 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
         /// </summary>
         public void SetReportGeneratorToAllSchemaHandlers( IConfigurationReportGenerator reportGenerator )
         {
+            CheckDisposedState();
+            CheckInitializedState();
             LoggingManager.CalviliaFrameworkLoggingTraceHandler.Message(new List<KeyValuePair<string, string>> { _logConfigurationRootFolder, _logCustomAssemblyName }, "{0}.{1}", LOG_MESSAGE_PREFIX, nameof( SetReportGeneratorToAllSchemaHandlers ));
 
             // This lock is needed to be sure that either the set-the-report-generator function or this function is executed. It must not happen that they are executed at the same time.
