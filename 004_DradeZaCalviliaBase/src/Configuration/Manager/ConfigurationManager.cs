@@ -162,12 +162,11 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 Guard.ArgumentNotNull(value, nameof(value));
 
                 // Enter the lock to finally guard the add/remove operation.
+                HandlersListLock.EnterWriterLockOrThrow(1000);
                 try
                 {
                     // The write lock excludes readers such as BackupAll and RestoreAll, so they
                     // never see the dictionary between the remove and the add below.
-                    HandlersListLock.EnterWriterLockOrThrow(1000);
-
                     // Remove the old default schema... but only if it was registered before. 
                     // It's possible that this method is called before the environment manager is initialized... and the environment manager too defines a default report generator, which is then initialized.
                     if (_defaultEnvironmentSchema != null && _defaultEnvironmentSchema.SchemaName != value.SchemaName)
