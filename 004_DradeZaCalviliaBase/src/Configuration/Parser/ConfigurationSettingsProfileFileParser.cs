@@ -389,7 +389,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 // if a save is queued, then save now
                 lock (_profilesToSave)
                 {
-                    foreach (KeyValuePair<string, ProfileInfo> oneProfileKvp in LoadedProfileInfoItems.Where(oneKvp => oneKvp.Key.StartsWith(settingsSchemaName, StringComparison.Ordinal)))
+                    foreach (KeyValuePair<string, ProfileInfo> oneProfileKvp in LoadedProfileInfoItems.Where(oneKvp => oneKvp.Value.Profile.SchemaName == settingsSchemaName))
                     {
                         ProfileInfo profileInfo = oneProfileKvp.Value;
                         if (_profilesToSave.Remove(profileInfo))
