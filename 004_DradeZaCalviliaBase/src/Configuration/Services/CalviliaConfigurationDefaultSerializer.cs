@@ -122,8 +122,17 @@ namespace DradeZa.Calvilia.Base.Configuration.Services
                 // Null means no profile has been set for this type yet.
                 return null;
             }
-            // Read as JSON, matching the .json name the path always has.
-            return JsonSerializer.Deserialize<ConfigurationProfile>(File.ReadAllText(filePath));
+            // Read as JSON, matching the .json name the path always has, under the lock that
+            // SetProfile hands to its writer.
+            _locker.AcquireReaderLock(Timeout.Infinite);
+            try
+            {
+                return JsonSerializer.Deserialize<ConfigurationProfile>(File.ReadAllText(filePath));
+            }
+            finally
+            {
+                _locker.ReleaseReaderLock();
+            }
         }
 
         #endregion
