@@ -173,9 +173,13 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                     // Existing loggers keep the removed rule's targets until they are reconfigured.
                     global::NLog.LogManager.ReconfigExistingLoggers();
 
-                    // Flush errors are ignored; the continuation does nothing.
+                    // Flush errors are ignored; the continuation does nothing. No longer in the
+                    // configuration, the targets are then closed here, which writes what they
+                    // still hold, as LogManager.Shutdown does for the configured ones.
                     foreach (var target in _nLogRule.Targets)
                         target.Flush(exception => { });
+                    foreach (var target in _nLogRule.Targets)
+                        target.Dispose();
                 }
             }
         }
