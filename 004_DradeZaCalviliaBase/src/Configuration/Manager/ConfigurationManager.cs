@@ -464,6 +464,23 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
         }
 
         /// <summary>
+        /// Builds the default schema parser with wrapped exceptions. A parser that could not be
+        /// built leaves the manager uninitialized, so that Initialize can be called again.
+        /// </summary>
+        private ConfigurationSchemaFileParser CreateDefaultSchemaParser(Func<ConfigurationSchemaFileParser> parserFunc)
+        {
+            try
+            {
+                return WrapParserExceptions(parserFunc);
+            }
+            catch
+            {
+                _isInitialized = 0;
+                throw;
+            }
+        }
+
+        /// <summary>
         /// Helper function to separate custom exceptions from all other exceptions.
         /// </summary>
         /// <param name="parserFunc">
@@ -984,17 +1001,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 // The parser constructor may throw anything. WrapParserExceptions lets the listed
                 // exception types through unchanged and turns every other exception into a
                 // ConfigurationStorageException.
-                try
-                {
-                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser( configurationRootFolder, LoggingManager, exceptionHandler ) );
-                }
-                catch
-                {
-                    // A parser that could not be built leaves the manager uninitialized, so that
-                    // Initialize can be called again.
-                    _isInitialized = 0;
-                    throw;
-                }
+                DefaultSchemaParser = CreateDefaultSchemaParser( () => new ConfigurationSchemaFileParser( configurationRootFolder, LoggingManager, exceptionHandler ) );
 
                 try
                 {
@@ -1049,15 +1056,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 DefaultReportGenerator = new CsvConfigurationReportGenerator();
                 // The custom assembly name is handed to the parser as well, so schema files are
                 // resolved for that name instead of the executing assembly's.
-                try
-                {
-                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser( configurationRootFolder, customAssemblyName, loggingManager, exceptionHandler ) );
-                }
-                catch
-                {
-                    _isInitialized = 0;
-                    throw;
-                }
+                DefaultSchemaParser = CreateDefaultSchemaParser( () => new ConfigurationSchemaFileParser( configurationRootFolder, customAssemblyName, loggingManager, exceptionHandler ) );
 
                 // Create default environment schema
                 try
@@ -1107,15 +1106,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 DefaultReportGenerator = new CsvConfigurationReportGenerator();
                 // Both the explicit version and the custom assembly name are used: the version for
                 // the environment schema, the name for the parser.
-                try
-                {
-                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser(configurationRootFolder, customAssemblyName, LoggingManager, exceptionHandler ) );
-                }
-                catch
-                {
-                    _isInitialized = 0;
-                    throw;
-                }
+                DefaultSchemaParser = CreateDefaultSchemaParser( () => new ConfigurationSchemaFileParser(configurationRootFolder, customAssemblyName, LoggingManager, exceptionHandler ) );
 
                 // Create default environment schema
                 try
@@ -1162,15 +1153,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 DefaultReportGenerator = new CsvConfigurationReportGenerator();
                 // The parser gets no assembly name, matching the executing assembly name stored in
                 // CustomAssemblyName above.
-                try
-                {
-                    DefaultSchemaParser = WrapParserExceptions( () => new ConfigurationSchemaFileParser(configurationRootFolder, loggingManager, exceptionHandler ) );
-                }
-                catch
-                {
-                    _isInitialized = 0;
-                    throw;
-                }
+                DefaultSchemaParser = CreateDefaultSchemaParser( () => new ConfigurationSchemaFileParser(configurationRootFolder, loggingManager, exceptionHandler ) );
 
                 // Create default environment schema
                 try

@@ -177,9 +177,10 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                     // configuration, the targets are then closed here, which writes what they
                     // still hold, as LogManager.Shutdown does for the configured ones.
                     foreach (var target in _nLogRule.Targets)
+                    {
                         target.Flush(exception => { });
-                    foreach (var target in _nLogRule.Targets)
                         target.Dispose();
+                    }
                 }
             }
         }
