@@ -34,7 +34,8 @@ namespace Fsm.Tests
 
             for (var i = 0; i < 2; i++)
             {
-                var before = rig.FsmState().At("Connections.0");
+                // the stand-in lists a connection only after the service has seen it connected
+                var before = await Rig.Until(() => rig.FsmState().At("Connections.0"), "the connection");
                 await judge.Settle();
                 judge.Clear();
                 await rig.Route(HttpMethod.Post, "/admin/reconnect");
@@ -48,7 +49,7 @@ namespace Fsm.Tests
             await rig.StartService();
             status = await rig.Connect("status");
             await status.WaitFor("ConnectionStatusUpdate", s => s[0].At("isConnected") == "[true,true]");
-            Assert.Equal(2, rig.FsmState().GetProperty("Connections").GetArrayLength());
+            await Rig.Until(() => rig.FsmState().GetProperty("Connections").GetArrayLength() == 2, "both connections");
         }
 
         [Fact]

@@ -269,6 +269,12 @@ namespace HotBackup.Tests
                 Thread.Sleep(1000);
                 Assert.Empty(_p.SentOnByBackup);
             }
+            catch (Xunit.Sdk.XunitException exception)
+            {
+                // the state files of both instances tell a sync that never came from one that was not applied
+                throw new Xunit.Sdk.XunitException(exception.Message + string.Concat(new[] { _p.Main, _p.Backup }.SelectMany(instance =>
+                    new[] { "judgingState.json", "recordingState.json" }.Select(file => $"\n{_p.Dir(instance)}/{file}: {_p.State(instance, file)?.ToJsonString()}"))));
+            }
             finally
             {
                 hub.DisposeAsync().AsTask().Wait();
