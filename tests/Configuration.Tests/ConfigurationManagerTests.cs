@@ -22,7 +22,7 @@ using ConfigurationManager = DradeZa.Calvilia.Base.Configuration.Manager.Configu
 namespace Configuration.Tests
 {
     /// <summary>
-    /// Drives the configuration library as 008's Startup does, against a temporary configuration
+    /// Drives the configuration library as the web service's Startup does, against a temporary configuration
     /// root (the Initialize overload taking a root folder) instead of ~/.dradeza/configuration.
     /// </summary>
     public class ConfigurationManagerTests : IDisposable

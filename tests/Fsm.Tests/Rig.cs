@@ -103,7 +103,7 @@ namespace Fsm.Tests
 
         public async Task StartService()
         {
-            _service = Start(Path.Combine(Repo, "008_DradeZaFigureSkatingScoringWebSe/bin", Bin.Parent!.Name, Bin.Name, "DradeZa.FigureSkating.Scoring.WebService.dll"));
+            _service = Start(Path.Combine(Repo, "DradeZa.FigureSkating.Scoring.WebService/bin", Bin.Parent!.Name, Bin.Name, "DradeZa.FigureSkating.Scoring.WebService.dll"));
             await Until(() => Http.GetAsync($"http://127.0.0.1:{Port}/test").Result.IsSuccessStatusCode, "the service answers");
         }
 

@@ -40,7 +40,7 @@ namespace HotBackup.Tests
             var repo = bin;
             while (!File.Exists(Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.sln")))
                 repo = repo.Parent;
-            var web = Path.Combine(repo.FullName, "008_DradeZaFigureSkatingScoringWebSe");
+            var web = Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.WebService");
             var fsmBin = Path.Combine(repo.FullName, "stubs", "FsmStandIn", "bin", bin.Parent.Name, bin.Name);
             int fsmPort = TestEnvironment.FreePort(), otherPort = TestEnvironment.FreePort();
             Fsm = $"http://127.0.0.1:{fsmPort}";

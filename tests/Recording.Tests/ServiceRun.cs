@@ -39,7 +39,7 @@ namespace Recording.Tests
             var repo = bin;
             while (!File.Exists(Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.sln")))
                 repo = repo.Parent;
-            var web = Path.Combine(repo.FullName, "008_DradeZaFigureSkatingScoringWebSe");
+            var web = Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.WebService");
             var fsmBin = Path.Combine(repo.FullName, "stubs", "FsmStandIn", "bin", bin.Parent.Name, bin.Name);
 
             Directory.CreateDirectory(Path.Combine(Root, "data"));

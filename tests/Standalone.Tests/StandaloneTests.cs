@@ -26,7 +26,7 @@ namespace Standalone.Tests
 {
     /// <summary>
     /// Standalone mode, no FSM: the real service hosted in-process on a free loopback port, in a temp
-    /// folder (also $HOME) with a copy of 008's data/ and a settings profile that sets standaloneMode.
+    /// folder (also $HOME) with a copy of the web service's data/ and a settings profile that sets standaloneMode.
     /// Judges' screens are SignalR clients of /scoringhub?client=JudgeN (Expert1: the technical panel).
     /// </summary>
     public sealed class StandaloneTests : InProcessServiceTest
@@ -41,7 +41,7 @@ namespace Standalone.Tests
             while (!File.Exists(Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.sln")))
                 repo = repo.Parent;
             Directory.CreateDirectory(Path.Combine(_dir.FullName, "data"));
-            foreach (var file in Directory.GetFiles(Path.Combine(repo.FullName, "008_DradeZaFigureSkatingScoringWebSe/data"), "*.json").Where(f => !f.EndsWith("State.json")))
+            foreach (var file in Directory.GetFiles(Path.Combine(repo.FullName, "DradeZa.FigureSkating.Scoring.WebService/data"), "*.json").Where(f => !f.EndsWith("State.json")))
                 File.Copy(file, Path.Combine(_dir.FullName, "data", Path.GetFileName(file)));
         }
 
