@@ -47,8 +47,7 @@ namespace DradeZa.Calvilia.Base.Configuration.ClientLib.XmlSchema
         {
             var thisAssembly = typeof(Schemas).Assembly;
             var schemaSet = new XmlSchemaSet();
-            var resourceNames = thisAssembly.GetManifestResourceNames();
-            foreach (var resourceName in resourceNames)
+            foreach (var resourceName in thisAssembly.GetManifestResourceNames())
             {
                 // Only resources ending in .xsd, matched without regard to case, become schemas;
                 // all other embedded resources are skipped.
