@@ -162,7 +162,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
             }
             else
             {
-                this.RecordManager.StartRecording(eventId, -1);
+                this.RecordManager.StartRecording(eventId, Recording.RecordManager.INVALID_COMPETITOR_ID);
             }
 
             this.LoggingWrapper.Info(statusString);
@@ -223,11 +223,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
         [Route("/events/{eventId}/recordings/{competitorId}/start")]
         public ActionResult<IServerResponse> StartPlaylistCreation(int eventId, int competitorId)
         {
-            int compId = competitorId;
-
-            if (compId == 0)
+            if (competitorId == 0)
             {
-                string statusStrError = $"Competitor ID {compId} not valid";
+                string statusStrError = $"Competitor ID {competitorId} not valid";
                 this.LoggingWrapper.Error(statusStrError);
                 return new ServerResponse
                 {
@@ -236,11 +234,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Controllers
                 };
             }
 
-            int eveId = eventId;
-
-            string statusString = $"Playlist creation for competitor with id {compId} started";
+            string statusString = $"Playlist creation for competitor with id {competitorId} started";
             this.LoggingWrapper.Info(statusString);
-            this.RecordManager.StartPlaylistCreation(eveId, compId);
+            this.RecordManager.StartPlaylistCreation(eventId, competitorId);
 
             return new ServerResponse
             {
