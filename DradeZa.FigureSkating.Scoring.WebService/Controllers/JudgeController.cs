@@ -39,13 +39,10 @@ public class JudgeController : ControllerBase
         _judgingState.UpdateHelpRequest (judgeDto, true, true);
         _ = _ovrInput.HelpRequest (judgeOrder);
 
-        var response =
-            new ServerResponse
+        return new ServerResponse
             {
                 StatusCode = HttpStatusCode.OK, Message = $"Help for judge order={judgeOrder} received."
             };
-
-        return response;
     }
 
     [HttpPut]
@@ -53,8 +50,8 @@ public class JudgeController : ControllerBase
     public ActionResult<IServerResponse> ScoresConfirmed (string eventId, int judgeOrder, [FromQuery] bool confirmed)
     {
         var  judgeDto = new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.NotAssigned};
-        var help = _ovrInput.ScoresConfirmed (judgeDto, confirmed);
-        help.ContinueWith (t =>
+        var scoresConfirmedTask = _ovrInput.ScoresConfirmed (judgeDto, confirmed);
+        scoresConfirmedTask.ContinueWith (t =>
                            {
                                if (t.Result != null)
                                {
@@ -63,13 +60,10 @@ public class JudgeController : ControllerBase
                            }
                           );
 
-        var response =
-            new ServerResponse
+        return new ServerResponse
             {
                 StatusCode = HttpStatusCode.OK, Message = $"Scores confirmed for judge id={judgeOrder} received."
             };
-
-        return response;
     }
 
     [HttpPut]
@@ -107,19 +101,14 @@ public class JudgeController : ControllerBase
             var judgeDto = new JudgeDto {Order = judgeOrder};
             _ovrInput.UpdateComponentScores (judgeDto, scores, true);
 
-            var response = new ServerResponse
+            return new ServerResponse
                            {
                                StatusCode = HttpStatusCode.OK, Message = "Component scores updated."
                            };
-
-            return response;
         }
         catch (ArgumentException argumentException)
         {
-            var errorResponse =
-                new ServerResponse {StatusCode = HttpStatusCode.BadRequest, Message = argumentException.Message};
-
-            return errorResponse;
+            return new ServerResponse {StatusCode = HttpStatusCode.BadRequest, Message = argumentException.Message};
         }
     }
 
@@ -146,19 +135,14 @@ public class JudgeController : ControllerBase
 
             _ovrInput.UpdateDeductions (new JudgeDto {Id = judgeOrder, Order = judgeOrder, Type = JudgeType.NotAssigned}, scores, true);
 
-            var response = new ServerResponse
+            return new ServerResponse
                            {
                                StatusCode = HttpStatusCode.OK, Message = "Deductions updated."
                            };
-
-            return response;
         }
         catch (ArgumentException argumentException)
         {
-            var errorResponse =
-                new ServerResponse {StatusCode = HttpStatusCode.BadRequest, Message = argumentException.Message};
-
-            return errorResponse;
+            return new ServerResponse {StatusCode = HttpStatusCode.BadRequest, Message = argumentException.Message};
         }
     }
 
@@ -197,19 +181,14 @@ public class JudgeController : ControllerBase
             var judgeDto = new JudgeDto {Order = judgeOrder};
             _ovrInput.UpdateElementGoes (judgeDto, scores, true);
 
-            var response = new ServerResponse
+            return new ServerResponse
                            {
                                StatusCode = HttpStatusCode.OK, Message = "Element scores updated."
                            };
-
-            return response;
         }
         catch (ArgumentException argumentException)
         {
-            var errorResponse =
-                new ServerResponse {StatusCode = HttpStatusCode.BadRequest, Message = argumentException.Message};
-
-            return errorResponse;
+            return new ServerResponse {StatusCode = HttpStatusCode.BadRequest, Message = argumentException.Message};
         }
     }
 
