@@ -41,10 +41,10 @@ public class StandaloneController : ControllerBase
         {
             if (!_standaloneMode)
             {
-                var response1 = new ServerResponse();
-                response1.StatusCode = System.Net.HttpStatusCode.Forbidden;
-                response1.Message = "Only allowed in Standalone Mode.";
-                return response1;
+                var forbiddenResponse = new ServerResponse();
+                forbiddenResponse.StatusCode = System.Net.HttpStatusCode.Forbidden;
+                forbiddenResponse.Message = "Only allowed in Standalone Mode.";
+                return forbiddenResponse;
             }
 
             _recordingState.ResetStandaloneCompetitor();
@@ -78,10 +78,10 @@ public class StandaloneController : ControllerBase
         {
             if (!_standaloneMode)
             {
-                var response1 = new ServerResponse();
-                response1.StatusCode = System.Net.HttpStatusCode.Forbidden;
-                response1.Message = "Only allowed in Standalone Mode.";
-                return response1;
+                var forbiddenResponse = new ServerResponse();
+                forbiddenResponse.StatusCode = System.Net.HttpStatusCode.Forbidden;
+                forbiddenResponse.Message = "Only allowed in Standalone Mode.";
+                return forbiddenResponse;
             }
 
             _recordingState.LoadSegmentTemplate(categoryGroup, segment, level);
