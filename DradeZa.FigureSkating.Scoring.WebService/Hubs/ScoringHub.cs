@@ -10,7 +10,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Hubs;
 [SignalRHub]
 public class ScoringHub : Hub<IScoringHub>
 {
-    private const string CLIENT_HEADER = "Client";
+    private const string KEY_CLIENT = "Client";
     private const string KEY_STATUS_CODE = "StatusCode";
     private const string KEY_STATUS_TEXT = "StatusText";
 
@@ -86,7 +86,7 @@ public class ScoringHub : Hub<IScoringHub>
 
         if (!duplicateClient && validId)
         {
-            ctx.Items[CLIENT_HEADER] = client;
+            ctx.Items[KEY_CLIENT] = client;
             ctx.Items[KEY_STATUS_CODE] = HubClientList.STATUS_OK;
             ctx.Items[KEY_STATUS_TEXT] = string.Empty;
             return true;
@@ -98,13 +98,13 @@ public class ScoringHub : Hub<IScoringHub>
             ClientStateDto? existingClient = _clientList.GetClientByConnectionId(ctx.ConnectionId);
             if (existingClient is null)
             {
-                ctx.Items[CLIENT_HEADER] = client;
+                ctx.Items[KEY_CLIENT] = client;
                 ctx.Items[KEY_STATUS_CODE] = HubClientList.STATUS_OK;
                 ctx.Items[KEY_STATUS_TEXT] = string.Empty;
                 return true;
             }
 
-            ctx.Items[CLIENT_HEADER] = client;
+            ctx.Items[KEY_CLIENT] = client;
             ctx.Items[KEY_STATUS_CODE] = HubClientList.STATUS_ERROR;
             ctx.Items[KEY_STATUS_TEXT] = $"Client with Connection ID:{ctx.ConnectionId} already exists.";
             return false;
@@ -113,14 +113,14 @@ public class ScoringHub : Hub<IScoringHub>
         // duplicate client
         if (duplicateClient)
         {
-            ctx.Items[CLIENT_HEADER] = client;
+            ctx.Items[KEY_CLIENT] = client;
             ctx.Items[KEY_STATUS_CODE] = HubClientList.STATUS_ERROR;
             ctx.Items[KEY_STATUS_TEXT] = $"Client with ID:{client} already connected.";
             return false;
         }
 
         // unknown type
-        ctx.Items[CLIENT_HEADER] = client;
+        ctx.Items[KEY_CLIENT] = client;
         ctx.Items[KEY_STATUS_CODE] = HubClientList.STATUS_ERROR;
         ctx.Items[KEY_STATUS_TEXT] = $"Client ID:{client} not implemented.";
         return false;

@@ -55,8 +55,7 @@ public static class ScoringHubHelpers
         {
             try
             {
-                string orderText = client;
-                return Convert.ToInt32(orderText[5..]);
+                return Convert.ToInt32(client[5..]);
             }
             catch (FormatException)
             {
