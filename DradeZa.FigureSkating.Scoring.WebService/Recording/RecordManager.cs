@@ -252,10 +252,10 @@ public class RecordManager : IRecordManager
         timer.Start();
         lock (RecordingState.Item)
         {
-            // Target is an empty placeholder; CancellableThrough replaces it through the out with
+            // DoNothing is an empty placeholder; CancellableThrough replaces it through the out with
             // the real cancel action for this ffmpeg process. The cancel action sends 'q' and gives
             // ffmpeg up to 5 s to close the playlist before it is killed.
-            _cancelRecording = Target;
+            _cancelRecording = DoNothing;
             var start = DateTime.Now;
             var ffmpegTask = args
                 .CancellableThrough(out _cancelRecording, 5000)
@@ -265,7 +265,7 @@ public class RecordManager : IRecordManager
             {
                 try
                 {
-                    var res = ffmpegTask.Result;
+                    _ = ffmpegTask.Result;
                 }
                 catch (Exception e)
                 {
@@ -283,8 +283,8 @@ public class RecordManager : IRecordManager
                     }
                 }
             });
-            var writeTime = DateTime.Now - start;
-            LoggingWrapper.Info($"Starting ffmpeg took {writeTime.TotalMilliseconds.ToString(CultureInfo.InvariantCulture)} milliseconds.");
+            var startDuration = DateTime.Now - start;
+            LoggingWrapper.Info($"Starting ffmpeg took {startDuration.TotalMilliseconds.ToString(CultureInfo.InvariantCulture)} milliseconds.");
         }
 
         CancelExporting();
@@ -338,7 +338,7 @@ public class RecordManager : IRecordManager
 
     public void StopRecording(bool force = false) 
     {
-        var cmdLine = "Global recording stopped.";
+        var statusMessage = "Global recording stopped.";
 
         // A known cancel action stops only our own ffmpeg. Force mode, used at construction, kills
         // every process named ffmpeg on the machine.
@@ -360,12 +360,12 @@ public class RecordManager : IRecordManager
         }
         else
         {
-            cmdLine = "Global recording already stopped. Use Force Stop if needed.";
+            statusMessage = "Global recording already stopped. Use Force Stop if needed.";
         }
 
         _processCheckTimer.Stop();
         RecordingState.SetGlobalRecordingStatus(false);
-        LoggingWrapper.Info(cmdLine);
+        LoggingWrapper.Info(statusMessage);
     }
 
     public Action ExportSingleSkater(bool autoExportOnly, int eventId, int competitorId, bool cancelPrevious)
@@ -407,9 +407,9 @@ public class RecordManager : IRecordManager
             File.Delete(outputVideoPath);
         }
 
-        var globalPlaylistPath = Path.Combine(_directoryInfoRecording.FullName, "PlayList.m3u8");
+        var skaterPlaylistPath = Path.Combine(_directoryInfoRecording.FullName, "PlayList.m3u8");
 
-        var inputArguments = FFMpegArguments.FromFileInput(globalPlaylistPath, true);
+        var inputArguments = FFMpegArguments.FromFileInput(skaterPlaylistPath, true);
         if (_withMetadata)
         {
             inputArguments = inputArguments.AddFileInput(Path.Combine(_directoryInfoRecording.FullName, FFMETADATAFILE), true);
@@ -430,7 +430,7 @@ public class RecordManager : IRecordManager
             }
 #pragma warning disable 4014
 
-            _cancelExport = Target;
+            _cancelExport = DoNothing;
             args
                 .CancellableThrough(out _cancelExport)
                 .ProcessAsynchronously();
@@ -616,7 +616,7 @@ public class RecordManager : IRecordManager
         }
     }
 
-    private void Target()
+    private void DoNothing()
     {
     }
 
