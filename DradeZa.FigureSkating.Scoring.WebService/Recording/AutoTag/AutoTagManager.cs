@@ -189,7 +189,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
             
             if (element.End > 0)
             {
-                int cutInOffsetInMilliseconds;
+                int cutInOffsetInSeconds;
 
                 // IsPatternDance dereferences segment, so this method needs a non-null segment
                 // even though GetAutoTagType accepts null.
@@ -200,7 +200,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
                     element.Start = previousElement == null ? 0 : previousElement.End;
                     // Convert.ToInt32 rounds the span before the division, and integer division
                     // truncates: a span of 24.6 s rounds to 25, then 25 / 10 gives 2.
-                    cutInOffsetInMilliseconds = Convert.ToInt32(element.End - element.Start) / 10;
+                    cutInOffsetInSeconds = Convert.ToInt32(element.End - element.Start) / 10;
                 }
                 else
                 {
@@ -208,14 +208,14 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
                     // An unknown or empty type code, or one absent from the file, falls back to
                     // DefaultOffset; a configured Offset of 0 also falls back below, so zero can't
                     // mean "no lead-in".
-                    cutInOffsetInMilliseconds = _autoTagConfig.ElementTypes.FirstOrDefault(item => item.TypeCode == typeCode)?.Offset ?? _autoTagConfig.DefaultOffset;
-                    if (cutInOffsetInMilliseconds == 0)
+                    cutInOffsetInSeconds = _autoTagConfig.ElementTypes.FirstOrDefault(item => item.TypeCode == typeCode)?.Offset ?? _autoTagConfig.DefaultOffset;
+                    if (cutInOffsetInSeconds == 0)
                     {
-                        cutInOffsetInMilliseconds = _autoTagConfig.DefaultOffset;
+                        cutInOffsetInSeconds = _autoTagConfig.DefaultOffset;
                     }
                     // The offset is subtracted straight from seconds, so an Offset of 5 with End
                     // 12.0 gives Start 7.0; Start never drops below 0.
-                    element.Start = Math.Max(element.End.Value - cutInOffsetInMilliseconds, 0.0M); 
+                    element.Start = Math.Max(element.End.Value - cutInOffsetInSeconds, 0.0M); 
                 }
 
                 // Clamping needs both recording times; if either is missing, End may exceed the
@@ -228,7 +228,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
                         element.End = maxElementEndTime;
                         // Start is recomputed from the clamped End with the same offset, so the
                         // clip keeps its length unless the 0 floor cuts it.
-                        element.Start = Math.Max(element.End.Value - cutInOffsetInMilliseconds, 0.0M); 
+                        element.Start = Math.Max(element.End.Value - cutInOffsetInSeconds, 0.0M); 
                     }
                 }
             }
@@ -368,8 +368,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Recording.AutoTag
         {
             // The file is always autoTag.json inside the fskConfigFolder setting.
             var folder = _settingsProfile.GetValue("fskConfigFolder");
-            var filePath = Path.Combine(folder, "autoTag.json");
-            return filePath;
+            return Path.Combine(folder, "autoTag.json");
         }
 
         private bool HasValidConfig()

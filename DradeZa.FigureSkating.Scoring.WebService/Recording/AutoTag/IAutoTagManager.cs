@@ -22,10 +22,10 @@ public interface IAutoTagManager
     /// <summary>
     /// Determines the appropriate tag type for an element.
     /// </summary>
-    /// <param name="elementCode">The element to evaluate.</param>
+    /// <param name="element">The element to evaluate.</param>
     /// <param name="segment">Optional segment configuration for segment-specific rules.</param>
     /// <returns>Tag type, or null if no tag should be added.</returns>
-    string? GetAutoTagType(ElementDto elementCode, SegmentConfiguration? segment = null);
+    string? GetAutoTagType(ElementDto element, SegmentConfiguration? segment = null);
 
     /// <summary>
     /// Called when an element is modified (createUpdate).
