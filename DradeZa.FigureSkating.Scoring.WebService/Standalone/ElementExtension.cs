@@ -116,9 +116,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Standalone
             string shortName = unitName.RemoveJumpRepetitionFlag();
             string cleanedUnitName = shortName.ToLower().RemoveJumpErrorSigns().ToUpper();
             // Only one leading digit is removed, so "33T" is not a jump.
-            bool startsWithReqFlag = cleanedUnitName.Length > 0 && char.IsDigit(cleanedUnitName[0]);
+            bool startsWithDigit = cleanedUnitName.Length > 0 && char.IsDigit(cleanedUnitName[0]);
 
-            if (startsWithReqFlag)
+            if (startsWithDigit)
             {
                 cleanedUnitName = cleanedUnitName.Substring(1);
             }
