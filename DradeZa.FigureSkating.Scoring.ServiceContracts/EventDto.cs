@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace DradeZa.FigureSkating.Scoring.ServiceContracts
 {
     /// <summary>
-    /// When absent this reads 0, which cannot be told apart from a real id of 0.
+    /// CurrentCompetitorId reads 0 when absent, which cannot be told apart from a real id of 0.
     /// </summary>
     [DataContract(Name = "Event")]
     public class EventDto

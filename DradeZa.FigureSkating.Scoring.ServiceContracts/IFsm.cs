@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace DradeZa.FigureSkating.Scoring.ServiceContracts
 {
     /// <summary>
-    /// Calls from the scoring side toward the server, by segment id and judge.
+    /// Hub methods the scoring server invokes on the FSM, by segment id and judge.
     /// </summary>
     public interface IScoringServerToFsm
     {
@@ -42,7 +42,7 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
     }
 
     /// <summary>
-    /// Notifications the server pushes to clients; none return data.
+    /// Notifications the FSM pushes to the scoring server; none return data.
     /// </summary>
     public interface IScoringServer
     {
