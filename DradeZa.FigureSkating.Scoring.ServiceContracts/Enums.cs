@@ -5,8 +5,8 @@ using Newtonsoft.Json.Converters;
 namespace DradeZa.FigureSkating.Scoring.ServiceContracts
 {
     /// <summary>
-    /// StringEnumConverter writes enum names, so renaming a member breaks stored or exchanged JSON,
-    /// but reordering does not.
+    /// StringEnumConverter makes Json.NET (REST, the FSM connection) write member names, but the
+    /// judges' hub writes numbers, so neither renaming nor reordering members is safe.
     /// </summary>
     [JsonConverter(typeof(StringEnumConverter))]
     public enum CategoryGroup
@@ -137,8 +137,8 @@ namespace DradeZa.FigureSkating.Scoring.ServiceContracts
     }
 
     /// <summary>
-    /// No converter here either, so the numeric values matter; the Description attributes hold
-    /// display text only.
+    /// No converter here either; its only wire use is as the key of EnableFeatures' dictionary,
+    /// which Json.NET writes by name. The Description attributes hold display text only.
     /// </summary>
     public enum PermissionForScoringFeatureDto
     {

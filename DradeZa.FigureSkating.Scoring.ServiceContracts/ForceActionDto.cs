@@ -3,7 +3,8 @@ using System.Runtime.Serialization;
 namespace DradeZa.FigureSkating.Scoring.ServiceContracts
 {
     /// <summary>
-    /// ActionType is written as its name through StringEnumConverter on the enum.
+    /// Json.NET writes ActionType as its name through StringEnumConverter on the enum; the judges'
+    /// hub writes its number.
     /// </summary>
     [DataContract(Name = "ForceActionDto")]
     public class ForceActionDto
