@@ -240,7 +240,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
    // Definitions are frozen once any profile is loaded, because loaded profiles have already been
    // upgraded against the current definitions. The check and the parser call are not atomic; a
    // profile loaded between them is not caught.
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     if (this.ProfileHandlers.Values.Any())
@@ -290,7 +290,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     LOG_MESSAGE_PREFIX,
     "GetAllLoadedProfileNames");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     return this.ProfileHandlers.Keys.ToList();
@@ -456,7 +456,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
 
    // The archive is fully written and closed before the file is reopened. Validation therefore
    // reads the finished file from disk, not buffered data.
-   using (var outputStream = FileFaultHandler.OpenFileExclusive(backupFileInfo.FullName, 3000, FileMode.Create, FileAccess.ReadWrite))
+   using (var outputStream = FileFaultHandler.OpenFileExclusive(backupFileInfo.FullName, Constants.FILE_ACCESS_TIMEOUT, FileMode.Create, FileAccess.ReadWrite))
    {
     using (var output = new ZipArchive(outputStream, ZipArchiveMode.Create, true))
     {
@@ -501,7 +501,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     LOG_MESSAGE_PREFIX,
     "GenerateFullReport");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     this.ReportGenerator.CreateReport(outputStream, this, this.ProfileHandlers.Values);
@@ -531,7 +531,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     LOG_MESSAGE_PREFIX,
     "GenerateFullReport");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     this.ReportGenerator.CreateReport(outputFileInfo, this, this.ProfileHandlers.Values);
@@ -572,7 +572,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     LOG_MESSAGE_PREFIX,
     "GenerateReport");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     // The lookup is lazy and runs inside the report generator while the read lock is held. An
@@ -610,7 +610,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     LOG_MESSAGE_PREFIX,
     "GenerateReport");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     // The lookup calls the lock-free variant directly, because this method already holds the read
@@ -657,7 +657,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     LOG_MESSAGE_PREFIX,
     "GetAllSettingsProfileHandlers");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     // A snapshot is returned, so callers can enumerate it after the lock is released.
@@ -743,7 +743,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   {
    Guard.ArgumentNotNullOrWhiteSpace(settingsProfileName, "settingsProfileName");
 
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     return this.DoGetSettingsProfileHandler(settingsProfileName);
@@ -792,7 +792,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     "{0}.{1}",
     LOG_MESSAGE_PREFIX,
     "Restore");
-   using (var inputStream = FileFaultHandler.OpenFileExclusive(inputFileInfo.FullName, 3000, FileMode.Open, FileAccess.Read))
+   using (var inputStream = FileFaultHandler.OpenFileExclusive(inputFileInfo.FullName, Constants.FILE_ACCESS_TIMEOUT, FileMode.Open, FileAccess.Read))
    {
     this.DoRestore(inputStream);
    }
@@ -806,12 +806,12 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   {
    // Deleting a name that is not loaded does nothing, even if a profile file exists for it. The
    // parser deletes the file first, and the cache entry is removed only if that delete succeeds.
-   this.ProfileHandlersListLock.EnterUpgradeableReadLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterUpgradeableReadLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     if (this.ProfileHandlers.ContainsKey(settingsProfileName))
     {
-     this.ProfileHandlersListLock.EnterWriterLockOrThrow(1000);
+     this.ProfileHandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
      try
      {
       // Any delete event the parser raises here re-enters this class on the same thread. The
@@ -951,7 +951,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   {
    // Only loaded profiles are in the dictionary, so a profile that is known but not yet loaded is
    // reported as missing.
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     if (!this.ProfileHandlers.ContainsKey(profileName))
@@ -976,7 +976,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
    // Upgradeable read lets the common path, where the handler is already cached, run alongside
    // readers. Only one thread at a time may hold it, so two callers cannot both build a handler
    // for the same name.
-   this.ProfileHandlersListLock.EnterUpgradeableReadLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterUpgradeableReadLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    ConfigurationSettingsProfileHandler result;
    try
    {
@@ -984,7 +984,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     {
      // The write lock is taken only on a cache miss. Initialization and upgrade run under it, so
      // no reader ever sees a half-initialized handler in the dictionary.
-     this.ProfileHandlersListLock.EnterWriterLockOrThrow(1000);
+     this.ProfileHandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
      try
      {
       result =
@@ -1074,7 +1074,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   {
    var schemaName = e.SchemaName;
    var profileName = e.ProfileName;
-   this.ProfileHandlersListLock.EnterReaderLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     // A newly added file is reported only when it is not already loaded. This keeps this
@@ -1097,12 +1097,12 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
   {
    var schemaName = e.SchemaName;
    var profileName = e.ProfileName;
-   this.ProfileHandlersListLock.EnterUpgradeableReadLockOrThrow(1000);
+   this.ProfileHandlersListLock.EnterUpgradeableReadLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
    try
    {
     if (this.SchemaName.Equals(schemaName, StringComparison.Ordinal) && this.ProfileHandlers.ContainsKey(profileName))
     {
-     this.ProfileHandlersListLock.EnterWriterLockOrThrow(1000);
+     this.ProfileHandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
      try
      {
       this.ProfileHandlers.Remove(profileName);

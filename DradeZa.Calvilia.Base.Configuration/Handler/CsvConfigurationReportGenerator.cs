@@ -45,7 +45,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
             Guard.ArgumentNotNull(outputFile, nameof(outputFile));
             // Waits up to 3000 for exclusive access; FileMode.Create truncates any existing
             // report.
-            using (var stream = FileFaultHandler.OpenFileExclusive(outputFile.FullName, 3000, FileMode.Create, FileAccess.ReadWrite))
+            using (var stream = FileFaultHandler.OpenFileExclusive(outputFile.FullName, Constants.FILE_ACCESS_TIMEOUT, FileMode.Create, FileAccess.ReadWrite))
             using (var writer = new StreamWriter(stream, Encoding.Default, 1024, true))
             {
                 DoCreateReport(schemaHandler, profileHandlers, writer);

@@ -162,7 +162,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 Guard.ArgumentNotNull(value, nameof(value));
 
                 // Enter the lock to finally guard the add/remove operation.
-                HandlersListLock.EnterWriterLockOrThrow(1000);
+                HandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                 try
                 {
                     // The write lock excludes readers such as BackupAll and RestoreAll, so they
@@ -211,7 +211,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 lock (_reportGeneratorInitializationLock)
                 {
                     // Enter the read lock in order to finally guard the read-only access to the member only.
-                    HandlersListLock.EnterReaderLockOrThrow(1000);
+                    HandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     // The lock order is always _reportGeneratorInitializationLock first, then
                     // HandlersListLock, the same as in SetReportGeneratorToAllSchemaHandlers.
                     // Keeping one order means the two cannot block each other in a cycle. Only the
@@ -253,7 +253,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
             lock ( _reportGeneratorInitializationLock)
             {
                 // The read lock is needed for the KnownSchemaHandlers access below to not access it at the same time as for example a schema is added (meaning it is modified).
-                HandlersListLock.EnterReaderLockOrThrow(1000);
+                HandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                 // Handlers are only modified, not added or removed, so a read lock is enough on
                 // KnownSchemaHandlers. This assigns to every registered handler, including the
                 // environment schema.
@@ -533,13 +533,13 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
             // One read lock covers both writing and validating. This way the set of handlers that
             // is validated is exactly the set that was written, and no schema can be added in
             // between.
-            HandlersListLock.EnterReaderLockOrThrow(1000);
+            HandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // Create the backup.
                 using ( 
                     // 3s are more than adequate to wait for the lock.
-                    FileStream fileStream = FileFaultHandler.OpenFileExclusive( backupFileInfo.FullName, 3000 , FileMode.Create, FileAccess.ReadWrite ))
+                    FileStream fileStream = FileFaultHandler.OpenFileExclusive( backupFileInfo.FullName, Constants.FILE_ACCESS_TIMEOUT , FileMode.Create, FileAccess.ReadWrite ))
                 using (ZipArchive archive = new ZipArchive(fileStream, ZipArchiveMode.Create, true))
                 {
                     // For each schema handler, ...
@@ -607,7 +607,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
 
             LoggingManager.CalviliaFrameworkLoggingTraceHandler.Message(new List<KeyValuePair<string, string>> { _logConfigurationRootFolder, _logCustomAssemblyName }, "{0}.{1}", LOG_MESSAGE_PREFIX, nameof( GetAllSchemaHandlers ));
 
-            HandlersListLock.EnterReaderLockOrThrow(1000);
+            HandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // ToList copies the values while the read lock is held. Callers can enumerate the
@@ -671,7 +671,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
             // readers still run. So the TryGetValue miss and the Add below are atomic against
             // other callers of this method. Two threads asking for the same new name cannot both
             // miss, and Add never meets a duplicate key from this path.
-            HandlersListLock.EnterUpgradeableReadLockOrThrow(1000);
+            HandlersListLock.EnterUpgradeableReadLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // if there is no schema handler yet, ...
@@ -680,7 +680,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                     // Upgrading from the upgradeable read lock to the write lock waits until
                     // current readers leave. Creation therefore never overlaps a backup, restore
                     // or list snapshot.
-                    HandlersListLock.EnterWriterLockOrThrow(1000);
+                    HandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     try
                     {
                         // ... create a new one, but...
@@ -718,7 +718,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
             CheckInitializedState();
             Guard.ArgumentNotNullOrWhiteSpace(schemaName, nameof(schemaName));
 
-            HandlersListLock.EnterReaderLockOrThrow(1000);
+            HandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 if (!KnownSchemaHandlers.TryGetValue(schemaName, out ConfigurationSchemaHandler resultHandler))
@@ -928,7 +928,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
             // registered in KnownSchemaHandlers are restored. Entries in the archive for any other
             // schema name are not touched by this loop. Dictionary value order is not specified,
             // so handlers must not depend on restore order.
-            HandlersListLock.EnterReaderLockOrThrow(1000);
+            HandlersListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // Reopen the file for validity checking.
@@ -1009,7 +1009,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                     // threads may pass the state checks and read KnownSchemaHandlers while the
                     // environment schema is added. Overloads without a version argument register
                     // the environment schema with version "1".
-                    HandlersListLock.EnterWriterLockOrThrow(1000);
+                    HandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     // Create default environment schema
                     _defaultEnvironmentSchema = new ConfigurationSchemaHandler( ENVIRONMENT_SCHEMA_NAME, "1", DefaultSchemaParser, DefaultReportGenerator, LoggingManager );
                     KnownSchemaHandlers.Add( ENVIRONMENT_SCHEMA_NAME, _defaultEnvironmentSchema );
@@ -1061,7 +1061,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 // Create default environment schema
                 try
                 {
-                    HandlersListLock.EnterWriterLockOrThrow(1000);
+                    HandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     _defaultEnvironmentSchema = new ConfigurationSchemaHandler( ENVIRONMENT_SCHEMA_NAME, "1", DefaultSchemaParser, DefaultReportGenerator, LoggingManager );
                     KnownSchemaHandlers.Add( ENVIRONMENT_SCHEMA_NAME, _defaultEnvironmentSchema );
                 }
@@ -1111,7 +1111,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 // Create default environment schema
                 try
                 {
-                    HandlersListLock.EnterWriterLockOrThrow(1000);
+                    HandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     _defaultEnvironmentSchema = new ConfigurationSchemaHandler(ENVIRONMENT_SCHEMA_NAME, defaultSchemaVersion, DefaultSchemaParser, DefaultReportGenerator, LoggingManager);
                     KnownSchemaHandlers.Add(ENVIRONMENT_SCHEMA_NAME, _defaultEnvironmentSchema);
                 }
@@ -1158,7 +1158,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Manager
                 // Create default environment schema
                 try
                 {
-                    HandlersListLock.EnterWriterLockOrThrow(1000);
+                    HandlersListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
 
                     _defaultEnvironmentSchema = new ConfigurationSchemaHandler( ENVIRONMENT_SCHEMA_NAME, defaultSchemaVersion, DefaultSchemaParser, DefaultReportGenerator, LoggingManager );
                     KnownSchemaHandlers.Add( ENVIRONMENT_SCHEMA_NAME, _defaultEnvironmentSchema );

@@ -214,7 +214,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             // Two parallel lists are kept: SettingDefinitions is what callers receive, and
             // Schema.SettingItemDefinitions is what gets serialized. Both are updated under this
             // one writer lock so they hold the same names, values and tags.
-            schemaInfo.SchemaChangesLock.EnterWriterLockOrThrow(1000);
+            schemaInfo.SchemaChangesLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             SettingItemDefinition itemHeader;
             try
             {
@@ -271,7 +271,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             CheckDisposedState();
             var schemaInfo = GetSchemaOrThrow(schemaName);
             // A copy of the schema's list, taken under the lock; the definitions are shared.
-            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(1000);
+            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 return schemaInfo.SettingDefinitions.ToList();
@@ -294,14 +294,14 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             // The upgradeable read lock admits one holder at a time, so two callers asking for the
             // same new name cannot both reach Add, which would throw on a duplicate key; plain
             // readers still proceed until the writer lock is taken.
-            SchemaListLock.EnterUpgradeableReadLockOrThrow(1000);
+            SchemaListLock.EnterUpgradeableReadLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             SchemaInfo schemaInfo;
             try
             {
                 //Try to get or create this schema manager
                 if (!LoadedSchemaInfoItems.TryGetValue(settingsSchemaName, out schemaInfo))
                 {
-                    SchemaListLock.EnterWriterLockOrThrow(1000);
+                    SchemaListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     try
                     {
                         var schema = new Schema
@@ -345,7 +345,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         {
             CheckDisposedState();
             var schemaInfo = GetSchemaOrThrow(schemaName);
-            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(1000);
+            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             SettingItemDefinition settingDefinition;
             try
             {
@@ -374,7 +374,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         {
             CheckDisposedState();
             var schemaInfo = GetSchemaOrThrow(schemaName);
-            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(1000);
+            schemaInfo.SchemaChangesLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // An item matches only when it carries every requested tag. An empty tag list
@@ -488,7 +488,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 string outputFile = this.GetSchemaFilePath(schema.SchemaName);
                 // FileMode.Create truncates any existing file, so each save rewrites the whole
                 // schema.
-                using (var outputStream = FileFaultHandler.OpenFileExclusive(outputFile, 3000, FileMode.Create, FileAccess.ReadWrite))
+                using (var outputStream = FileFaultHandler.OpenFileExclusive(outputFile, Constants.FILE_ACCESS_TIMEOUT, FileMode.Create, FileAccess.ReadWrite))
                 {
                     DoWriteSchema(schema, outputStream);
                 }
@@ -534,7 +534,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         /// <exception cref="KeyNotFoundException"></exception>
         private SchemaInfo GetSchemaOrThrow(string schemaName)
         {
-            SchemaListLock.EnterReaderLockOrThrow(1000);
+            SchemaListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // The lookup uses the default string comparer, so names are case-sensitive; a null

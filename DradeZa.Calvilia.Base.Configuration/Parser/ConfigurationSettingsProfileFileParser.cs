@@ -266,7 +266,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         public bool HasPendingWriteChangesInAnyProfile(string settingsSchemaName)
         {
             CheckDisposedState();
-            _profileListLock.EnterReaderLockOrThrow(1000);
+            _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 foreach (var pi in LoadedProfileInfoItems.Values.Where(pi => pi.Profile.SchemaName == settingsSchemaName))
@@ -288,7 +288,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         public bool HasPendingWriteChangesInAnySchema()
         {
             CheckDisposedState();
-            _profileListLock.EnterReaderLockOrThrow(1000);
+            _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 foreach (ProfileInfo info in LoadedProfileInfoItems.Values)
@@ -324,7 +324,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
 
             // A queued save is written synchronously before copying, so the archive holds the
             // latest state. Removing it from the queue keeps the worker from writing it again.
-            _profileListLock.EnterReaderLockOrThrow(1000);
+            _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // if a save is queued, then save now
@@ -345,7 +345,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 // The entry name is the relative path "schema\profile.Profile.xml", which Restore
                 // and ValidateBackup look up again.
                 using (var entryDataStream = entry.Open())
-                using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(GetProfileFilePath(settingsSchemaName, settingsProfileName), 3000, FileMode.Open, FileAccess.Read))
+                using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(GetProfileFilePath(settingsSchemaName, settingsProfileName), Constants.FILE_ACCESS_TIMEOUT, FileMode.Open, FileAccess.Read))
                 {
                     profileFile.CopyTo(entryDataStream);
                 }
@@ -383,7 +383,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             Guard.ArgumentNotNull(backupArchive, "backupArchive");
             Guard.ArgumentNotNullOrWhiteSpace(settingsSchemaName, "settingsSchemaName");
             string schemaPath = GetSchemaProfilesFolder(settingsSchemaName);
-            _profileListLock.EnterReaderLockOrThrow(1000);
+            _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 // if a save is queued, then save now
@@ -418,7 +418,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                     {
                         string profileFileRelativePath = GetProfileFileRelativePath(settingsSchemaName, profileNameMatchGroup.Value);
                         using (var entryDataStream = backupArchive.CreateEntry(profileFileRelativePath).Open())
-                        using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(GetProfileFilePath(settingsSchemaName, profileNameMatchGroup.Value), 3000, FileMode.Open, FileAccess.Read))
+                        using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(GetProfileFilePath(settingsSchemaName, profileNameMatchGroup.Value), Constants.FILE_ACCESS_TIMEOUT, FileMode.Open, FileAccess.Read))
                         {
                             profileFile.CopyTo(entryDataStream);
                         }
@@ -473,7 +473,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             string schemaPath = GetSchemaProfilesFolder(schemaName);
             List<string> profilesKnownInMemory;
 
-            _profileListLock.EnterReaderLockOrThrow(1000);
+            _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 profilesKnownInMemory = LoadedProfileInfoItems.Where(oneKvp => oneKvp.Value.Profile.SchemaName == schemaName).Select(v => v.Value.Header.ProfileName).ToList();
@@ -521,12 +521,12 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             string profileKey = BuildProfileKey(schemaName, profileName);
             // Only one thread can hold the upgradeable lock at a time. This makes the lookup and
             // the insert atomic, so two callers cannot both create the same profile.
-            _profileListLock.EnterUpgradeableReadLockOrThrow(1000);
+            _profileListLock.EnterUpgradeableReadLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 if (!LoadedProfileInfoItems.TryGetValue(profileKey, out profileInfo))
                 {
-                    _profileListLock.EnterWriterLockOrThrow(1000);
+                    _profileListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                     try
                     {
                         profileInfo = LoadOrCreateProfile(schemaName, profileName, directWrite);
@@ -726,7 +726,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                     ExceptionHandler.CaptureAsError(exception2, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved to file.", profile.SettingsProfileName, profile.SchemaName));
                 }
 
-                _profileListLock.EnterWriterLockOrThrow(1000);
+                _profileListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                 try
                 {
                     string profileKey = BuildProfileKey(settingsSchemaName, settingsProfileName);
@@ -864,7 +864,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         {
             using (Stream entryDataStream = entry.Open())
             {
-                _profileListLock.EnterReaderLockOrThrow(1000);
+                _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
 
                 try
                 {
@@ -896,7 +896,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                     }
                     else
                     {
-                        using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(profileFilePath, 3000, FileMode.Create, FileAccess.Write))
+                        using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(profileFilePath, Constants.FILE_ACCESS_TIMEOUT, FileMode.Create, FileAccess.Write))
                         {
                             entryDataStream.CopyTo(profileFile);
                         }
@@ -1049,7 +1049,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 // parsed date against LastWritten for equality.
                 lastWritten = lastWritten.AddTicks(-(lastWritten.Ticks % 10000));
 
-                using (FileStream stream = FileFaultHandler.OpenFileExclusive(profileFilePath, 3000, FileMode.Create, FileAccess.ReadWrite))
+                using (FileStream stream = FileFaultHandler.OpenFileExclusive(profileFilePath, Constants.FILE_ACCESS_TIMEOUT, FileMode.Create, FileAccess.ReadWrite))
                 {
                     using (XmlWriter xmlWriter = XmlWriter.Create(stream, new XmlWriterSettings
                            {
@@ -1162,7 +1162,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
 
         private ProfileInfo GetProfile(string schemaName, string profileName)
         {
-            _profileListLock.EnterReaderLockOrThrow(1000);
+            _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
             try
             {
                 string profileKey = BuildProfileKey(schemaName, profileName);
@@ -1242,7 +1242,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             SettingsProfile fileContent;
             if (ProfileFileExists(profileFilePath))
             {
-                using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(profileFilePath, 3000, FileMode.Open, FileAccess.Read))
+                using (FileStream profileFile = FileFaultHandler.OpenFileExclusive(profileFilePath, Constants.FILE_ACCESS_TIMEOUT, FileMode.Open, FileAccess.Read))
                 {
                     fileContent = ReadProfile(profileFile, out lastWritten, out writerGuid, out hashValid);
                 }
@@ -1402,7 +1402,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                         string profileName = profileNameGroup.Value;
                         string profileKey = BuildProfileKey(schemaName, profileName);
                         bool activeProfileInfoContainsKey = false;
-                        _profileListLock.EnterReaderLockOrThrow(1000);
+                        _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                         try
                         {
                             // True when the profile is not loaded yet; only then is it reported as
@@ -1443,7 +1443,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                         string profileName = profileNameGroup.Value;
                         string profileKey = BuildProfileKey(schemaName, profileName);
                         bool removedKnownProfile = false;
-                        _profileListLock.EnterWriterLockOrThrow(1000);
+                        _profileListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                         try
                         {
                             if (LoadedProfileInfoItems.TryGetValue(profileKey, out ProfileInfo _))
