@@ -721,9 +721,9 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 {
                     ExceptionHandler.CaptureAsError(exception, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved due to file access.", profile.SettingsProfileName, profile.SchemaName));
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    ExceptionHandler.CaptureAsError(exception2, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved to file.", profile.SettingsProfileName, profile.SchemaName));
+                    ExceptionHandler.CaptureAsError(exception, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved to file.", profile.SettingsProfileName, profile.SchemaName));
                 }
 
                 _profileListLock.EnterWriterLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
@@ -757,8 +757,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
         {
             // Only the first call gets 0 back and proceeds; later calls return at once. The flag
             // is set before the signals so the woken workers leave their loops.
-            int num = Interlocked.CompareExchange(ref _isDisposing, 1, 0);
-            if (num != 0)
+            if (Interlocked.CompareExchange(ref _isDisposing, 1, 0) != 0)
             {
                 return;
             }
@@ -1047,7 +1046,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                 // Ticks value ending in ...4567891 becomes ...4560000. This exact value is written
                 // into the metadata and kept in LastWritten, and DoLoadProfile later compares the
                 // parsed date against LastWritten for equality.
-                lastWritten = lastWritten.AddTicks(-(lastWritten.Ticks % 10000));
+                lastWritten = lastWritten.AddTicks(-(lastWritten.Ticks % TimeSpan.TicksPerMillisecond));
 
                 using (FileStream stream = FileFaultHandler.OpenFileExclusive(profileFilePath, Constants.FILE_ACCESS_TIMEOUT, FileMode.Create, FileAccess.ReadWrite))
                 {
@@ -1083,9 +1082,9 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
             {
                 ExceptionHandler.CaptureAsError(exception, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved due to file access.", profile.SettingsProfileName, profile.SchemaName));
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                ExceptionHandler.CaptureAsError(exception2, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved to file.", profile.SettingsProfileName, profile.SchemaName));
+                ExceptionHandler.CaptureAsError(exception, string.Format(CultureInfo.CurrentCulture, "The settings profile with name {0} of schema {1} could not be saved to file.", profile.SettingsProfileName, profile.SchemaName));
             }
 
             // Listeners are notified whether or not the write succeeded. Failures only reach the
@@ -1401,20 +1400,20 @@ namespace DradeZa.Calvilia.Base.Configuration.Parser
                         string schemaName = schemaNameGroup.Value;
                         string profileName = profileNameGroup.Value;
                         string profileKey = BuildProfileKey(schemaName, profileName);
-                        bool activeProfileInfoContainsKey = false;
+                        bool isUnknownProfile = false;
                         _profileListLock.EnterReaderLockOrThrow(Constants.LISTS_LOCK_TIMEOUT);
                         try
                         {
                             // True when the profile is not loaded yet; only then is it reported as
                             // added.
-                            activeProfileInfoContainsKey = !LoadedProfileInfoItems.ContainsKey(profileKey) ? true : false;
+                            isUnknownProfile = !LoadedProfileInfoItems.ContainsKey(profileKey);
                         }
                         finally
                         {
                             _profileListLock.ExitReadLock();
                         }
 
-                        if (activeProfileInfoContainsKey)
+                        if (isUnknownProfile)
                         {
                             RaiseNewProfileAddedEvent(schemaName, profileName, profileFilePath);
                         }
