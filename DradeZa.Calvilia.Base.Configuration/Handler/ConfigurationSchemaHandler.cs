@@ -615,8 +615,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
    {
     // The lookup calls the lock-free variant directly, because this method already holds the read
     // lock.
-    var handler = names.Select(this.DoGetSettingsProfileHandler);
-    this.ReportGenerator.CreateReport(outputFileInfo, this, handler);
+    this.ReportGenerator.CreateReport(outputFileInfo, this, names.Select(this.DoGetSettingsProfileHandler));
    }
    finally
    {
@@ -1149,8 +1148,8 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
    // stays untouched for the upgrade callback, and the third ends up holding only items that have
    // no definition any more. Each copy can be mutated without disturbing the others.
    var preloadedMutableList = preloadedSettingItems.ToList();
-   var preloadedMutableList2 = preloadedMutableList.ToList();
-   var preloadedMutableList3 = preloadedMutableList.ToList();
+   var preloadedOriginalList = preloadedMutableList.ToList();
+   var obsoleteItems = preloadedMutableList.ToList();
    // Definitions and current item values are memoized because both are scanned once per definition
    // inside the loop below.
    var itemDefinitions = this.GetAllSettingItemDefinitions().Memoize();
@@ -1166,16 +1165,16 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     {
      // With no loaded value, the value the handler already holds is preferred over the definition
      // default, so an item set in memory survives the upgrade.
-     var itemHandler = settingItems.FirstOrDefault(oneItem => oneItem.SettingItemName == definition.Name);
-     if (itemHandler == null)
+     var settingItem = settingItems.FirstOrDefault(oneItem => oneItem.SettingItemName == definition.Name);
+     if (settingItem == null)
      {
       //this is a new setting, add default value
-      preloadedMutableList.Add(new LoadedSettingItem(definition.Name, definition.DefaultValue, "Default value after creation."));
+      preloadedMutableList.Add(new LoadedSettingItem(definition.Name, definition.DefaultValue, SettingItem.DEFAULT_VALUE_COMMENT));
      }
      else
      {
       //add currently active setting
-      preloadedMutableList.Add(new LoadedSettingItem(definition.Name, itemHandler.Value, itemHandler.Comment));
+      preloadedMutableList.Add(new LoadedSettingItem(definition.Name, settingItem.Value, settingItem.Comment));
      }
 
      // Any added item marks the profile as changed, so the upgraded set differs from what was
@@ -1186,12 +1185,12 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
     {
      // A matched item is struck from the third copy. After the loop, that copy holds only items
      // whose definition no longer exists in the schema.
-     preloadedMutableList3.Remove(item);
+     obsoleteItems.Remove(item);
     }
    }
 
    //remove to be deleted ones
-   foreach (var item in preloadedMutableList3)
+   foreach (var item in obsoleteItems)
    {
     // Items without a definition are dropped. Removing even one also marks the profile as changed.
     preloadedMutableList.Remove(item);
@@ -1210,7 +1209,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
    // skipped. The callback receives the items exactly as loaded, not the upgraded set.
    if (oldVersion != null && oldVersion != this.Header.SchemaVersion)
    {
-    this.OnProfileUpgradeNeeded?.Invoke(profileHandler, oldVersion, preloadedMutableList2);
+    this.OnProfileUpgradeNeeded?.Invoke(profileHandler, oldVersion, preloadedOriginalList);
    }
   }
   #endregion
