@@ -74,7 +74,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
             // Zero or one profile gets the single-profile header, which has no all_identical
             // column; rows must match by skipping it too.
             var moreThanOneProfile = profileHandlerBuffer.Count() > 1;
-            if (moreThanOneProfile == true)
+            if (moreThanOneProfile)
             {
                 _constantColumnsMultiProfiles.ForEach(oneColumn => csv.WriteColumn(oneColumn));
             }
@@ -89,7 +89,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
             {
                 // Buffered so each value is fetched once but read three times: for Distinct, for
                 // First and for the output columns.
-                var allValues = profileHandlerBuffer.Select(oneHander => oneHander.GetValue(def.Name)).Memoize();
+                var allValues = profileHandlerBuffer.Select(oneHandler => oneHandler.GetValue(def.Name)).Memoize();
 
                 // With no profiles Distinct yields zero items, so both flags stay false and First
                 // is never reached.
@@ -102,7 +102,7 @@ namespace DradeZa.Calvilia.Base.Configuration.Handler
                 csv.WriteColumn(def.Name);
                 csv.WriteColumn(def.DefaultValue);
                 csv.WriteColumn(allIdenticalToDefaultValue);
-                if (moreThanOneProfile == true)
+                if (moreThanOneProfile)
                 {
                     csv.WriteColumn(allIdenticalInProfiles ? YES : string.Empty);
                 }

@@ -64,26 +64,26 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
             {
                 case NotifyCollectionChangedAction.Add:
                     var newIndex = e.NewStartingIndex;
-                    var unchangedItems = new List<TTarget>();
+                    var addedItems = new List<TTarget>();
                     foreach (var newItem in e.NewItems.OfType<TSource>())
                     {
                         var convertedItem = _transform(newItem);
                         _delegatedImplementation.Insert(newIndex, convertedItem);
-                        unchangedItems.Add(convertedItem);
+                        addedItems.Add(convertedItem);
                         newIndex++;
                     }
                     FireCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add,
-                        unchangedItems, e.NewStartingIndex));
+                        addedItems, e.NewStartingIndex));
                     break;
                 case NotifyCollectionChangedAction.Remove:
-                    var changedItems = new List<TTarget>(e.OldItems.Count);
+                    var removedItems = new List<TTarget>(e.OldItems.Count);
                     for (var i = e.OldItems.Count; i > 0; i--)
                     {
-                        changedItems.Add(_delegatedImplementation[e.OldStartingIndex]);
+                        removedItems.Add(_delegatedImplementation[e.OldStartingIndex]);
                         _delegatedImplementation.RemoveAt(e.OldStartingIndex);
                     }
                     FireCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove,
-                        changedItems, e.OldStartingIndex));
+                        removedItems, e.OldStartingIndex));
                     break;
                 case NotifyCollectionChangedAction.Replace:
                     var oldIndex = e.OldStartingIndex;
