@@ -38,14 +38,14 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Interface
         {
             Guard.ArgumentNotNegativeValue(retryAttempt, "retryAttempt");
 
-            double num = Math.Pow(2.0, retryAttempt) * InitialDelay;
+            double delay = Math.Pow(2.0, retryAttempt) * InitialDelay;
             // Zero disables the cap, so the delay keeps doubling with each attempt.
             if (MaxDelay > 0)
             {
-                num = Math.Min(MaxDelay, num);
+                delay = Math.Min(MaxDelay, delay);
             }
 
-            return TimeSpan.FromMilliseconds(num);
+            return TimeSpan.FromMilliseconds(delay);
         }
     }
 }

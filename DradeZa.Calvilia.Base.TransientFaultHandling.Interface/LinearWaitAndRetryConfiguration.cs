@@ -51,14 +51,14 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Interface
         {
             Guard.ArgumentNotNegativeValue(retryAttempt, "retryAttempt");
 
-            int num = InitialDelay + retryAttempt * DelayGrowth;
+            int delay = InitialDelay + retryAttempt * DelayGrowth;
             // Zero disables the cap, so the delay keeps growing linearly.
             if (MaxDelay > 0)
             {
-                num = Math.Min(num, MaxDelay);
+                delay = Math.Min(delay, MaxDelay);
             }
 
-            return TimeSpan.FromMilliseconds(num);
+            return TimeSpan.FromMilliseconds(delay);
         }
     }
 }
