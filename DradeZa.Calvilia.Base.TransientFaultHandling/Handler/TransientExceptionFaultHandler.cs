@@ -45,7 +45,7 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Handler
 
             // The callback object must implement the sync or the async callback interface; a plain
             // IRetryCallbackConfiguration passes the null checks but is refused here.
-            if (!((retryCallbackConfiguration as ISyncRetryCallbackConfiguration) != null || (retryCallbackConfiguration as IAsyncRetryCallbackConfiguration) != null))
+            if (!(retryCallbackConfiguration is ISyncRetryCallbackConfiguration || retryCallbackConfiguration is IAsyncRetryCallbackConfiguration))
             {
                 throw new InvalidOperationException("Passed argument IRetryCallbackConfiguration is not an instance of ISyncRetryCallbackConfiguration or of IAsyncRetryCallbackConfiguration.");
             }

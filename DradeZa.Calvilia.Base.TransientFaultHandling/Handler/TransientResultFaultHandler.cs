@@ -60,7 +60,7 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Handler
             // As in the exception handler, the callback object must implement the typed sync or
             // async result callback interface for this TResult; any other implementation is
             // refused.
-            if (!((retryCallbackConfiguration as ISyncResultRetryCallbackConfiguration<TResult>) != null || (retryCallbackConfiguration as IAsyncResultRetryCallbackConfiguration<TResult>) != null))
+            if (!(retryCallbackConfiguration is ISyncResultRetryCallbackConfiguration<TResult> || retryCallbackConfiguration is IAsyncResultRetryCallbackConfiguration<TResult>))
             {
                 throw new InvalidOperationException("Passed argument IRetryCallbackConfigurationis not an instance of ISyncResultRetryCallbackConfiguration or of IAsyncResultRetryCallbackConfiguration.");
             }
