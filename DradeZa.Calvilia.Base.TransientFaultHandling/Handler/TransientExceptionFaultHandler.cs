@@ -28,14 +28,13 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Handler
         /// </summary>
         /// <param name="retryConfiguration"><see cref="IRetryConfiguration"/></param>
         /// <param name="retryCallbackConfiguration"><see cref="IRetryCallbackConfiguration"/></param>
-        /// <param name="exceptionDetectionConfiguration">List of <see cref="ExceptionFaultDetectionConfiguration"/></param>
+        /// <param name="exceptionDetectionConfiguration">List of <see cref="IExceptionFaultDetectionConfiguration"/></param>
         /// <exception cref="System.InvalidOperationException">Thrown when passed callback is not an instance of ISyncRetryCallbackConfiguration or of IAsyncRetryCallbackConfiguration</exception>
         public TransientExceptionFaultHandler(IRetryConfiguration retryConfiguration, IRetryCallbackConfiguration retryCallbackConfiguration, IEnumerable<IExceptionFaultDetectionConfiguration> exceptionDetectionConfiguration) 
         {
             Guard.ArgumentNotNull(retryConfiguration, "retryConfiguration");
             Guard.ArgumentNotNull(retryCallbackConfiguration, "retryCallbackConfiguration");
             Guard.ArgumentNotNull(exceptionDetectionConfiguration, "exceptionDetectionConfiguration");
-            Guard.ArgumentNotNull(retryCallbackConfiguration, "retryCallbackConfiguration");
             // The sequence is copied into a list once so it is enumerated a single time and the
             // emptiness check below sees exactly what is later passed on.
             List<IExceptionFaultDetectionConfiguration> realExceptionDetectionConfiguration = new List<IExceptionFaultDetectionConfiguration>(exceptionDetectionConfiguration);
@@ -64,7 +63,7 @@ namespace DradeZa.Calvilia.Base.TransientFaultHandling.Handler
         /// In this case it is possible to set NO callback.
         /// </summary>
         /// <param name="retryConfiguration"><see cref="IRetryConfiguration"/></param>
-        /// <param name="exceptionDetectionConfiguration">List of <see cref="ExceptionFaultDetectionConfiguration"/></param>
+        /// <param name="exceptionDetectionConfiguration">List of <see cref="IExceptionFaultDetectionConfiguration"/></param>
         public TransientExceptionFaultHandler(IRetryConfiguration retryConfiguration, IEnumerable<IExceptionFaultDetectionConfiguration> exceptionDetectionConfiguration)
         {
             Guard.ArgumentNotNull(retryConfiguration, "retryConfiguration");
