@@ -97,14 +97,14 @@ public class OvrInput : IDisposable
     /// The FSM sends the start order here, not the competitor id. Without a current event the start
     /// list is empty and nothing changes.
     /// </summary>
-    private void OnCurrentSkaterChanged(int currentSkaterId, bool isInitDevice = true)
+    private void OnCurrentSkaterChanged(int startOrder, bool isInitDevice = true)
     {
         try
         {
             // to be safe: if there is no current event, there is no reaction to the current skater
             foreach (DTO.CompetitorDto competitorDto in _recordingState.Item.CurrentEvent?.StartList ?? new List<DTO.CompetitorDto>())
             {
-                if (competitorDto.StartOrder == currentSkaterId)
+                if (competitorDto.StartOrder == startOrder)
                 {
                     UpdateCurrentSkater(
                         competitorDto,
@@ -444,7 +444,7 @@ public class OvrInput : IDisposable
     public OvrInput(
         IConfigurationSettingsProfileHandler settingsProfile,
         ILoggingWrapper loggingWrapper,
-        IRecordingState competitionState,
+        IRecordingState recordingState,
         IJudgingState judgingState,
         IFskConfiguration fskConfiguration,
         INameFinder nameFinder,
@@ -453,7 +453,7 @@ public class OvrInput : IDisposable
         IAutoTagManager autoTagManager)
     {
         _loggingWrapper = loggingWrapper;
-        _recordingState = competitionState;
+        _recordingState = recordingState;
         _judgingState = judgingState;
         _fskConfiguration = fskConfiguration;
         _nameFinder = nameFinder;
@@ -585,7 +585,7 @@ public class OvrInput : IDisposable
         var ovrTasks = new List<(int sender, Task<ScoresConfirmedDto?> task)>();
         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
         {
-            if (_ovrConnected[i] && (_hubConnection[i] != null!))
+            if (_ovrConnected[i] && (_hubConnection[i] != null))
             {
                 ovrTasks.Add((i, _hubConnection[i].InvokeAsync<ScoresConfirmedDto?>("ScoresConfirmed", judge, confirmed)));
             }
@@ -630,7 +630,7 @@ public class OvrInput : IDisposable
         var ovrTasks = new List<(int sender, Task<List<ComponentScoreDto>?> task)>();
         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
         {
-            if (_ovrConnected[i] && (_hubConnection[i] != null!))
+            if (_ovrConnected[i] && (_hubConnection[i] != null))
             {
                 ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<ComponentScoreDto>?>("UpdateComponents", scores, judge)));
             }
@@ -669,7 +669,7 @@ public class OvrInput : IDisposable
         var ovrTasks = new List<(int sender, Task<List<DeductionScoreDto>?> task)>();
         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
         {
-            if (_ovrConnected[i] && (_hubConnection[i] != null!))
+            if (_ovrConnected[i] && (_hubConnection[i] != null))
             {
                 ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<DeductionScoreDto>?>("UpdateDeductions", deductionScores, judge)));
             }
@@ -742,7 +742,7 @@ public class OvrInput : IDisposable
         var ovrTasks = new List<(int sender, Task<List<ElementScoreDto>?> task)>();
         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
         {
-            if (_ovrConnected[i] && (_hubConnection[i] != null!))
+            if (_ovrConnected[i] && (_hubConnection[i] != null))
             {
                 ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<ElementScoreDto>?>("UpdateElementGoe", scores, judge)));
             }
@@ -950,7 +950,7 @@ public class OvrInput : IDisposable
             var ovrTasks = new List<Task>();
             for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
             {
-                if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                if (_ovrConnected[i] && (_hubConnection[i] != null))
                 {
                     ovrTasks.Add(_hubConnection[i].InvokeAsync("UpdatePanelStatus", panelState));
                 }
@@ -994,7 +994,7 @@ public class OvrInput : IDisposable
             new Thread(() =>
             {
                 Thread.CurrentThread.IsBackground = true;
-                InitHubConnection2Async();
+                InitHubConnections();
             }).Start();
         }
         else
@@ -1090,7 +1090,7 @@ public class OvrInput : IDisposable
             try
             {
                 var hubConnection = _hubConnection[i];
-                _hubConnection[i] = null!;
+                _hubConnection[i] = null;
                 if (hubConnection != null)
                 {
                     hubConnection.StopAsync().GetAwaiter().GetResult();
@@ -1115,7 +1115,7 @@ public class OvrInput : IDisposable
             var ovrTasks = new List<(int sender, Task<List<ElementTypeDto>?> task)>();
             for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
             {
-                if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                if (_ovrConnected[i] && (_hubConnection[i] != null))
                 {
                     ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<ElementTypeDto>?>("GetCustomElementTypes", categoryGroup, segmentId)));
                 }
@@ -1147,13 +1147,13 @@ public class OvrInput : IDisposable
             var ovrTasks = new List<(int sender, Task<string?> task)>();
             for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
             {
-                if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                if (_ovrConnected[i] && (_hubConnection[i] != null))
                 {
                     ovrTasks.Add((i, _hubConnection[i].InvokeAsync<string?>("GetCustomLayout", segmentId)));
                 }
             }
 
-            var empty = CreateEmptyCustomLayout();
+            var layout = CreateEmptyCustomLayout();
 
             if (ovrTasks.Count > 0)
             {
@@ -1165,16 +1165,16 @@ public class OvrInput : IDisposable
 
                     if ((jsonElement.ValueKind == JsonValueKind.Undefined) || (jsonElement.ValueKind == JsonValueKind.Null))
                     {
-                        empty = CreateEmptyCustomLayout();
+                        layout = CreateEmptyCustomLayout();
                     }
                     else
                     {
-                        empty = jsonElement;
+                        layout = jsonElement;
                     }
                 }
             }
 
-            CustomLayoutHandler?.Invoke(this, new CustomLayoutEventArgs(empty));
+            CustomLayoutHandler?.Invoke(this, new CustomLayoutEventArgs(layout));
         }
         catch (Exception e)
         {
@@ -1192,7 +1192,7 @@ public class OvrInput : IDisposable
             var ovrTasks = new List<(int sender, Task<List<ElementGroupDto>?> task)>();
             for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
             {
-                if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                if (_ovrConnected[i] && (_hubConnection[i] != null))
                 {
                     ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<ElementGroupDto>?>("GetElementGroupInformation", categoryGroup, segmentId)));
                 }
@@ -1305,7 +1305,7 @@ public class OvrInput : IDisposable
         var ovrTasks = new List<(int sender, Task<DTO.EventDto?> task)>();
         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
         {
-            if (_ovrConnected[i] && (_hubConnection[i] != null!))
+            if (_ovrConnected[i] && (_hubConnection[i] != null))
             {
                 ovrTasks.Add((i, _hubConnection[i].InvokeAsync<DTO.EventDto?>("GetEventInformation", segmentId)));
             }
@@ -1339,9 +1339,9 @@ public class OvrInput : IDisposable
         await GetCustomLayout(segmentId);
 
         _recordingState.SaveAsSegmentTemplate();
-        foreach (var competition in result.StartList.Where(dto => dto.Id == result.CurrentCompetitorId))
+        foreach (var competitor in result.StartList.Where(dto => dto.Id == result.CurrentCompetitorId))
         {
-            UpdateCurrentSkater(competition, isInitDevice, false);
+            UpdateCurrentSkater(competitor, isInitDevice, false);
         }
     }
 
@@ -1350,7 +1350,7 @@ public class OvrInput : IDisposable
         return _judgingState.Item.CurrentEvent?.Judges ?? [];
     }
 
-    private void InitHubConnection2Async()
+    private void InitHubConnections()
     {
         _ = Task.Run(async () =>
         {
@@ -1366,7 +1366,7 @@ public class OvrInput : IDisposable
             }
             catch (Exception exception)
             {
-                _loggingWrapper.Error(exception, nameof(InitHubConnection2Async));
+                _loggingWrapper.Error(exception, nameof(InitHubConnections));
             }
         });
     }
@@ -1531,19 +1531,19 @@ public class OvrInput : IDisposable
     {
         logger.TraceMessage("Calling FSM: {0}", methodName);
 
-        var myTaskList = new List<Task<T?>>(ovrTasks.Select(item => item.task));
+        var pendingTasks = new List<Task<T?>>(ovrTasks.Select(item => item.task));
 
         try
         {
-            switch (myTaskList.Count)
+            switch (pendingTasks.Count)
             {
                 case 0:
                     throw new System.ArgumentException("Task list must contain at least one task.", nameof(ovrTasks));
                 case 1:
                 {
-                    var myFsm = await myTaskList[0];
-                    logger.TraceMessage("Received {0} response from FSM: {1}", methodName, ShowSignalResult(myFsm, isNullResultOk));
-                    if (myFsm != null || isNullResultOk)
+                    var answer = await pendingTasks[0];
+                    logger.TraceMessage("Received {0} response from FSM: {1}", methodName, ShowSignalResult(answer, isNullResultOk));
+                    if (answer != null || isNullResultOk)
                     {
                         ovrInput.SetLastMainFsmMessage(ovrTasks[0].sender, DateTime.Now);
                     }
@@ -1552,7 +1552,7 @@ public class OvrInput : IDisposable
                         ovrInput.ResetLastMainFsmMessage(ovrTasks[0].sender);
                     }
 
-                    return myFsm;
+                    return answer;
                 }
             }
 
@@ -1560,13 +1560,13 @@ public class OvrInput : IDisposable
             // caller only awaits the outer task.
             var allFinishedAsync = Task.Factory.StartNew(delegate
             {
-                while (myTaskList.Count > 1)
+                while (pendingTasks.Count > 1)
                 {
-                    var answeringTask = Task.WhenAny(myTaskList).Result;
+                    var answeringTask = Task.WhenAny(pendingTasks).Result;
                     // Index 0 in the list is taken as A. This holds because callers add tasks in
                     // connection order, A before B.
-                    var answeringFsm = (answeringTask == myTaskList[0]) ? "A" : "B";
-                    var answeringIndex = (answeringTask == myTaskList[0]) ? 0 : 1;
+                    var answeringFsm = (answeringTask == pendingTasks[0]) ? "A" : "B";
+                    var answeringIndex = (answeringTask == pendingTasks[0]) ? 0 : 1;
                     // A failed call counts as an answer without data, so the other FSM is still asked.
                     var answered = answeringTask.IsCompletedSuccessfully;
 
@@ -1585,10 +1585,10 @@ public class OvrInput : IDisposable
                         ovrInput.ResetLastMainFsmMessage(answeringIndex);
                     }
 
-                    myTaskList.Remove(answeringTask);
+                    pendingTasks.Remove(answeringTask);
 
                     // keep tracking the response of the remaining FSM
-                    if (myTaskList.Count <= 1)
+                    if (pendingTasks.Count <= 1)
                     {
                         answeringFsm = answeringFsm switch
                         {
@@ -1599,7 +1599,7 @@ public class OvrInput : IDisposable
                         // Once one FSM has answered, the other index is 1 minus it. This is only
                         // valid because there are at most two connections.
                         answeringIndex = 1 - answeringIndex;
-                        foreach (var spareTask in myTaskList)
+                        foreach (var spareTask in pendingTasks)
                         {
                             // The index is copied into a local so the continuation keeps the value
                             // for this spare task.
@@ -1607,11 +1607,11 @@ public class OvrInput : IDisposable
                             // The late answer of the other FSM still updates its liveness
                             // timestamps, even when the first answer has already been returned.
                             _ = spareTask.ContinueWith(
-                                                       resultO =>
+                                                       answeredSpareTask =>
                                                        {
-                                                           logger.TraceMessage("Received {0} response from FSM {1}: {2}", methodName, answeringFsm, ShowSignalResult(resultO.Result, isNullResultOk));
+                                                           logger.TraceMessage("Received {0} response from FSM {1}: {2}", methodName, answeringFsm, ShowSignalResult(answeredSpareTask.Result, isNullResultOk));
                                                            ovrInput.SetLastFsmMessage(fsmIndex, DateTime.Now);
-                                                           if (resultO.Result != null || isNullResultOk)
+                                                           if (answeredSpareTask.Result != null || isNullResultOk)
                                                            {
                                                                ovrInput.SetLastMainFsmMessage(fsmIndex, DateTime.Now);
                                                            }
@@ -1632,13 +1632,12 @@ public class OvrInput : IDisposable
 
                 // Reached when the first answer held no usable data; the remaining task is
                 // returned and the caller awaits its result, null or not.
-                return myTaskList[0];
+                return pendingTasks[0];
             });
 
             // allFinishedAsync yields the chosen inner task; both are awaited, so the caller's
             // thread is never blocked.
-            var result = await await allFinishedAsync;
-            return result;
+            return await await allFinishedAsync;
         }
         catch (Exception exception)
         {
@@ -1885,7 +1884,7 @@ public class OvrInput : IDisposable
         {
             for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
             {
-                if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                if (_ovrConnected[i] && (_hubConnection[i] != null))
                 {
                     ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<DTO.ElementDto>?>("UpdateElements", tempList, true, verify)));
                 }
@@ -1911,7 +1910,7 @@ public class OvrInput : IDisposable
 
             for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
             {
-                if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                if (_ovrConnected[i] && (_hubConnection[i] != null))
                 {
                     ovrTasksCutterTimes.Add((i, _hubConnection[i].InvokeAsync<DTO.EmptyDto?>("UpdateCutterTimes", tempList)));
                 }
@@ -1928,7 +1927,7 @@ public class OvrInput : IDisposable
                 ovrTasks.Clear();
                 for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
                 {
-                    if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                    if (_ovrConnected[i] && (_hubConnection[i] != null))
                     {
                         ovrTasks.Add((i, _hubConnection[i].InvokeAsync<List<DTO.ElementDto>?>("UpdateElements", tempList, false, verify)));
                     }
@@ -1973,7 +1972,7 @@ public class OvrInput : IDisposable
                                     {
                                         for (var i = 0; i < MAX_OVR_CONNECTIONS; i++)
                                         {
-                                            if (_ovrConnected[i] && (_hubConnection[i] != null!))
+                                            if (_ovrConnected[i] && (_hubConnection[i] != null))
                                             {
                                                 try
                                                 {
@@ -2011,7 +2010,7 @@ public class OvrInput : IDisposable
     {
         var prev = _hubConnection[i];
         if (prev == null) return;
-        _hubConnection[i] = null!;
+        _hubConnection[i] = null;
 
         try
         {
