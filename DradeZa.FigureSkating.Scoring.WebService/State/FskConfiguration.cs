@@ -168,15 +168,13 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         private string BuildGroupsFilePath(CategoryGroup catGroup)
         {
             var folder = _settingsProfile.GetValue("fskConfigFolder");
-            var filePath = Path.Combine(folder, "elementGroups_" + catGroup.ToString() + ".json");
-            return filePath;
+            return Path.Combine(folder, "elementGroups_" + catGroup.ToString() + ".json");
         }
 
         private string BuildTypesFilePath(CategoryGroup catGroup)
         {
             var folder = _settingsProfile.GetValue("fskConfigFolder");
-            var filePath = Path.Combine(folder, "elementTypes_" + catGroup.ToString() + ".json");
-            return filePath;
+            return Path.Combine(folder, "elementTypes_" + catGroup.ToString() + ".json");
         }
 
         /// <summary>

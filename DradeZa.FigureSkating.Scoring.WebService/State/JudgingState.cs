@@ -94,13 +94,13 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
 
             // The judge keys are kept so each judge gets an empty entry again after the map is
             // cleared.
-            var judgeIdsWithStates = Item.SingleJudge.Keys.ToList();
+            var judgeOrdersWithStates = Item.SingleJudge.Keys.ToList();
             Item.SingleJudge.Clear();
             // Needs a current event with at least one start-list entry; an empty start list
             // throws.
             SetCurrentCompetitor(CurrentEvent.StartList[0], false);
 
-            foreach (var judgeOrder in judgeIdsWithStates)
+            foreach (var judgeOrder in judgeOrdersWithStates)
             {
                 EnsureListsForJudgeOrder(in judgeOrder);
             }
@@ -251,10 +251,10 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
             }
         }
         
-        private void SendUpdate(MessageReceiverGroup clientTypes, int judgeId = -1, bool forwardToRemoteServer = false)
+        private void SendUpdate(MessageReceiverGroup clientTypes, int judgeOrder = -1, bool forwardToRemoteServer = false)
         {
             Persist();
-            JudgingStateChanged?.Invoke(this, new OfficialEventArgs(judgeId, clientTypes, forwardToRemoteServer));
+            JudgingStateChanged?.Invoke(this, new OfficialEventArgs(judgeOrder, clientTypes, forwardToRemoteServer));
         }
 
         [JsonIgnore] public JudgingState Item => this; 

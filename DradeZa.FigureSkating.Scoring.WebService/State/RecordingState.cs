@@ -390,87 +390,87 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
         /// clears that value, for example Start = -1 sets it to null. Throws ArgumentException when
         /// the Id is not in Elements.
         /// </summary>
-        public void UpdateElement([NotNull] ElementDto cutterClement)
+        public void UpdateElement([NotNull] ElementDto cutterElement)
         {
-            var element = Elements.FirstOrDefault(e => e.Id.Equals(cutterClement.Id));
+            var element = Elements.FirstOrDefault(e => e.Id.Equals(cutterElement.Id));
             if (element != null)
             {
-                if (cutterClement.Order.HasValue)
+                if (cutterElement.Order.HasValue)
                 {
-                    element.Order = cutterClement.Order.Value;
+                    element.Order = cutterElement.Order.Value;
                 }
-                if (cutterClement.FallIn.HasValue)
+                if (cutterElement.FallIn.HasValue)
                 {
-                    element.FallIn = cutterClement.FallIn.Value;
+                    element.FallIn = cutterElement.FallIn.Value;
                 }
-                if (cutterClement.Name != null)
+                if (cutterElement.Name != null)
                 {
-                    element.Name = cutterClement.Name;
+                    element.Name = cutterElement.Name;
                 }
-                if (cutterClement.NameNoLevel != null)
+                if (cutterElement.NameNoLevel != null)
                 {
-                    element.NameNoLevel = cutterClement.NameNoLevel;
+                    element.NameNoLevel = cutterElement.NameNoLevel;
                 }
-                if (cutterClement.NameNoLevelJudge != null)
+                if (cutterElement.NameNoLevelJudge != null)
                 {
-                    element.NameNoLevelJudge = cutterClement.NameNoLevelJudge;
+                    element.NameNoLevelJudge = cutterElement.NameNoLevelJudge;
                 }
-                if (cutterClement.Info != null)
+                if (cutterElement.Info != null)
                 {
-                    element.Info = cutterClement.Info;
+                    element.Info = cutterElement.Info;
                 }
-                if (cutterClement.Info1 != null)
+                if (cutterElement.Info1 != null)
                 {
-                    element.Info1 = cutterClement.Info1;
+                    element.Info1 = cutterElement.Info1;
                 }
-                if (cutterClement.Info2 != null)
+                if (cutterElement.Info2 != null)
                 {
-                    element.Info2 = cutterClement.Info2;
+                    element.Info2 = cutterElement.Info2;
                 }
-                if (cutterClement.Info3 != null)
+                if (cutterElement.Info3 != null)
                 {
-                    element.Info3 = cutterClement.Info3;
+                    element.Info3 = cutterElement.Info3;
                 }
-                if (cutterClement.Info4 != null)
+                if (cutterElement.Info4 != null)
                 {
-                    element.Info4 = cutterClement.Info4;
+                    element.Info4 = cutterElement.Info4;
                 }
-                if (cutterClement.HasChanged.HasValue)
+                if (cutterElement.HasChanged.HasValue)
                 {
-                    element.HasChanged = cutterClement.HasChanged.Value;
+                    element.HasChanged = cutterElement.HasChanged.Value;
                 }
-                if (cutterClement.HasChangedJudgeIceDance.HasValue)
+                if (cutterElement.HasChangedJudgeIceDance.HasValue)
                 {
-                    element.HasChangedJudgeIceDance = cutterClement.HasChangedJudgeIceDance.Value;
+                    element.HasChangedJudgeIceDance = cutterElement.HasChangedJudgeIceDance.Value;
                 }
-                if (cutterClement.ReviewState.HasValue)
+                if (cutterElement.ReviewState.HasValue)
                 {
-                    element.ReviewState = cutterClement.ReviewState.Value;
+                    element.ReviewState = cutterElement.ReviewState.Value;
                 }
-                if (cutterClement.IsSecondHalf.HasValue)
+                if (cutterElement.IsSecondHalf.HasValue)
                 {
-                    element.IsSecondHalf = cutterClement.IsSecondHalf.Value;
+                    element.IsSecondHalf = cutterElement.IsSecondHalf.Value;
                 }
-                if (cutterClement.IsNoValue.HasValue)
+                if (cutterElement.IsNoValue.HasValue)
                 {
-                    element.IsNoValue = cutterClement.IsNoValue.Value;
+                    element.IsNoValue = cutterElement.IsNoValue.Value;
                 }
-                if (cutterClement.Start != null)
+                if (cutterElement.Start != null)
                 {
-                    element.Start = cutterClement.Start < 0 ? null : cutterClement.Start;
+                    element.Start = cutterElement.Start < 0 ? null : cutterElement.Start;
                 }
-                if (cutterClement.End != null)
+                if (cutterElement.End != null)
                 {
-                    element.End = cutterClement.End < 0 ? null : cutterClement.End; 
+                    element.End = cutterElement.End < 0 ? null : cutterElement.End; 
                 }
-                if (cutterClement.ExecutionTime.HasValue)
+                if (cutterElement.ExecutionTime.HasValue)
                 {
-                    element.ExecutionTime = cutterClement.ExecutionTime.Value;
+                    element.ExecutionTime = cutterElement.ExecutionTime.Value;
                 }
             }
             else
             {
-                throw new ArgumentException($"Element with Id {cutterClement.Id} not found");
+                throw new ArgumentException($"Element with Id {cutterElement.Id} not found");
             }
         }
 
@@ -501,8 +501,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.State
             var folder = SettingsProfile.GetValue("fskConfigFolder");
             // For example, group Senior and segment FreeSkating give
             // "segmentConf_Senior_FreeSkating.json" inside the configured folder.
-            var filePath = Path.Combine(folder, $"segmentConf_{catGroup.ToString()}_{segType.ToString()}.json");
-            return filePath;
+            return Path.Combine(folder, $"segmentConf_{catGroup.ToString()}_{segType.ToString()}.json");
         }
 
         private object CreateSegmentTemplate(EventDto currentEvent)
