@@ -285,17 +285,17 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             // Peek-then-dequeue keeps an item at the head until it is sent, so order is kept and
             // nothing is lost on failure. A failing head blocks every later item and is retried
             // every RetryIntervalMs. The loop ends once the queue is empty.
-            while (queue.TryPeek(out RemoteSyncQueueItem actMes))
+            while (queue.TryPeek(out RemoteSyncQueueItem headItem))
             {
-                bool successful = DoPublishData(clientUri, actMes);
+                bool successful = DoPublishData(clientUri, headItem);
                 if (successful)
                 {
                     // Only this loop removes items, so the dequeued item is the one just peeked.
-                    queue.TryDequeue(out RemoteSyncQueueItem remove);
+                    queue.TryDequeue(out _);
                 }
                 else
                 {
-                    actMes.NumTries++;
+                    headItem.NumTries++;
                     Thread.Sleep(RetryIntervalMs);
                 }
             }

@@ -52,7 +52,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
             _recordingState = recordingState;
             // Subscriptions are never removed, so this service must live as long as the state
             // objects it listens to, or handlers will fire on a disposed instance.
-            _recordingState.StateChanged += OnCompetitionStateChanged;
+            _recordingState.StateChanged += OnRecordingStateChanged;
 
             _judgingState = judgingState;
             _judgingState.JudgingStateChanged += OnJudgeStateChanged;
@@ -285,7 +285,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService.Services
         /// Called when the RecordingState Changed directLy from this endpoint (Reset)
         /// </summary>
         /// <remarks>Normal actions should be invoked by the Controller directLy.</remarks>
-        private void OnCompetitionStateChanged(object sender, OfficialEventArgs e)
+        private void OnRecordingStateChanged(object sender, OfficialEventArgs e)
         {
             SendRecordingStateUpdate(_recordingState.Item);
         }
