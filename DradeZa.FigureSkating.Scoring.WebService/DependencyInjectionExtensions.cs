@@ -59,8 +59,7 @@ public static class DependencyInjectionExtensions
                                     // reset.
                                     context.Request.EnableBuffering();
                                     using var reader = new StreamReader(context.Request.Body, Encoding.UTF8, true, -1, true);
-                                    var body = await reader.ReadToEndAsync();
-                                    requestBody = body;
+                                    requestBody = await reader.ReadToEndAsync();
 
                                     if (context.Request.Body.CanSeek)
                                     {

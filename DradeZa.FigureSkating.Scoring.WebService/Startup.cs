@@ -76,9 +76,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 			{
 				endpoints.MapControllers();
 
-				endpoints.MapHub<StatusHub>($"/statushub");
+				endpoints.MapHub<StatusHub>("/statushub");
 
-				endpoints.MapHub<ScoringHub>($"/scoringhub");
+				endpoints.MapHub<ScoringHub>("/scoringhub");
 			});
 
 			// for Restart on RecordingController
@@ -100,21 +100,21 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 				}
 			};
 
-			var fi = Path.GetFullPath(_fileDirectory);
-			if (!Directory.Exists(fi))
+			var fileRoot = Path.GetFullPath(_fileDirectory);
+			if (!Directory.Exists(fileRoot))
 			{
-				Directory.CreateDirectory(fi);
+				Directory.CreateDirectory(fileRoot);
 			}
 
-			var vi = Path.GetFullPath(_videoDirectory);
-			if (!Directory.Exists(vi))
+			var videoRoot = Path.GetFullPath(_videoDirectory);
+			if (!Directory.Exists(videoRoot))
 			{
-				Directory.CreateDirectory(vi);
+				Directory.CreateDirectory(videoRoot);
 			}
 
 			var fileOptions = new FileServerOptions
 			{
-				FileProvider = new PhysicalFileProvider(fi),
+				FileProvider = new PhysicalFileProvider(fileRoot),
 
 				EnableDirectoryBrowsing = true,
 
@@ -126,7 +126,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 
 			var vidOptions = new FileServerOptions
 			{
-				FileProvider = new PhysicalFileProvider(vi),
+				FileProvider = new PhysicalFileProvider(videoRoot),
 
 				EnableDirectoryBrowsing = true,
 
@@ -222,9 +222,9 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 
 			services.AddSwaggerGen(options =>
 			{
-				options.AddSignalRSwaggerGen(optionsR =>
+				options.AddSignalRSwaggerGen(signalROptions =>
 				{
-					optionsR.ScanAssemblies(Assembly.GetExecutingAssembly(), typeof(ElementGroupDto).Assembly);
+					signalROptions.ScanAssemblies(Assembly.GetExecutingAssembly(), typeof(ElementGroupDto).Assembly);
 				});
 			});
 
@@ -271,7 +271,7 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 			schemaHandler.CreateOrUpdateSettingItemDefinition("FsmPort", "6099", "FSM Port A");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("FsmAdressB", string.Empty, "FSM IP B");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("FsmPortB", "6099", "FSM Port B");
-			schemaHandler.CreateOrUpdateSettingItemDefinition($"ScoringUrlOther", string.Empty, "Url of redundant server");
+			schemaHandler.CreateOrUpdateSettingItemDefinition("ScoringUrlOther", string.Empty, "Url of redundant server");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("hlsTime", "1", "TS size in seconds");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("addRecordingOffset", "0", "additional Recording Offset in Milliseconds");
 			schemaHandler.CreateOrUpdateSettingItemDefinition("serverName", "Main", "Main or Backup");
@@ -329,16 +329,16 @@ namespace DradeZa.FigureSkating.Scoring.WebService
 
 		private static void InitStandaloneMode(IApplicationBuilder app)
 		{
-			var state = app.ApplicationServices.GetService<IRecordingState>();
-			var jState = app.ApplicationServices.GetService<IJudgingState>();
+			var recordingState = app.ApplicationServices.GetService<IRecordingState>();
+			var judgingState = app.ApplicationServices.GetService<IJudgingState>();
 			var fskConfig = app.ApplicationServices.GetService<IFskConfiguration>();
 
 			if (_standaloneMode)
 			{
-				state.LoadSegmentTemplate(CategoryGroup.IceDance, SegmentType.FreeDance, CategoryLevel.None);
-				state.ResetStandaloneCompetitor();
-				jState.SetCurrentEvent(state.Item.CurrentEvent, true, false);
-				jState.ResetStandaloneCompetitor();
+				recordingState.LoadSegmentTemplate(CategoryGroup.IceDance, SegmentType.FreeDance, CategoryLevel.None);
+				recordingState.ResetStandaloneCompetitor();
+				judgingState.SetCurrentEvent(recordingState.Item.CurrentEvent, true, false);
+				judgingState.ResetStandaloneCompetitor();
 				fskConfig.LoadElementTypesFromDisk(CategoryGroup.IceDance);
 			}
 		}
