@@ -156,9 +156,9 @@ public class OvrInput : IDisposable
             _ = Task.Run(async () => await InitSingleHubConnectionAsync(1).ConfigureAwait(false));
         }
 
-        var isAutoTaggingEnabled = permissions.TryGetValue(PermissionForScoringFeatureDto.AutoTag, out var autoTagPermission) && autoTagPermission;
-        _isAutoTaggingEnabled = isAutoTaggingEnabled && _isAutoTaggingConfigured;
-        _autoTagManager.SetAutoTaggingPermitted(isAutoTaggingEnabled);
+        var isAutoTaggingPermitted = permissions.TryGetValue(PermissionForScoringFeatureDto.AutoTag, out var autoTagPermission) && autoTagPermission;
+        _isAutoTaggingEnabled = isAutoTaggingPermitted && _isAutoTaggingConfigured;
+        _autoTagManager.SetAutoTaggingPermitted(isAutoTaggingPermitted);
     }
 
     private void OnHelpResolved(int judgeId)
