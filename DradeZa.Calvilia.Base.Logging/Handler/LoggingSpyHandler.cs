@@ -214,7 +214,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         {
             // A null or zero-length array is rejected, so this handler always starts with at least
             // one output configuration.
-            Guard.ArgumentNotNullOrEmpty<LoggingOutputConfiguration>(loggingOutputConfigurations, nameof(loggingOutputConfigurations));
+            Guard.ArgumentNotNullOrEmpty(loggingOutputConfigurations, nameof(loggingOutputConfigurations));
 
             // Every configuration is checked before anything is built. One invalid entry rejects
             // the whole array, and no logger handler is created.

@@ -504,7 +504,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                                    {
                                        Level = LogLevel.Info,
                                        Message = traceHandle.MessageFormat,
-                                       Parameters = (object[])traceHandle.MessageFormatArguments,
+                                       Parameters = traceHandle.MessageFormatArguments,
                                        LoggerName = this.NLogger.Value.Name
                 };
                 logEventInfo.AddMandatoryCustomProperties(this.Name, this.LogType, LoggingTraceHandler.TRACE_STOP_LOG_SUBTYPE);
