@@ -40,7 +40,7 @@ namespace DradeZa.Calvilia.Base.Logging.Extensions
             Guard.ArgumentNotNullOrEmpty(configurationKey, nameof(configurationKey));
 
             // A missing BaseConfiguration key yields null and falls back to EmptyDefault.
-            var defaultsFromAppSettingsConfigured = configuration.GetValue<BaseConfigurationType?>($"{configurationKey}:{"BaseConfiguration"}");
+            var defaultsFromAppSettingsConfigured = configuration.GetValue<BaseConfigurationType?>($"{configurationKey}:BaseConfiguration");
             CalviliaLoggingConfiguration loadedGlobalConfiguration;
             switch (defaultsFromAppSettingsConfigured)
             {
@@ -57,7 +57,7 @@ namespace DradeZa.Calvilia.Base.Logging.Extensions
                     break;
             }
 
-            var defaultLogDirectory = configuration.GetValue<string>($"{configurationKey}:{"DefaultLogDirectoryPath"}");
+            var defaultLogDirectory = configuration.GetValue<string>($"{configurationKey}:DefaultLogDirectoryPath");
             // A blank directory leaves the default folder unchanged. The same value is passed on
             // below to the handler sections.
             if (!string.IsNullOrWhiteSpace(defaultLogDirectory))
@@ -141,20 +141,20 @@ namespace DradeZa.Calvilia.Base.Logging.Extensions
                         }
 
                         // A newly created flat-file output takes the default directory.
-                        if (singleConfig is LoggingOutputFlatFileConfiguration flatFileConfig1 && !string.IsNullOrWhiteSpace(defaultLogPath))
+                        if (singleConfig is LoggingOutputFlatFileConfiguration flatFileConfig && !string.IsNullOrWhiteSpace(defaultLogPath))
                         {
-                            flatFileConfig1.LogDirectoryPath = defaultLogPath;
+                            flatFileConfig.LogDirectoryPath = defaultLogPath;
                         }
                     }
                     else 
                     {
-                        if (singleConfig is LoggingOutputFlatFileConfiguration flatFileConfig2 && !string.IsNullOrWhiteSpace(defaultLogPath))
+                        if (singleConfig is LoggingOutputFlatFileConfiguration flatFileConfig && !string.IsNullOrWhiteSpace(defaultLogPath))
                         {
                             // A bound flat-file output keeps its own LogDirectoryPath and takes
                             // the default only when that setting is missing or blank.
                             if (string.IsNullOrWhiteSpace(section.GetSection("LogDirectoryPath")?.Get<string>()))
                             {
-                                flatFileConfig2.LogDirectoryPath = defaultLogPath;
+                                flatFileConfig.LogDirectoryPath = defaultLogPath;
                             }
                         }
                     }
