@@ -21,9 +21,9 @@ namespace DradeZa.Calvilia.Base.Logging
         {
             // Add, not the indexer, so calling this twice on one event throws on the duplicate
             // key.
-            logEventInfo.Properties.Add("LogHandler", logHandler);
-            logEventInfo.Properties.Add("LogType", logType);
-            logEventInfo.Properties.Add("LogSubtype", logSubType);
+            logEventInfo.Properties.Add(StdkLogCustomProperyKeys.LOG_HANDLER_CUSTOM_PROPERTY_KEY, logHandler);
+            logEventInfo.Properties.Add(StdkLogCustomProperyKeys.LOG_TYPE_CUSTOM_PROPERTY_KEY, logType);
+            logEventInfo.Properties.Add(StdkLogCustomProperyKeys.LOG_SUBTYPE_CUSTOM_PROPERTY_KEY, logSubType);
         }
 
         /// <summary>

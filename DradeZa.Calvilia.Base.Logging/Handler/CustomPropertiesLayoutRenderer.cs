@@ -25,9 +25,9 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                     oneEntry => oneEntry.Value as string ?? oneEntry.Value?.ToString());
 
             // These keys are left out of the output; Remove does nothing when one is absent.
-            allCustomProperties.Remove("LogHandler");
-            allCustomProperties.Remove("LogType");
-            allCustomProperties.Remove("LogSubtype");
+            allCustomProperties.Remove(StdkLogCustomProperyKeys.LOG_HANDLER_CUSTOM_PROPERTY_KEY);
+            allCustomProperties.Remove(StdkLogCustomProperyKeys.LOG_TYPE_CUSTOM_PROPERTY_KEY);
+            allCustomProperties.Remove(StdkLogCustomProperyKeys.LOG_SUBTYPE_CUSTOM_PROPERTY_KEY);
 
             builder.Append(JsonConvert.SerializeObject(allCustomProperties));
         }
