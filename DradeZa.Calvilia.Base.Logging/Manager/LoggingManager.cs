@@ -568,7 +568,7 @@ namespace DradeZa.Calvilia.Base.Logging.Manager
 
         #endregion Log Managing methods
         /// <summary>
-        /// Evaluates to "DradeZa.Stdk.Base.Logging.Manager: LoggingManager". The current culture
+        /// Evaluates to "DradeZa.Calvilia.Base.Logging.Manager: LoggingManager". The current culture
         /// does not change these strings. Being static, it is set before any instance uses it, even
         /// though it is declared last.
         /// </summary>
