@@ -27,7 +27,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         private readonly IEnumerable<ITargetFactory> _targetsFactories;
         private readonly ConcurrentDictionary<Guid, global::NLog.Targets.Target> _targetsCache;
         private readonly string _logType;
-        private readonly Func<string> _loggerName;
+        private readonly Func<string> _loggerNameCreator;
         private LoggingRule _nLogRule;
         private static readonly object _loggerCreationLock = new object();
         private static readonly object _targetLock = new object();
@@ -39,7 +39,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                               IEnumerable<LoggingOutputConfiguration> defaultOutputConfigurations)
         {
             _logType = logType;
-            _loggerName = loggerNameCreator;
+            _loggerNameCreator = loggerNameCreator;
             // Lazy, so outputs added in this constructor land only in _targetsCache and are wired
             // into the rule by CreateLogger on first use.
             NLogger = new Lazy<Logger>(CreateLogger);
@@ -196,7 +196,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
                 // LoggingRule needs a target in its constructor: the first cached target, or a
                 // NullTarget when no output was configured. The rest are added below.
                 var nLogTarget = _targetsCache.Values.FirstOrDefault() ?? new global::NLog.Targets.NullTarget();
-                var logger = LogManager.GetLogger(_loggerName());
+                var logger = LogManager.GetLogger(_loggerNameCreator());
                 _nLogRule = new LoggingRule(logger.Name, global::NLog.LogLevel.Trace, nLogTarget);
                 foreach (var target in _targetsCache.Values.Skip(1))
                 {
