@@ -167,8 +167,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                     // Shared by every sender's flush continuation, hence Interlocked; the last one
                     // to finish signals the caller. Errors from individual flushes are dropped and
                     // the caller always receives null.
-                    var result = Interlocked.Decrement(ref remainingCount);
-                    if (result == 0)
+                    if (Interlocked.Decrement(ref remainingCount) == 0)
                     {
                         asyncContinuation(null);
                     }

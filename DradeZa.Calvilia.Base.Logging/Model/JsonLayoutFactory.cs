@@ -28,7 +28,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
         [NotNull]
         private static Layout CreateLayout()
         {
-            var jsonLayout = new JsonLayout
+            return new JsonLayout
             {
                 Attributes =
                 {
@@ -102,8 +102,6 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                     }
                 }
             };
-
-            return jsonLayout;
         }
 
         /// <summary>

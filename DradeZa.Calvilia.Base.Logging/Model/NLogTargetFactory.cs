@@ -86,7 +86,7 @@ namespace DradeZa.Calvilia.Base.Logging.Model
 
         private Target CreateUdpTarget(LoggingOutputUdpConfiguration udpConfig)
         {
-            var target = new CalviliaNetworkTarget
+            return new CalviliaNetworkTarget
             {
                 Layout = JsonLayoutFactory.GetJsonLayout(),
                 Address = $"udp://{udpConfig.TargetIp}:{udpConfig.TargetPort}",
@@ -94,8 +94,6 @@ namespace DradeZa.Calvilia.Base.Logging.Model
                 MaxMessageSize = udpConfig.MaxMessageSize,
                 OnOverflow = udpConfig.OnOverflow
             };
-
-            return target;
         }
 
         private Target CreateElasticSearchTarget(LoggingOutputElasticSearchConfiguration elkConfiguration, string logType)
@@ -142,14 +140,12 @@ namespace DradeZa.Calvilia.Base.Logging.Model
         private Target CreateSysLogTarget(LoggingOutputSyslogConfiguration syslogConfiguration)
         {
             // The three syslog setting objects are handed over as given. No layout is set here.
-            var target = new SyslogTarget
+            return new SyslogTarget
             {
                 Enforcement = syslogConfiguration.Enforcement,
                 MessageCreation = syslogConfiguration.MessageCreation,
                 MessageSend = syslogConfiguration.MessageSend
             };
-
-            return target;
         }
 
         private Target CreateRollingFileTarget(LoggingOutputRollingFlatFileConfiguration rollingFileConfiguration, string logType)
