@@ -118,15 +118,15 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
 
         public void PushBack(T item)
         {
-            T evinced;
-            PushBack(item, out evinced);
+            T evicted;
+            PushBack(item, out evicted);
         }
 
-        public bool PushBack(T item, out T evinced)
+        public bool PushBack(T item, out T evicted)
         {
             if(!IsFull)            
             {
-                evinced = default(T);
+                evicted = default(T);
                 _buffer[_end] = item;
                 Increment(ref _end);
                 ++_count;
@@ -134,7 +134,7 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
             }
             else
             {
-                evinced = Front();
+                evicted = Front();
                 _buffer[_end] = item;
                 Increment(ref _end);
                 _start = _end;
@@ -145,15 +145,15 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
 
         public void PushFront(T item)
         {
-            T evinced;
-            PushFront(item, out evinced);
+            T evicted;
+            PushFront(item, out evicted);
         }
 
-        public bool PushFront(T item, out T evinced)
+        public bool PushFront(T item, out T evicted)
         {
             if (!IsFull)
             {
-                evinced = default(T);
+                evicted = default(T);
                 Decrement(ref _start);
                 _buffer[_start] = item;
                 ++_count;
@@ -161,7 +161,7 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
             }
             else
             {
-                evinced = Back();
+                evicted = Back();
                 Decrement(ref _start);
                 _end = _start;
                 _buffer[_start] = item;
@@ -258,7 +258,7 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
             Insert(index, item, out discarded);
         }
 
-        public bool Insert (int index, T item, out T evinced)
+        public bool Insert (int index, T item, out T evicted)
         {
             if (index > _count)
                 throw new System.InvalidOperationException ("Cannot insert item passed the end of the collection");
@@ -270,9 +270,9 @@ namespace DradeZa.Calvilia.Base.Utility.Collections
 
             bool full = IsFull;
             if (full)
-                evinced = _buffer[_end];
+                evicted = _buffer[_end];
             else
-                evinced = default(T);
+                evicted = default(T);
 
             if (full && index == 0)
             {
