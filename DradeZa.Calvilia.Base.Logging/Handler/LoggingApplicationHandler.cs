@@ -347,7 +347,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         /// <summary>
         /// Returns a <see cref="Stream"/> containing the log files configured in each configured output target.
         /// </summary>
-        /// <returns>A <see cref="Stream"/> of a ZIP archive containing the log output of the associated logger.</returns>
+        /// <returns>A <see cref="Stream"/> containing the log output of the associated logger.</returns>
         /// <exception cref="ObjectDisposedException">
         /// The current instance has already been disposed.
         /// </exception>
@@ -991,12 +991,12 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         }
 
         /// <summary>
-        /// Gets a specific number of log messages from the latest to the oldest.
+        /// Gets a specific number of the latest log messages, oldest first.
         /// </summary>
         /// <param name="maxCount">
         /// The maximum number of log messages allowed to be returned.
         /// </param>
-        /// <returns>An <see cref="IEnumerable{LoggingMessage}"/> containing the resulting log messages going from the latest to the oldest message.</returns>
+        /// <returns>An <see cref="IEnumerable{LoggingMessage}"/> containing the resulting log messages going from the oldest to the latest message.</returns>
         public IEnumerable<LoggingMessage> FindLatestLogEntries(int maxCount)
         {
             // The current Name and LogType are passed on each call, so the reader is asked for
@@ -1015,7 +1015,7 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
         /// <param name="toInclusive">
         /// The high end of the timestamps of the log messages to return. The log messages cutoff value will be included in the returned messages.
         /// </param>
-        /// <returns>An <see cref="IEnumerable{LoggingMessage}"/> containing the resulting log messages going from the latest to the oldest message.</returns>
+        /// <returns>An <see cref="IEnumerable{LoggingMessage}"/> containing the resulting log messages going from the oldest to the latest message.</returns>
         public IEnumerable<LoggingMessage> FindLogEntriesByTimeStamp(DateTime fromExclusive, DateTime toInclusive)
         {
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), nameof(this.FindLogEntriesByTimeStamp));
@@ -1032,9 +1032,9 @@ namespace DradeZa.Calvilia.Base.Logging.Handler
 
         /// <summary>
         /// Gets all log entries for the current logger.
-        /// From the latest to the oldest.
+        /// From the oldest to the latest.
         /// </summary>
-        /// <returns>An <see cref="IEnumerable{LoggingMessage}"/> containing the resulting log messages going from the latest to the oldest message.</returns>
+        /// <returns>An <see cref="IEnumerable{LoggingMessage}"/> containing the resulting log messages going from the oldest to the latest message.</returns>
         public IEnumerable<LoggingMessage> GetAllLogEntries()
         {
             Fence.CheckCallerNotDisposed(this.IsDisposed, nameof(LoggingApplicationHandler), nameof(this.GetAllLogEntries));
